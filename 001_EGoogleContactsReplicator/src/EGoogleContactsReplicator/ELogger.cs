@@ -1,0 +1,8 @@
+using NLog;
+
+namespace EGoogleContactsReplicator
+{
+    public class ELogger : NLog.Logger
+    {
+    }
+}
