@@ -22,6 +22,7 @@ using System.Xml.Serialization;
 using System.Reflection;
 
 using Jallavik.Talratra.LyncServer.SearchConnector.Data;
+using Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common;
 
 namespace Jallavik.Talratra.LyncServer.SearchConnector
 {
@@ -541,7 +542,7 @@ namespace Jallavik.Talratra.LyncServer.SearchConnector
                     FieldMapper fieldMapper = new FieldMapper();
                     string sLdapFilter = fieldMapper.GetSearchFilter(entryRequest.basicSearch.SearchList, sSearch, true);
                     List<AbEntry> SearchResult = null;
-                    if (sLdapFilter != string.Empty)
+                    if (!string.IsNullOrEmpty(sLdapFilter))
                     {
                         SearchResponse LDAPsearchResponse = _LdapConnector.Search(sLdapFilter, iMaxResult, entryRequest.sUserName);
                         _LdapConnector.bInUse = false;
