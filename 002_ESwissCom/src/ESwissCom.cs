@@ -997,6 +997,8 @@ namespace ESwissCom
         private string _sUser = string.Empty;
         private string _sPass = string.Empty;
 
+        // Base address of the directory API; ESWISSCOM_API_BASE points it elsewhere (e.g. a local stand-in).
+        static string apiBase => Environment.GetEnvironmentVariable("ESWISSCOM_API_BASE") ?? "https://api.multisource.ch";
         static readonly HttpClient client = new HttpClient();
         private static EContacts oContacts;
 
@@ -1010,7 +1012,7 @@ namespace ESwissCom
         {
             string userEncoded = WebUtility.UrlEncode(sUser);
             string passwordEncoded = WebUtility.UrlEncode(sPass);
-            Uri apiUri = new Uri("https://api.multisource.ch/api/auth/AccessToken?username=" + userEncoded + "&password=" + passwordEncoded);
+            Uri apiUri = new Uri(apiBase + "/api/auth/AccessToken?username=" + userEncoded + "&password=" + passwordEncoded);
 
             // Runs the async call on a thread-pool thread and blocks until it finishes, which
             // keeps the COM caller's synchronisation context out of the await continuations.
@@ -1051,7 +1053,7 @@ namespace ESwissCom
                 if (!Access(_sUser, _sPass)) return null;
             }
 
-            var url = "https://api.multisource.ch/api/etv/searchlight";
+            var url = apiBase + "/api/etv/searchlight";
             Uri apiUri = new Uri(url);
             
             StringContent content = new StringContent(jsSearchPattern, Encoding.UTF8, "application/json");
@@ -1083,7 +1085,7 @@ namespace ESwissCom
                 if (!Access(_sUser, _sPass)) return null;
             }
 
-            var url = "https://api.multisource.ch/api/etv/lookuplight";
+            var url = apiBase + "/api/etv/lookuplight";
             Uri apiUri = new Uri(url);
 
             StringContent content = new StringContent(jsSearchPattern, Encoding.UTF8, "application/json");

@@ -149,7 +149,7 @@ namespace EGoogleContactsReplicator
 
                 if (Task.Factory.StartNew(async () => { await InitAsync((string)bParam0, (string)sPass, (string)sUser); }).Unwrap().Wait(300 * 1000, _cancelToken.Token))
                 {
-                    return E_RESULT_CODES.eOK;
+                    return _cancelToken.IsCancellationRequested ? E_RESULT_CODES.eFAILED : E_RESULT_CODES.eOK;
                 }
             }
             catch (Exception)
@@ -210,7 +210,7 @@ namespace EGoogleContactsReplicator
 
         public E_RESULT_CODES GetContactAt(int nIndex, out IECOMContact ppContact)
         {
-            ppContact = _contacts[nIndex];
+            ppContact = (IECOMContact)_contacts[nIndex];
             if (ppContact == null)
                 return E_RESULT_CODES.eFILENOTEXISTS;
 

@@ -42,7 +42,7 @@ namespace EGoogleContactsReplicator
 
         internal static string UserDeclinedFilename = "UserDeclined.txt";
 
-        internal static string GetStringValue(Enum value)
+        internal static string GetStringValue(this Enum value)
         {
             // Get the type
             String output = null;
