@@ -361,8 +361,8 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
                                     string sDomainTrim = value.Trim();
                                     // This is a substring match, so "example.com" also hides
                                     // "sub.example.com.au". An empty entry, such as one from a
-                                    // trailing comma, matches every domain.
-                                    if (sDomain.Contains(sDomainTrim))
+                                    // trailing comma, is skipped.
+                                    if (sDomainTrim != "" && sDomain.Contains(sDomainTrim))
                                     {
                                         m_Log.Trace("Domain " + sDomain + " found in " + m_Config.sHideInfoIfDomain);
                                         return;
@@ -381,9 +381,9 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
                             foreach (string value in printNumbers)
                             {
                                 string sNumberTrim = value.Trim();
-                                // A prefix match. An empty entry, such as one from ",,", hides
-                                // every number.
-                                if (sNumber.StartsWith(sNumberTrim))
+                                // A prefix match. An empty entry, such as one from ",,", is
+                                // skipped.
+                                if (sNumberTrim != "" && sNumber.StartsWith(sNumberTrim))
                                 {
                                     m_Log.Trace("Telnumber " + sNumber + " found in " + m_Config.sHideInfoIfNumber);
                                     return;

@@ -64,9 +64,8 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
         }
         
         /// <summary>
-        /// Each read takes up to 10 chars, and a 0 char ends the command. The buffer is not cleared
-        /// between reads, so a shorter message can keep the tail of an earlier one. Any unknown
-        /// text, including an empty read at the end of the stream, sends stop and ends the loop.
+        /// Each read takes up to 10 chars into a cleared buffer, and a 0 char ends the command. Any
+        /// unknown text, including an empty read at the end of the stream, sends stop and ends the loop.
         /// </summary>
         public void Listen()
         {
@@ -87,6 +86,7 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
                     break;
                 }
                 sRead = "";
+                Array.Clear(cRead, 0, 10);
                 reader.Read(cRead, 0, 10);
                 for (int i = 0; i < 10; i++)
                 {

@@ -6,7 +6,6 @@ using System.Management.Automation.Runspaces;
 using System.Windows;
 
 using NLog;
-using Microsoft.Web.Administration;
 
 using Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model;
 using Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common;

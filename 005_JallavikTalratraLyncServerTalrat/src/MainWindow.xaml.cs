@@ -38,6 +38,22 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin
 
             this.DataContext = ConfigManager.Instance;
             this.Closing += new CancelEventHandler(MainWindow_Closing);
+
+            // The command bindings of the shown page (Save, Close, Undo, Help) handle the commands
+            // its buttons raise; a dialog window takes those of its DataContext when it loads.
+            ConfigManager.Instance.PropertyChanged += (s, e) => { if (e.PropertyName == "CurrentMainPage") SetPageCommandBindings(); };
+            SetPageCommandBindings();
+            EventManager.RegisterClassHandler(typeof(Window), LoadedEvent, new RoutedEventHandler((s, e) =>
+            {
+                ModelBase model = ((Window)s).DataContext as ModelBase;
+                if (s != this && model != null) ((Window)s).CommandBindings.AddRange(model.CommandBindings);
+            }));
+        }
+
+        private void SetPageCommandBindings()
+        {
+            CommandBindings.Clear();
+            CommandBindings.AddRange(ConfigManager.Instance.CurrentMainPage.CommandBindings);
         }
 
         private void OnWindowLoaded(object sender, RoutedEventArgs e)

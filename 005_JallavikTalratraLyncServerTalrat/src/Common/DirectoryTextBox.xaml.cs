@@ -66,7 +66,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
                     return bHandled;
                 foreach (var oParentInFolder in oFolder.ParentsFolders)
                 {
-                    if (oParentInFolder.sFolderName == TB.Text && !oParentInFolder.bIsSelected)
+                    if ((oParentInFolder as FolderModel)?.sFolderName == TB.Text && !oParentInFolder.bIsSelected)
                     {
                         bHandled = true;
                         PopupText.Text = ResourceServices.GetResourceText(Application.Current.Resources, "FolderExists");

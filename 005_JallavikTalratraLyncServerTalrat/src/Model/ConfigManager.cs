@@ -12,7 +12,6 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common;
 using Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels;
-using Microsoft.Web.Administration;
 using System.Security.Permissions;
 using NLog;
 using System.ServiceProcess;
@@ -860,9 +859,9 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
       {
         if (sError == string.Empty)
         {
-          // When a step gives no message, a resource key is built from the step name. For example,
-          // "StopService" becomes "error_StopService".
-          sError = "error_" + sFunctionName;
+          // When a step gives no message, its text is read under a key built from the step name.
+          // For example, "StopService" reads "error_StopService".
+          sError = Common.ResourceServices.GetResourceText(Application.Current.Resources, "error_" + sFunctionName);
         }
         if (bIntern.HasValue)
         {

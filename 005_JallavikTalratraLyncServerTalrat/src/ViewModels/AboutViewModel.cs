@@ -4,7 +4,6 @@ using System.Reflection;
 using System.Windows.Media.Imaging;
 using Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common;
 using Jallavik.Shared;
-using Jallavik.Talratra.LyncServer.TalratraServerAdmin.Config;
 
 
 namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
@@ -32,7 +31,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
             _sProductName = ResourceServices.GetProductName();
             _sVersion = ResourceServices.GetResourceText(App.Current.Resources, "Version");
             // Result is the localized "Version" text, a space, then ConfigStore.sProductVersion.
-            _sVersion += " " + ConfigStore.sProductVersion;
+            _sVersion += " " + Config.ConfigStore.sProductVersion;
             _sCopyRight = GetProductCopyrightInformation();
             sHelpAnchor = ResourceServices.GetResourceText(App.Current.Resources, "hlp_anchor_About");
 

@@ -121,12 +121,12 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
         }
 
         /// <summary>
-        /// The new name is taken from sNewFileName, not from the event argument, and the default
-        /// archive is moved to the current folder.
+        /// The name typed over an existing archive goes to the default (new) archive, which is
+        /// moved to the current folder.
         /// </summary>
         void ArchiveFile_NameChangeEvent(object sender, string sNewName)
         {
-            _NewArchiveFile.sFileName = sNewFileName;
+            _NewArchiveFile.sFileName = sNewName;
             _NewArchiveFile._sPath = sSelectedFolderPath;
             ArchiveFile = _NewArchiveFile;
         }

@@ -2,7 +2,6 @@ using Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common;
 using System.Linq.Expressions;
 using System.Windows;
 using System.Windows.Controls;
-using Jallavik.LegacyDotNetFrameworkFunctions;
 using NLog;
 
 namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels

@@ -8,7 +8,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Media;
 using System.Windows.Controls;
 using System.Windows;
-using Jallavik.LegacyDotNetFrameworkFunctions;
 using System.Windows.Threading;
 using NLog;
 

@@ -9,7 +9,6 @@ using System.Windows.Media;
 using System.Windows.Controls;
 using System.Windows;
 using System.Windows.Data;
-using Jallavik.LegacyDotNetFrameworkFunctions;
 using NLog;
 
 namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels

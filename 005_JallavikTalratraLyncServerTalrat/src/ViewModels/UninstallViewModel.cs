@@ -13,7 +13,6 @@ using System.Windows.Media;
 using System.Windows.Controls;
 using System.Drawing;
 using System.Windows;
-using Jallavik.LegacyDotNetFrameworkFunctions;
 using NLog;
 
 namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
@@ -296,7 +295,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
                 }
                 else
                 {
-                    bool bStatus = Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model.ConfigManager.Instance.SaveAsync();
+                    Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model.ConfigManager.Instance.SaveAsync();
                 }
             }
         }

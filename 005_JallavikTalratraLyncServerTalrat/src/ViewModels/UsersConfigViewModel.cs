@@ -8,6 +8,7 @@ using System.Windows.Data;
 using System.Windows.Input;
 using Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common;
 using Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model;
+using Jallavik.Talratra.LyncServer.TalratraServerAdmin.Views.Dialogs;
 
 namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels {
     /// <summary>

@@ -15,6 +15,9 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Views
 			// This must follow InitializeComponent, because tbInfo is created there. The text
 			// comes from the application resources under "DataSourceInfo".
 			tbInfo.Text = ResourceServices.GetResourceText(System.Windows.Application.Current.Resources, "DataSourceInfo");
+			// PasswordBox.Password cannot be bound, so it is copied from and to the view model here.
+			DataContextChanged += (s, e) => { var vm = DataContext as DataSourceConfigViewModel; if (vm != null) PBPassword.Password = vm.sDataSourcePass ?? ""; };
+			PBPassword.PasswordChanged += (s, e) => { var vm = DataContext as DataSourceConfigViewModel; if (vm != null && (vm.sDataSourcePass ?? "") != PBPassword.Password) vm.sDataSourcePass = PBPassword.Password; };
 		}
 	}
 }

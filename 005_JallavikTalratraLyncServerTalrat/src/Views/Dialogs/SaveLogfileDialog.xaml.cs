@@ -2,8 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common;
 using Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common.Extensions;
-using Jallavik.Talratra.LyncServer.TalratraServerAdmin.Config;
-using Jallavik.Talratra.LyncServer.TalratraServerAdmin.Helper;
 using NLog;
 
 namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Views.Dialogs
