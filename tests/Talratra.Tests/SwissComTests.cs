@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Talratra.Tests
 {
-    // Starts the directory API stand-in on a free loopback port with tokens that live one second.
+    // Starts the directory API stand-in on a free loopback port with tokens that live three seconds.
     public sealed class DirectoryServerFixture : IDisposable
     {
         private readonly DirectoryServer server;
@@ -21,7 +21,7 @@ namespace Talratra.Tests
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            server = new DirectoryServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "entries.json"), port, 1);
+            server = new DirectoryServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "entries.json"), port, 3);
             server.Start();
             Environment.SetEnvironmentVariable("ESWISSCOM_API_BASE", "http://127.0.0.1:" + port);
         }
@@ -109,7 +109,7 @@ namespace Talratra.Tests
         public void Search_RenewsAnExpiredToken(bool lookup)
         {
             Assert.True(source.Init("demo", "demo-pass", etvSearchType.Default));
-            Thread.Sleep(1500);
+            Thread.Sleep(3500);
             var options = new ESwissCom.EFindOptions { LastName = "Meier", PhoneNo = lookup ? "0313112233" : null };
             Assert.Equal("1004", Ids(lookup ? source.SearchNumber(options) : source.SearchContact(options)));
         }
