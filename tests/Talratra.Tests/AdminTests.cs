@@ -9,18 +9,8 @@ using Xunit;
 [Collection("Registry")]
 public class AdminTests
 {
-    const string WebNlog = @"<?xml version=""1.0"" encoding=""utf-8""?>
-<nlog xmlns=""http://www.nlog-project.org/schemas/NLog.xsd"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" autoReload=""true"">
-  <variable name=""layout"" value=""${longdate} ${level} ${message}"" />
-  <targets>
-    <target name=""Logfile"" xsi:type=""File"" fileName=""C:\Log\SearchLogIntern.log"" layout=""${layout}"" archiveAboveSize=""10485760"" maxArchiveFiles=""9"" />
-    <target name=""EventLog"" xsi:type=""EventLog"" source=""SearchConnector"" log=""Application"" />
-  </targets>
-  <rules>
-    <logger name=""*"" minlevel=""Warn"" writeTo=""Logfile"" />
-    <logger name=""*"" minlevel=""Off"" writeTo=""EventLog"" />
-  </rules>
-</nlog>";
+    // The web.nlog that setup copies into the web services, as the admin's build ships it in LyncWWW.
+    static readonly string ShippedWebNlog = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LyncWWW", "web.nlog");
 
     // NLogConfigurator is internal: it is reached by reflection.
     static readonly Type Configurator = typeof(ConfigurationStore).Assembly.GetType("Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common.NLogConfigurator");
@@ -56,7 +46,7 @@ public class AdminTests
     public void NLogConfigurator_WritesTheStoreIntoWebNlog_AndKeepsTheRest()
     {
         string sDir = NewDir();
-        File.WriteAllText(Path.Combine(sDir, "web.nlog"), WebNlog);
+        File.Copy(ShippedWebNlog, Path.Combine(sDir, "web.nlog"));
         var store = new ConfigurationStore { sLogDirectory = Path.Combine(sDir, "Log"), sMaxLogFileSizeMB = "20", iLogLevelFile = (int)NLogLevel.Info, iLogLevelEventLog = (int)NLogLevel.Error };
 
         object configurator = Activator.CreateInstance(Configurator);
@@ -69,16 +59,17 @@ public class AdminTests
         Assert.Equal(false, Call(reread, "HasChanges", store, true));
 
         XNamespace ns = "http://www.nlog-project.org/schemas/NLog.xsd";
+        XNamespace xsi = "http://www.w3.org/2001/XMLSchema-instance";
         XElement nlog = XDocument.Load(Path.Combine(sDir, "web.nlog")).Root;
-        Assert.Equal(new[] { "variable", "targets", "rules" }, nlog.Elements().Select(e => e.Name.LocalName));
-        Assert.Equal("true", (string)nlog.Attribute("autoReload"));
+        Assert.Equal(new[] { "targets", "rules" }, nlog.Elements().Select(e => e.Name.LocalName));
         XElement[] targets = nlog.Element(ns + "targets").Elements().ToArray();
+        Assert.Equal(new[] { "File", "EventLog" }, targets.Select(t => (string)t.Attribute(xsi + "type")));
         Assert.Equal(Path.Combine(sDir, "Log", "SearchLogIntern.log"), (string)targets[0].Attribute("fileName"));
         Assert.Equal("20971520", (string)targets[0].Attribute("archiveAboveSize"));
         Assert.Equal("9", (string)targets[0].Attribute("maxArchiveFiles"));
-        Assert.Equal("${layout}", (string)targets[0].Attribute("layout"));
         Assert.Equal("SearchConnector", (string)targets[1].Attribute("source"));
         Assert.Equal(new[] { "Info", "Error" }, nlog.Element(ns + "rules").Elements().Select(l => (string)l.Attribute("minlevel")));
+        Assert.Equal(new[] { "*", "*" }, nlog.Element(ns + "rules").Elements().Select(l => (string)l.Attribute("name")));
     }
 
     [Fact]
