@@ -526,7 +526,7 @@ namespace ESwissCom
         {
             get
             {
-                return GetService("TEL", 3);
+                return GetService("TEL", 2);
             }
             set
             {
@@ -538,7 +538,7 @@ namespace ESwissCom
         {
             get
             {
-                return string.Empty;
+                return GetService("TEL", 3);
             }
             set
             {
@@ -1112,8 +1112,10 @@ namespace ESwissCom
         {
             HttpContent content = new StringContent("", Encoding.UTF8, "application/json");
 
-            HttpResponseMessage response = await client.PostAsync(u, content);
-            return await response.Content.ReadAsStringAsync();
+            using (HttpResponseMessage response = await client.PostAsync(u, content))
+            {
+                return await response.Content.ReadAsStringAsync();
+            }
         }
 
         /// <summary>
@@ -1122,13 +1124,14 @@ namespace ESwissCom
         /// </summary>
         private static async Task<string> PostSearch(Uri u, HttpContent c)
         {
-            HttpClient client = new HttpClient
+            using (HttpClient client = new HttpClient
             {
                 DefaultRequestHeaders = { { "Authorization", "bearer " + accessToken } },
-            };
-
-            HttpResponseMessage response = await client.PostAsync(u, c);
-            return await response.Content.ReadAsStringAsync();
+            })
+            using (HttpResponseMessage response = await client.PostAsync(u, c))
+            {
+                return await response.Content.ReadAsStringAsync();
+            }
         }
     }
 
