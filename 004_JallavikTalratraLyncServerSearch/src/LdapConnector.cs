@@ -46,8 +46,8 @@ namespace Jallavik.Talratra.LyncServer.SearchConnector
             m_LdapAttibutes = m_mapper.GetLdapFields();
             m_bUseDataSourceLdaps = bUseDataSourceLdaps;
             m_sPasswort = sPasswort;
-            // Connect never throws. Its result decides whether Search sends requests and whether
-            // Dispose disposes the connection.
+            // Connect never throws. Its result decides whether Search sends requests or first
+            // connects again.
             bIsConnected = Connect();
         }
 
@@ -208,12 +208,12 @@ namespace Jallavik.Talratra.LyncServer.SearchConnector
         }
 
         /// <summary>
-        /// Always returns true. The connection is disposed only when the last Connect succeeded,
-        /// and the field is cleared either way so the next Search reconnects.
+        /// Always returns true. The connection is disposed whether or not the last Connect
+        /// succeeded, and the field is cleared so the next Search reconnects.
         /// </summary>
         public bool Dispose()
         {
-            if (bIsConnected)
+            if (LdapConnection != null)
             {
                 LdapConnection.Dispose();
                 m_Log.Warn("LDAP Connection is Disposed");
@@ -224,7 +224,8 @@ namespace Jallavik.Talratra.LyncServer.SearchConnector
 
         /// <summary>
         /// Returns null when no connection can be made or the request throws, so callers must
-        /// check. iResultCount becomes the server-side size limit.
+        /// check. iResultCount becomes the server-side size limit; when more entries match, the
+        /// entries up to the limit are returned.
         /// </summary>
         public SearchResponse Search(string sFilter, int iResultCount, string sUserName)
         {
@@ -248,9 +249,10 @@ namespace Jallavik.Talratra.LyncServer.SearchConnector
                 // A limit of 0 means no limit to an LDAP server. The callers shown here only pass
                 // positive counts.
                 searchRequest.SizeLimit = iResultCount;
-                // Dispose clears the connection, and this reconnects on demand. If the reconnect
-                // fails, bIsConnected stays false and nothing is sent.
-                if (LdapConnection == null)
+                // Dispose clears the connection, and a failed bind leaves it unbound, so this
+                // reconnects on demand. If the reconnect fails, bIsConnected stays false, nothing
+                // is sent, and the next search tries again.
+                if (LdapConnection == null || !bIsConnected)
                 {
                     m_Log.Warn("Reconnect to LDAP Server");
                     this.bIsConnected = this.Connect();
@@ -263,6 +265,12 @@ namespace Jallavik.Talratra.LyncServer.SearchConnector
                 {
                     m_Log.Error("Can't search MetaDirectory because, there is no LDAP Connection"); 
                 }
+            }
+            catch (DirectoryOperationException ex) when (ex.Response.ResultCode == ResultCode.SizeLimitExceeded)
+            {
+                // More entries match than the size limit allows: the server stops there and
+                // still sends the entries found so far.
+                oSearchResponse = (SearchResponse)ex.Response;
             }
             catch (Exception ex)
             {

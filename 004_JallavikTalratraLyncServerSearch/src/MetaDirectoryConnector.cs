@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Linq;
 using System.Text;
 using System.ServiceModel.Dispatcher;
@@ -100,7 +101,7 @@ namespace Jallavik.Talratra.LyncServer.SearchConnector
         /// to answer entry-id and mail lookups without LDAP. Only the latest basic search with hits
         /// is kept for each user.
         /// </summary>
-        private static Dictionary<string, List<AbEntry>> m_SearchResponseCache = new Dictionary<string, List<AbEntry>>();
+        private static ConcurrentDictionary<string, List<AbEntry>> m_SearchResponseCache = new ConcurrentDictionary<string, List<AbEntry>>();
 
         /// <summary>
         /// Runs once per application domain, on first use of the type. An exception here, for
@@ -121,7 +122,10 @@ namespace Jallavik.Talratra.LyncServer.SearchConnector
 
             string sMetaHostPort = System.Configuration.ConfigurationManager.AppSettings["MetaHostPort"];
             m_Log.Trace("Get Metaserver Port " + sMetaHostPort + " from Config");
-            int.TryParse(sMetaHostPort, out m_iMetaHostPort);
+            if (int.TryParse(sMetaHostPort, out int iMetaHostPort))
+            {
+                m_iMetaHostPort = iMetaHostPort;
+            }
 
             m_sShareName = System.Configuration.ConfigurationManager.AppSettings["Share"];
             m_Log.Trace("Get Share " + m_sShareName + " from Config");
@@ -384,6 +388,7 @@ namespace Jallavik.Talratra.LyncServer.SearchConnector
                             xmlWriter.Formatting = Formatting.Indented;
                             XML.WriteContentTo(xmlWriter);
                             xmlWriter.Flush();
+                            pOS.Position = 0L;
                         }
                         string sLogLine = new StreamReader(pOS).ReadToEnd();
                         if (m_Log.IsTraceEnabled)
@@ -518,7 +523,7 @@ namespace Jallavik.Talratra.LyncServer.SearchConnector
                 }
                 EntryRequest entryRequest = (EntryRequest)correlationState;
                 TimeSpan newTime = DateTime.Now - entryRequest.dateRequestStart; 
-                m_Log.Debug("Request TimeTaken:" + newTime.TotalSeconds.ToString() + "." + newTime.Milliseconds.ToString());
+                m_Log.Debug("Request TimeTaken:" + newTime.TotalSeconds.ToString());
             }
         }
 
@@ -563,7 +568,7 @@ namespace Jallavik.Talratra.LyncServer.SearchConnector
                         }
                         else
                         {
-                            m_SearchResponseCache.Add(entryRequest.sUserName, SearchResult);
+                            m_SearchResponseCache.TryAdd(entryRequest.sUserName, SearchResult);
                         }
 
                         m_Log.Trace("DoBasicSearch iCount:" + iResultCount + " Function return true");
