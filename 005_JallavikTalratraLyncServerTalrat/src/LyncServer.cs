@@ -371,6 +371,8 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin
             catch (Exception ex)
             {
                 m_Log.Error("GroupExpansionDirError", ex);
+                sError = ex.Message;
+                return false;
             }
             return true;
         }

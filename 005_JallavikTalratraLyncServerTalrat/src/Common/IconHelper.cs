@@ -33,7 +33,10 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
         }
         public static ImageSource GetFolderIconSource(string sPath, IconHelper.IconSize size, IconHelper.FolderType folderType)
         {
-            return Imaging.CreateBitmapSourceFromHIcon(GetFolderIcon(sPath, size, folderType).Handle, Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+            using (Icon icon = GetFolderIcon(sPath, size, folderType))
+            {
+                return Imaging.CreateBitmapSourceFromHIcon(icon.Handle, Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+            }
         }
         public static Icon GetFolderIcon(string sPath, IconHelper.IconSize size, IconHelper.FolderType folderType)
         {

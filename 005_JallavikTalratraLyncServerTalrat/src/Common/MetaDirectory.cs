@@ -49,10 +49,8 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
 
             try
             {
-                // The DNS check runs only for names that parse as IPv6 and not IPv4; a plain
-                // hostname skips it and any resolve failure then surfaces from Bind as the generic
-                // connect error.
-                if (!Tools.IsIPV4Address(m_sLdap_HostName) && Tools.IsIPV6Address(m_sLdap_HostName) && !Tools.CanDNSResolve(m_sLdap_HostName))
+                // The DNS check runs only for host names; an IPv4 or IPv6 address skips it.
+                if (!Tools.IsIPV4Address(m_sLdap_HostName) && !Tools.IsIPV6Address(m_sLdap_HostName) && !Tools.CanDNSResolve(m_sLdap_HostName))
                 {
                     sError = ResourceServices.GetResourceText(Application.Current.Resources, "error_MetaDNSResolve");
                     return false;
@@ -95,9 +93,9 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
             catch (Exception ex)
             {
                 m_Log.Error<Exception>("Error in Connect to LDAP", ex);
-                // The credential case is told apart only by comparing the exception message text,
-                // so a localized or reworded message falls through to the generic connect error.
-                if (ex.Message == "The supplied credential is invalid.")
+                // The credential case is told apart by the LDAP result code 49 (invalid
+                // credentials), which does not depend on the language of the message text.
+                if (ex is LdapException && ((LdapException)ex).ErrorCode == 49)
                 {
                     sError = ResourceServices.GetResourceText(Application.Current.Resources, "error_MetaConnectCredential");
                 }
@@ -194,9 +192,10 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
             }
             catch (Exception ex)
             {
-                // An exception here leaves both flags false, so the method returns false, but
-                // sError may stay empty if the search itself failed.
+                // An exception here leaves both flags false, so the method returns false with the
+                // connect error.
                 m_Log.Error<Exception>("Error", ex);
+                sError = ResourceServices.GetResourceText(Application.Current.Resources, "error_MetaConnect");
             }
 
             // Returns true only when both feature bits were found.

@@ -169,8 +169,8 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
                                     UdpClient udpclient = new UdpClient(m_iServerPort, AddressFamily.InterNetworkV6);
                                     udpclient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                                     
-                                    // FF01::1 is the interface-local all-nodes multicast address.
-                                    IPAddress LocalMulticastAddress = IPAddress.Parse("FF01::1");
+                                    // FF02::1 is the link-local all-nodes multicast address.
+                                    IPAddress LocalMulticastAddress = IPAddress.Parse("FF02::1");
                                     IPv6MulticastOption ipv6MulticastOption = new IPv6MulticastOption(LocalMulticastAddress);
 
                                     //Outbound Multicastaddress
@@ -276,11 +276,15 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
             {
                 m_Log.Warn("Socket Error", f);
                 m_Log.Trace("--------->" + f.SocketErrorCode);
-                // Only a timeout or an interruption marks this socket as finished. The last socket
-                // to finish ends the search through iListenerCount.
+                // Only a timeout or an interruption marks this socket as finished. The count is
+                // decremented atomically, so sockets timing out together each count once, and the
+                // last socket to finish ends the search.
                 if (f.SocketErrorCode == SocketError.TimedOut || f.SocketErrorCode == SocketError.Interrupted)
                 {
-                    iListenerCount -= 1;
+                    if (Interlocked.Decrement(ref m_iListenerCount) == 0)
+                    {
+                        EndRecive();
+                    }
                     client.Close();                    
                 }
                 

@@ -267,9 +267,10 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
             try
             {
                 XmlSerializer xs = new XmlSerializer(_NlogConfig.GetType());
-                StreamWriter sr = new StreamWriter(sPathAndFileName);
-                xs.Serialize(sr, _NlogConfig);
-                sr.Close();
+                using (StreamWriter sr = new StreamWriter(sPathAndFileName))
+                {
+                    xs.Serialize(sr, _NlogConfig);
+                }
                 bresult = true;
             }
             catch (Exception e)

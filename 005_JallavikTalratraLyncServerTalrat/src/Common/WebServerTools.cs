@@ -106,6 +106,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
                                         {
                                             string sApplicationPoolName = application.ApplicationPoolName;
                                             m_Log.Trace("ApplicationPoolName for Port:" + iPort.ToString() + " is " + sApplicationPoolName);
+                                            serverManager.Dispose();
                                             return sApplicationPoolName;
                                         }
                                     }
@@ -115,6 +116,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
                     }
 
                 }
+                serverManager.Dispose();
             }
             catch (Exception ex)
             {

@@ -476,6 +476,10 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
       int iPort = 0;
       // A port that does not parse is passed on as 0.
       int.TryParse(ConfigStore.sDataSourcePort, out iPort);
+      if (_metaDirectory != null)
+      {
+        _metaDirectory.Dispose();
+      }
       _metaDirectory = new Common.MetaDirectory(ConfigStore.sDataSourceHostName, iPort, ConfigStore.bUseDataSourceLdaps, ConfigStore.sDataSourcePass);
       return _metaDirectory.Connect(out sError);
 
@@ -746,6 +750,8 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
       catch (Exception ex)
       {
         m_Log.Warn("Error Copy Logfile", ex);
+        // The old directory keeps the log files that could not be copied.
+        bLogDirMoved = false;
       }
 
 
@@ -777,8 +783,9 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
         sError = Common.ResourceServices.GetResourceText(Application.Current.Resources, "error_ChangeLogConfigFileRead");
       }
 
-      // The old directory is removed after the NLog file points to the new one. The stored count
-      // limits removal to the subdirectories this tool created.
+      // The old directory is removed after the NLog file points to the new one, and only when its
+      // log files were copied. The stored count limits removal to the subdirectories this tool
+      // created.
       if (bLogDirMoved)
       {
         Common.Tools.RemoveLogDir(m_ToolConfigOriginal.sLogDirectory, m_ToolConfigOriginal.iCountLogSubDirectorysCreated);

@@ -34,11 +34,13 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
             set
             {
                 m_ClientPolicy = value;
-                // The icon, the enabled flag and the policy all depend on this value, so all three
-                // are announced together.
+                // The icon, the enabled flag, the tooltip and the policy and its name all depend on
+                // this value, so all are announced together.
                 RaisePropertyChanged(() => ImgSource);
                 RaisePropertyChanged(() => ClientPolicy);
                 RaisePropertyChanged(() => bIsEnabled);
+                RaisePropertyChanged(() => sToolTip);
+                RaisePropertyChanged(() => sClientPolicy);
             }
         }
 

@@ -100,6 +100,13 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
             {
                 if (SelectedFileSystemItem != null)
                 {
+                    // The previous target stops reporting renames before the new one is taken.
+                    // Detaching with a new delegate instance still works, because delegate
+                    // removal matches on target and method.
+                    if (ArchiveFile != null)
+                    {
+                        ArchiveFile.NameChangeEvent -= new FileModel.NameChangedHandler(ArchiveFile_NameChangeEvent);
+                    }
                     // The exact type check means a subclass of FileModel falls to the folder
                     // branch.
                     if (SelectedFileSystemItem.GetType() == typeof(FileModel))
@@ -111,9 +118,6 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
                     {
                         _NewArchiveFile._sPath = sSelectedFolderPath;
                         ArchiveFile = _NewArchiveFile;
-                        // Detaching with a new delegate instance still works, because delegate
-                        // removal matches on target and method.
-                        ArchiveFile.NameChangeEvent -= new FileModel.NameChangedHandler(ArchiveFile_NameChangeEvent);
                     }
                 }
 

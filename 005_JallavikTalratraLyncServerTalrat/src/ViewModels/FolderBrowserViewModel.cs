@@ -48,7 +48,6 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
             this.sTitle = sTitle;
 
             CommandBinding HelpBinding = new CommandBinding(ApplicationCommands.Help, HelpExecuted, HelpCanExecute);
-            CommandManager.RegisterClassCommandBinding(typeof(ConfigManager), HelpBinding);
             CommandBindings.Add(HelpBinding);
         }
 

@@ -86,9 +86,6 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
             this.sTitle = sTitle;
 
             CommandBinding b = new CommandBinding(ApplicationCommands.Help, HelpExecuted, HelpCanExecute);
-            // The help binding is registered on the ConfigManager type as well as added to this
-            // instance, so F1 can reach HelpExecuted through either route.
-            CommandManager.RegisterClassCommandBinding(typeof(Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model.ConfigManager), b);
             CommandBindings.Add(b);
         }
 

@@ -35,9 +35,8 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
           _bNew = bNew;
           CommandBinding loc_HelpBinding = new CommandBinding(ApplicationCommands.Help,
             HelpExecuted, HelpCanExecute);
-          // Help is bound both as a class binding on ConfigManager and in this model's own
-          // CommandBindings, and each construction registers another class binding.
-          CommandManager.RegisterClassCommandBinding(typeof(ConfigManager), loc_HelpBinding);
+          // Help is bound in this model's own CommandBindings, which the dialog window takes over
+          // when it loads.
           CommandBindings.Add(loc_HelpBinding);
         }
 

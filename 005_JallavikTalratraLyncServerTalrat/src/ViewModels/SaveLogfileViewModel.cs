@@ -55,13 +55,9 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
 #region Commands
 
 
-            // Registering a class binding on ConfigManager makes the help command apply to every
-            // ConfigManager instance, not only to this dialog.
             CommandBinding b = new CommandBinding(
                 ApplicationCommands.Help,
                 HelpExecuted, HelpCanExecute);
-            CommandManager.RegisterClassCommandBinding(
-                typeof(ConfigManager), b);
 
             this.CommandBindings.Add(b);
 #endregion
@@ -551,6 +547,10 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
             catch (Exception DEx)
             {
                 m_Log.Error("Error created Archive", DEx);
+                if (_ArchiveZip != null)
+                {
+                    _ArchiveZip.Dispose();
+                }
             }
         }
 

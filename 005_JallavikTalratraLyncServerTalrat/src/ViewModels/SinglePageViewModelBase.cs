@@ -47,7 +47,6 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
             SetHeaderImage();
 
             CommandBinding b = new CommandBinding(ApplicationCommands.Help, HelpExecuted, HelpCanExecute);
-            CommandManager.RegisterClassCommandBinding(typeof(Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model.ConfigManager), b);
             CommandBindings.Add(b);
         }
 

@@ -47,7 +47,6 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
             sHelpAnchor = ResourceServices.GetResourceText(Application.Current.Resources, "hlp_anchor_Trouble");
             SetHeaderImage();
             CommandBinding b = new CommandBinding(ApplicationCommands.Help, HelpExecuted, HelpCanExecute);
-            CommandManager.RegisterClassCommandBinding(typeof(Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model.ConfigManager), b);
             CommandBindings.Add(b);
         }
 
@@ -65,7 +64,6 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
             sHelpAnchor = ResourceServices.GetResourceText(Application.Current.Resources, "hlp_anchor_Trouble");
             SetHeaderImage();
             CommandBinding b = new CommandBinding(ApplicationCommands.Help, HelpExecuted, HelpCanExecute);
-            CommandManager.RegisterClassCommandBinding(typeof(Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model.ConfigManager), b);
             CommandBindings.Add(b);
         }
         

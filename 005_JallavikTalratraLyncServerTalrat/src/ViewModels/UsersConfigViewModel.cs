@@ -448,9 +448,6 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels {
                  HelpExecuted,
                  HelpCanExecute);
             
-            // Help is bound at class level for ConfigManager and also on this instance.
-            CommandManager.RegisterClassCommandBinding(
-                     typeof(ConfigManager), oHelpCommand);
             CommandBindings.Add(oHelpCommand);
 
             fillListvalue(sSelectedPolicy);
