@@ -24,7 +24,7 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
         /// Combined with the user's SID and a "Global\" prefix to form the mutex name, so the
         /// single-instance check is per user across all sessions.
         /// </summary>
-        private String sAppGuid = @"Local\B30059D7-9C1F-4489-A8E2-EB235A1DEC7A";
+        private String sAppGuid = @"B30059D7-9C1F-4489-A8E2-EB235A1DEC7A";
         private MessageManager m_MessageManager;
         /// <summary>
         /// Static so the mutex stays referenced for the whole process lifetime and the instance

@@ -206,16 +206,16 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
                 iWindowLeft = (int)SystemParameters.VirtualScreenWidth - iWindowWidth;
             }
 
-            // Runs after the bottom and right fixes, because those can push top or left negative
-            // when the window is larger than the screen.
-            if (iWindowTop < 0)
+            // Runs after the bottom and right fixes, because those can push top or left past the
+            // virtual screen's top or left edge when the window is larger than the screen.
+            if (iWindowTop < SystemParameters.VirtualScreenTop)
             {
-                iWindowTop = 0;
+                iWindowTop = (int)SystemParameters.VirtualScreenTop;
             }
 
-            if (iWindowLeft < 0)
+            if (iWindowLeft < SystemParameters.VirtualScreenLeft)
             {
-                iWindowLeft = 0;
+                iWindowLeft = (int)SystemParameters.VirtualScreenLeft;
             }
         }
 

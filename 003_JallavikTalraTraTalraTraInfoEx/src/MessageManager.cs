@@ -144,7 +144,9 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
                 case E_ActionMessage.reload:
                     System.Windows.Application.Current.Dispatcher.Invoke(() =>
                     {
-                        Init(true,true);
+                        // Before the start message there is no connector to reload; start loads the registry.
+                        if(m_bInitHasRun)
+                            Init(true,true);
                     });
                     break;
                 case E_ActionMessage.start:
@@ -229,7 +231,8 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
                 string strResponse = string.Empty;
                 using (HttpWebResponse HttpWebResponse = (HttpWebResponse)oHttpWebRequest.GetResponse())
                 {
-                    if (HttpWebResponse.StatusCode == HttpStatusCode.OK)
+                    HttpStatusCode eStatusCode = HttpWebResponse.StatusCode;
+                    if (eStatusCode == HttpStatusCode.OK)
                     {
                         Uri uri = new Uri(sUri);
                         CookieCollection CoColl = cookies.GetCookies(uri);
@@ -249,7 +252,8 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
                                 if (!InternetGetCookie(sRootUri, "session", sbCookieString, ref nCookieSize))
                                 {
 
-                                    if (nCookieSize < 0)
+                                    // ERROR_NO_MORE_ITEMS: WinINet holds no cookie for this address.
+                                    if (Marshal.GetLastWin32Error() == 259)
 
                                         InternetSetCookie(sRootUri, null, m_SessionCookie.ToString());
 
@@ -260,7 +264,7 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
                         HttpWebResponse.Close();
                     }
                     m_Log.Trace("DoesUriExits Exit OK");
-                    return HttpWebResponse.StatusCode == HttpStatusCode.OK;
+                    return eStatusCode == HttpStatusCode.OK;
                 }
             }
             catch (WebException wex)
@@ -605,7 +609,7 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
                     {
                         if(e.Property == ConversationProperty.AVModalityState)
                         {
-                            RemoteContact = ((Contact)(conv.Properties[ConversationProperty.AVModalityState]));
+                            RemoteContact = conv.Properties[ConversationProperty.AVModalityState] as Contact;
                         }
                         
                     }
@@ -615,7 +619,8 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
                         return;
 					Application.Current.Dispatcher.Invoke(() =>
 					{
-						if (m_Config.iShowInfoWindow == 2)
+						// Call state and AV modality state both reach connecting; the first opens the window.
+						if (m_Config.iShowInfoWindow == 2 && !m_InfoWindowList.ContainsKey(conv))
 						{
 							string sContact = RemoteContact.GetContactInformation(ContactInformationType.DisplayName).ToString();
 

@@ -121,6 +121,8 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
 
                 }
             } while (bListen);
+            // Also closes the pipe stream.
+            reader.Close();
         }
 		private void OnTalratraMainMessageHandler(TalratraMainMessageEventArgs PTMEventArg)
 		{

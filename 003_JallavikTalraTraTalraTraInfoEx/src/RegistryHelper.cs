@@ -181,13 +181,13 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
 
                 // CreateSubKey is used on a key opened writable, which is why the parent is opened
                 // with true.
-                tmpKey3264.CreateSubKey(PRODUCTROOT);
+                tmpKey3264.CreateSubKey(PRODUCTROOT).Close();
                 tmpKey3264.Flush();
                 tmpKey3264.Close();
 
                 key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(strSOFTWARE + "\\" + PRODUCTROOT, true);
             }
-            key.CreateSubKey(PRODUCTROOTELEMENT);
+            key.CreateSubKey(PRODUCTROOTELEMENT).Close();
             key.Flush();
             key.Close();
         }

@@ -78,16 +78,15 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
         }
 
         /// <summary>
-        /// Converts the toast's physical-pixel top and left to WPF device-independent units (96 per
-        /// inch). Example: left 2880 at 144 DPI gives 1920.
+        /// Converts the toast's physical-pixel top, left and right to WPF device-independent units (96
+        /// per inch). Example: left 2880 at 144 DPI gives 1920.
         /// </summary>
         private void SetToastPosition(WindowsHelper LyncToast)
         {
             float iLyncToastTop = LyncToast.Postion.Top;
             float iLyncToastLeft = LyncToast.Postion.Left;
-            // Right and bottom stay unconverted, so comparisons mixing them with Width use
-            // unscaled pixels.
-            int iLyncToastRight = LyncToast.Postion.Right;
+            // Bottom stays unconverted; it is only logged.
+            float iLyncToastRight = LyncToast.Postion.Right;
             int iLyncToastBottom = LyncToast.Postion.Bottom;
 
             int iPrimaryScreenWidthInPixel = (int)SystemParameters.PrimaryScreenWidth;
@@ -99,6 +98,7 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
 
             iLyncToastTop = iLyncToastTop / DPI.Height * 96;
             iLyncToastLeft = iLyncToastLeft / DPI.Width * 96;
+            iLyncToastRight = iLyncToastRight / DPI.Width * 96;
 
             bool bIsToastOnSecondScreen = false;
             // A converted left beyond the primary width means the toast sits on a screen to the
@@ -129,7 +129,7 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
                 }
                 else
                 {
-                    Left = iLyncToastLeft + Width + 1;
+                    Left = iLyncToastRight + 1;
                 }
 
                 if (bIsToastOnSecondScreen)
