@@ -79,7 +79,8 @@ namespace Google.Contacts
                 Name = new Name { FullName = Text(name, "fullName"), GivenName = Text(name, "givenName"), FamilyName = Text(name, "familyName") };
             Organizations = e.Elements(Gd + "organization").Select(x => new Organization
             {
-                Primary = Primary(x), Name = Text(x, "orgName"), Department = Text(x, "orgDepartment"), JobDescription = Text(x, "orgJobDescription")
+                Primary = Primary(x), Name = Text(x, "orgName"), Department = Text(x, "orgDepartment"), Title = Text(x, "orgTitle"),
+                JobDescription = Text(x, "orgJobDescription")
             }).ToList();
             Phonenumbers = e.Elements(Gd + "phoneNumber").Select(x => new PhoneNumber { Rel = (string)x.Attribute("rel"), Value = x.Value }).ToList();
             PostalAddresses = e.Elements(Gd + "structuredPostalAddress").Select(x => new StructuredPostalAddress
@@ -144,6 +145,7 @@ namespace Google.GData.Extensions
         public bool Primary { get; set; }
         public string Name { get; set; }
         public string Department { get; set; }
+        public string Title { get; set; }
         public string JobDescription { get; set; }
     }
 

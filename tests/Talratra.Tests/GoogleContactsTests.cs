@@ -145,6 +145,31 @@ namespace Talratra.Tests
             _source.CloseSourceDatabase();
         }
 
+        [Fact]
+        public void ContactWithoutNameReadsEmptyNames()
+        {
+            var c = new EGoogleContact(new Google.Contacts.Contact());
+            Assert.Equal(new[] { "", "", "" }, new[] { c.DisplayName, c.FirstName, c.LastName });
+        }
+
+        [Fact]
+        public void IndexPastLoadedPageIsNotFound()
+        {
+            Assert.Equal(E_RESULT_CODES.eOK, _source.OpenSourceDatabase(ClientId, Config));
+            Assert.Equal(E_RESULT_CODES.eFILENOTEXISTS, _source.GetContactAt(2, out IECOMContact c));
+            Assert.Null(c);
+            _source.CloseSourceDatabase();
+        }
+
+        [Fact]
+        public void JobTitleIsOrganizationTitle()
+        {
+            Assert.Equal(E_RESULT_CODES.eOK, _source.OpenSourceDatabase(ClientId, Config));
+            _source.GetContactFirst(out IECOMContact c);
+            Assert.Equal("Accountant", c.JobTitle);
+            _source.CloseSourceDatabase();
+        }
+
         [Theory]
         [InlineData("0123456789ABCDEF", "0123456789ABCDEF")] // K1 = K2: single DES
         [InlineData("0123456789ABCDEF", "FEDCBA9876543210")]

@@ -327,9 +327,8 @@ namespace EGoogleContactsReplicator
         {
             get
             {
-                // Name is read without a null check, so a contact without a name element would
-                // throw here rather than return empty.
-                return this._GoogleContact.Name.FullName;
+                // A contact without a name element has no Name, which reads as an empty string.
+                return this._GoogleContact.Name == null ? string.Empty : this._GoogleContact.Name.FullName;
             }
             set
             {
@@ -469,7 +468,7 @@ namespace EGoogleContactsReplicator
         {
             get
             {
-                return this._GoogleContact.Name.GivenName;
+                return this._GoogleContact.Name == null ? string.Empty : this._GoogleContact.Name.GivenName;
             }
             set
             {
@@ -522,7 +521,7 @@ namespace EGoogleContactsReplicator
                     return string.Empty;
                 }
 
-                return OrganizationPrimary().JobDescription;
+                return OrganizationPrimary().Title;
             }
             set
             {
@@ -534,7 +533,7 @@ namespace EGoogleContactsReplicator
         {
             get
             {
-                return this._GoogleContact.Name.FamilyName;
+                return this._GoogleContact.Name == null ? string.Empty : this._GoogleContact.Name.FamilyName;
             }
             set
             {

@@ -58,8 +58,7 @@ namespace EGoogleContactsReplicator
         }
 
         /// <summary>
-        /// The bound check uses the total result count while ElementAt indexes the current page
-        /// only. An index past the page size but below the total would throw.
+        /// Index is a position inside the current page. An index past the loaded page gives null.
         /// </summary>
         public Object this[int Index]
         {
@@ -67,7 +66,7 @@ namespace EGoogleContactsReplicator
             {
                 if (this._contactFeed != null)
                 {
-                    if (_contactFeed.TotalResults > Index)
+                    if (_contactFeed.Entries.Count() > Index)
                     {
                         return new EGoogleContact(_contactFeed.Entries.ElementAt(Index));
                     }
@@ -135,16 +134,17 @@ namespace EGoogleContactsReplicator
             {
                 ContactsQuery query = new ContactsQuery(this._contactFeed.AtomFeed.NextChunk);
                 Uri feedUri = new Uri(this._contactFeed.AtomFeed.NextChunk);
-                var responseStream = this._contactsRequest.Service.Query(feedUri);
-
-                if (responseStream != null)
+                using (var responseStream = this._contactsRequest.Service.Query(feedUri))
                 {
-                    this._contactFeed = this._contactsRequest.Parse<Contact>(responseStream, feedUri);
-                    if (this._contactFeed != null)
+                    if (responseStream != null)
                     {
-                        GoogleImagesToCache(_contactsRequest, _contactFeed);
-                        _iCurrentIndex = 0;
-                        return true;
+                        this._contactFeed = this._contactsRequest.Parse<Contact>(responseStream, feedUri);
+                        if (this._contactFeed != null)
+                        {
+                            GoogleImagesToCache(_contactsRequest, _contactFeed);
+                            _iCurrentIndex = 0;
+                            return true;
+                        }
                     }
                 }
             }

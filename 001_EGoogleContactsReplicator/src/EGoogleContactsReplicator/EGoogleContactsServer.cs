@@ -33,12 +33,13 @@ namespace EGoogleContactsReplicator
 
         public EGoogleContactsServer()
         {
+            System.AppDomain.CurrentDomain.AssemblyResolve -= CurrentDomain_AssemblyResolve;
             System.AppDomain.CurrentDomain.AssemblyResolve += CurrentDomain_AssemblyResolve;
 
             eConnectorState = EGoogleConnectorState.Unknown;
         }
 
-        Assembly CurrentDomain_AssemblyResolve(object sender, ResolveEventArgs args)
+        static Assembly CurrentDomain_AssemblyResolve(object sender, ResolveEventArgs args)
         {
             if (args.Name.StartsWith("System.Net.Http.Primitives"))
                 return Assembly.Load("System.Net.Http.Primitives");
@@ -134,7 +135,7 @@ namespace EGoogleContactsReplicator
         {
             try
             {
-                if (_cancelToken == null)
+                if (_cancelToken == null || _cancelToken.IsCancellationRequested)
                     _cancelToken = new CancellationTokenSource();
 
                 XmlDocument sXmlConfig = new XmlDocument();
@@ -162,7 +163,7 @@ namespace EGoogleContactsReplicator
 
         public E_RESULT_CODES CloseSourceDatabase()
         {
-            _cancelToken.Cancel();
+            _cancelToken?.Cancel();
             _cancelToken = null;
             _contacts = null;
             return E_RESULT_CODES.eOK;
@@ -210,7 +211,7 @@ namespace EGoogleContactsReplicator
 
         public E_RESULT_CODES GetContactAt(int nIndex, out IECOMContact ppContact)
         {
-            ppContact = (IECOMContact)_contacts[nIndex];
+            ppContact = (IECOMContact)_contacts?[nIndex];
             if (ppContact == null)
                 return E_RESULT_CODES.eFILENOTEXISTS;
 
@@ -349,7 +350,7 @@ namespace EGoogleContactsReplicator
                 Trace.Write(ex);
                 _Logger.Fatal("Could not get authorization: {0}", ex.Message);
                 eConnectorState = EGoogleConnectorState.Unknown;
-                return null;
+                throw;
             }
         }
 
