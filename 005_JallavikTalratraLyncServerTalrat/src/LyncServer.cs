@@ -705,7 +705,11 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin
                 try
                 {
                     resultCollection = pipeline.Invoke();
-                    PowerShellInstance.Streams.Error.ReadAll();
+                    // A non-terminating error of the cmdlet fails the call like a thrown one.
+                    if (pipeline.Error.Count > 0)
+                    {
+                        throw new Exception(pipeline.Error.Read().ToString());
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -775,7 +779,11 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin
                 try
                 {
                     resultCollection = pipeline.Invoke();
-                    PowerShellInstance.Streams.Error.ReadAll();
+                    // A non-terminating error of the cmdlet fails the call like a thrown one.
+                    if (pipeline.Error.Count > 0)
+                    {
+                        throw new Exception(pipeline.Error.Read().ToString());
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -830,7 +838,11 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin
                 try
                 {
                     resultCollection = pipeline.Invoke();
-                    PowerShellInstance.Streams.Error.ReadAll();
+                    // A non-terminating error of the cmdlet fails the call like a thrown one.
+                    if (pipeline.Error.Count > 0)
+                    {
+                        throw new Exception(pipeline.Error.Read().ToString());
+                    }
                 }
                 catch (Exception ex)
                 {

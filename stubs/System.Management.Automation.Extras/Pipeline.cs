@@ -1,7 +1,9 @@
 // Stand-in for the PowerShell 5.1 members that PowerShellStandard.Library (the reference assembly
-// of System.Management.Automation) leaves out: Pipeline, Runspace.CreatePipeline and
-// RunspaceInvoke, as LyncServer (005) calls them. A Pipeline runs its commands through a
-// PowerShell instance on the runspace it was created from.
+// of System.Management.Automation) leaves out: Pipeline with its error reader,
+// Runspace.CreatePipeline and RunspaceInvoke, as LyncServer (005) calls them. A Pipeline runs its
+// commands through a PowerShell instance on the runspace it was created from; the error records
+// they write go to its Error reader.
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 
 namespace System.Management.Automation.Runspaces
@@ -17,6 +19,8 @@ namespace System.Management.Automation.Runspaces
 
         public Collection<Command> Commands { get; } = new Collection<Command>();
 
+        public PipelineReader<object> Error { get; } = new PipelineReader<object>();
+
         public Collection<PSObject> Invoke()
         {
             using (PowerShell powerShell = PowerShell.Create())
@@ -26,8 +30,34 @@ namespace System.Management.Automation.Runspaces
                 {
                     powerShell.Commands.AddCommand(command);
                 }
-                return powerShell.Invoke();
+                Collection<PSObject> results = powerShell.Invoke();
+                foreach (ErrorRecord record in powerShell.Streams.Error)
+                {
+                    Error.Write(record);
+                }
+                return results;
             }
+        }
+    }
+
+    public class PipelineReader<T>
+    {
+        private readonly Queue<T> m_Items = new Queue<T>();
+
+        internal PipelineReader()
+        {
+        }
+
+        public int Count => m_Items.Count;
+
+        public T Read()
+        {
+            return m_Items.Dequeue();
+        }
+
+        internal void Write(T item)
+        {
+            m_Items.Enqueue(item);
         }
     }
 

@@ -128,6 +128,8 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
 
         void TB_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
         {
+            // Any edit, also by Backspace or Delete, may have cleared a duplicate name.
+            _bFolderNameExists = false;
             if (DataContext != null && DataContext.GetType() == typeof(FolderModel) && ((FolderModel)DataContext).bIsFresh && ((FolderModel)DataContext).bIsSelected && !_bTextHasNotChanged)
             {
                 _bTextHasNotChanged = true;

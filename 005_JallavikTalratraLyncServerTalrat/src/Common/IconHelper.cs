@@ -12,7 +12,10 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
         public enum FolderType { Open = 0, Closed = 1}
         public static ImageSource GetFileIconSource(string sPath, IconHelper.IconSize size)
         {
-            return Imaging.CreateBitmapSourceFromHIcon(GetFileIcon(sPath, size, false).Handle, Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+            using (Icon icon = GetFileIcon(sPath, size, false))
+            {
+                return Imaging.CreateBitmapSourceFromHIcon(icon.Handle, Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+            }
         }
         public static Icon GetFileIcon(string name, IconHelper.IconSize size, bool linkOverlay)
         {

@@ -152,6 +152,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
                                         iListenerCount += 1;
                                         IPAddress Broadcast = GetBroadcastAddress(local, mask);
                                         UdpClient udpclient = new UdpClient();                                        
+                                        udpclient.EnableBroadcast = true;
                                         IPEndPoint endPoint = new IPEndPoint(Broadcast, m_iServerPort);
                                         udpclient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, m_iReceiveTimeout);
                                         // Both callbacks read this layout: client, target
@@ -228,9 +229,9 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
         }
 
         /// <summary>
-        /// Receive callback. It reads one datagram with the blocking Receive, which fails after
-        /// m_iReceiveTimeout. It re-arms BeginReceive before parsing, so a reply that does not
-        /// deserialize does not stop further receiving.
+        /// Receive callback. It takes the datagram of the completed receive with EndReceive and
+        /// re-arms BeginReceive before parsing, so a reply that does not deserialize does not stop
+        /// further receiving.
         /// </summary>
         private void GetAddressOverUdp(IAsyncResult result)
         {
@@ -246,7 +247,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
                 IPAddress subnetmask = (IPAddress)state[3];
                 IPAddress broadcastaddress = (IPAddress)state[4];
                 m_Log.Trace("Calling EndReceive");
-                Byte[] receivedata = client.Receive(ref ep);
+                Byte[] receivedata = client.EndReceive(result, ref ep);
                 m_Log.Trace("Calling GetAddressOverUdp");
                 client.BeginReceive(GetAddressOverUdp, state);
 
@@ -257,14 +258,13 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
                 m_Log.Trace("Calling EndReceive Return");
                 sData = Encoding.ASCII.GetString(receivedata);
 
-                // FromXml returns null for invalid XML. The member access below then throws and
-                // lands in the general catch.
+                // FromXml returns null for invalid XML; such a reply is not recorded.
                 metasrv Metasrv = (metasrv)FromXml(sData, typeof(metasrv));
                 lock (m_MetasrvList)
                 {
                     // Servers are deduplicated by host name, and the first reply for a host is
                     // kept.
-                    if (m_MetasrvList.All(x => x.host != Metasrv.host))
+                    if (Metasrv != null && m_MetasrvList.All(x => x.host != Metasrv.host))
                     {
                         m_MetasrvList.Add(Metasrv);
                         RaisePropertyChanged(() => MetasrvList);

@@ -57,24 +57,20 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
             catch(Exception e)
             {
                 // XmlSerializer wraps parse errors in an exception whose InnerException is the
-                // XmlException. A wrapped error of another type returns false without being
-                // logged.
-                if (e.InnerException != null)
+                // XmlException. Any other error is logged and returns false.
+                if (e.InnerException != null && e.InnerException.GetType() == typeof(XmlException))
                 {
-                    if (e.InnerException.GetType() == typeof(XmlException))
-                    {
-                        _Log.Error("Error parsing NLog Config File " + sPathAndFile, e.InnerException);
-                        bresult = null;
-                        if (sr != null)
-                        {
-                            sr.Close();
-                        }
-                    }
+                    _Log.Error("Error parsing NLog Config File " + sPathAndFile, e.InnerException);
+                    bresult = null;
                 }
                 else
                 {
                     _Log.Error("Error reading NLog Config File " + sPathAndFile, e);
                     bresult = false;
+                }
+                if (sr != null)
+                {
+                    sr.Close();
                 }
 
             }

@@ -35,7 +35,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
 
             try
             {
-                var serverManager = new Microsoft.Web.Administration.ServerManager();
+                using var serverManager = new Microsoft.Web.Administration.ServerManager();
 
                 foreach (Microsoft.Web.Administration.Site siteDefault in serverManager.Sites)
                 {

@@ -1268,6 +1268,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
     {
 
       m_Log.Trace("SaveCallback ENTER");
+      EndSave(Result);
       try
       {
         Application.Current.Dispatcher.Invoke(new Action(() =>
@@ -1284,6 +1285,22 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
       catch (Exception ex)
       {
         m_Log.Error("Error", ex);
+      }
+    }
+    /// <summary>
+    /// Ends the background save or update; an exception thrown by one of its steps marks the
+    /// save as failed.
+    /// </summary>
+    private void EndSave(IAsyncResult Result)
+    {
+      try
+      {
+        m_AsyncInvoker.EndInvoke(Result);
+      }
+      catch (Exception ex)
+      {
+        m_Log.Error("Error in Save", ex);
+        bApplyConfigSuccessfully = false;
       }
     }
     private void UpdateAsync()
@@ -1315,6 +1332,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
     private void UpdateCallback(IAsyncResult Result)
     {
       m_Log.Trace("UpdateCallback ENTER");
+      EndSave(Result);
       Application.Current.Dispatcher.Invoke(new Action(() =>
       {
         m_Log.Trace("Raise PorpertyChange");
@@ -1506,7 +1524,16 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
           string sMsg = Common.ResourceServices.GetResourceText(Application.Current.Resources, "LoadInfoUsers");
           OnConfigBusyChange(E_CONFIGSATUS.BUSY, typeof(UsersConfigViewModel), sMsg);
         }
-        m_LyncServer.GetUsers(m_Policies, m_Users.LyncUserOriginal, out sError);
+        if (!m_LyncServer.GetUsers(m_Policies, m_Users.LyncUserOriginal, out sError))
+        {
+          Application.Current.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
+          {
+            this.ShowErrorDialog();
+            AddOrChangeSaveState("error_ReadLyncConfig", sError, E_SAVESTATEMSGTYP.Error);
+            this.eConfigStatus = E_CONFIGSATUS.ERROR;
+            OnConfigBusyChange(E_CONFIGSATUS.ERROR, null, "");
+          }));
+        }
       }
     }
     private GetUsersMethod GetUsersMethodInvoke = null;
@@ -1714,7 +1741,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
         if (m_ToolConfigOriginal.sDataSourceHostName != string.Empty && m_ToolConfigOriginal.sDataSourceHostName != null)
         {
           int iPort = 0;
-          int.TryParse(ConfigStore.sDataSourcePort, out iPort);
+          int.TryParse(m_ToolConfigOriginal.sDataSourcePort, out iPort);
           var MetaDirectory = new Common.MetaDirectory(m_ToolConfigOriginal.sDataSourceHostName, iPort, m_ToolConfigOriginal.bUseDataSourceLdaps, m_ToolConfigOriginal.sDataSourcePass);
 
           if (!MetaDirectory.Connect(out sError))

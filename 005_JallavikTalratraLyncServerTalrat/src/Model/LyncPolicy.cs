@@ -83,11 +83,10 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
                 if (obj is LyncPolicy)
                 {
                     LyncPolicy OtherObj = (LyncPolicy)obj;
-                    // The two results are added together, so a name difference can be cancelled by
-                    // an opposite availability difference; only zero, meaning both fields equal,
-                    // is reliable.
-                    iReturn = iReturn + sName.CompareTo(OtherObj.sName);
-                    iReturn = iReturn + sAddressBookAvailability.CompareTo(OtherObj.sAddressBookAvailability);
+                    // The sizes of the two results are added together, so zero means both fields
+                    // are equal and any other value that a field differs.
+                    iReturn = iReturn + Math.Abs(sName.CompareTo(OtherObj.sName));
+                    iReturn = iReturn + Math.Abs(sAddressBookAvailability.CompareTo(OtherObj.sAddressBookAvailability));
 
                     return iReturn;
                 }

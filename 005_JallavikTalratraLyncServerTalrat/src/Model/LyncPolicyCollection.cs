@@ -142,8 +142,9 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
         }
 
         /// <summary>
-        /// True when a listed policy has no original with the same name or differs from it, or the
-        /// default policy differs. Always false while a load is running.
+        /// True when a listed policy has no original with the same name or differs from it, an
+        /// original is no longer listed, or the default policy differs. Always false while a load
+        /// is running.
         /// </summary>
         public bool HasChanged()
         {
@@ -167,6 +168,12 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
                         isChanged = true;
                         break;
                     }
+                }
+                // Every listed policy has its original, so fewer listed than original means one
+                // was removed.
+                if (!isChanged && Count != m_LyncPolicyOriginal.Count)
+                {
+                    isChanged = true;
                 }
 
                 if(!isChanged)

@@ -145,9 +145,9 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
                 {
                     LyncUser usrCompare2This = (LyncUser)obj;
 
-                    iSum += this.sIdentity.CompareTo(usrCompare2This.sIdentity);
-                    iSum += this.sDisplayName.CompareTo(usrCompare2This.sDisplayName);
-                    iSum += this.sSamAccountName.CompareTo(usrCompare2This.sSamAccountName);
+                    iSum += Math.Abs(this.sIdentity.CompareTo(usrCompare2This.sIdentity));
+                    iSum += Math.Abs(this.sDisplayName.CompareTo(usrCompare2This.sDisplayName));
+                    iSum += Math.Abs(this.sSamAccountName.CompareTo(usrCompare2This.sSamAccountName));
 
                     // Compares through sClientPolicy, so "Global" and null are treated as the same
                     // policy.

@@ -113,7 +113,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
             {
                 for (int i = 0; i < Count; i++)
                 {
-                    if (this[i].ClientPolicy.CompareTo(OldClientPolicy) != 0)
+                    if (this[i].ClientPolicy.CompareTo(OldClientPolicy) == 0)
                     {
                         this[i].ClientPolicy = NewClientPolicy;
                     }

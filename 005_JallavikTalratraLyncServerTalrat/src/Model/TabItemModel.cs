@@ -21,8 +21,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
             this.m_TabName = tabName;
             this.m_CurrentPage = ItemData;
 
-            // The handler stays attached to this first page; replacing CurrentPage later neither
-            // unhooks it nor hooks the new page.
+            // Replacing CurrentPage later moves the handler to the new page.
             m_CurrentPage.PropertyChanged += m_CurrentPage_PropertyChanged;
         }
 
@@ -80,7 +79,9 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
             {
                 if (this.m_CurrentPage != value)
                 {
+                    this.m_CurrentPage.PropertyChanged -= m_CurrentPage_PropertyChanged;
                     this.m_CurrentPage = value;
+                    this.m_CurrentPage.PropertyChanged += m_CurrentPage_PropertyChanged;
                     this.RaisePropertyChanged(() => this.CurrentPage);
                 }
             }

@@ -123,6 +123,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
                     {
                         Config.ConfigStore.sDataSourcePort = Config.MetaServerInfos.ldapport.ToString();
                     }
+                    loc_bPortChanged = true;
                     RaisePropertyChanged(() => this.sDataSourcePort);
                 }
 

@@ -77,8 +77,8 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
         public MetaDirectoryBrowserClientModel (string sTitle)
         {
             m_MetaDirectoryLocator = MetaDirectoryLocator.Instance;
-            // The handlers are attached to a shared singleton and are not detached in EndDialog,
-            // so the locator keeps a reference to this model after the dialog closes.
+            // The handlers are attached to a shared singleton and are detached in EndDialog, when
+            // the dialog closes.
             m_MetaDirectoryLocator.PropertyChanged += new PropertyChangedEventHandler(_MetaDirectory_PropertyChanged);
             m_MetaDirectoryLocator.ListnerEnd += new MetaDirectoryLocator.ListnerEndHandler(_MetaDirectory_ListnerEnd);
 
@@ -229,6 +229,8 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
         {
             // Receiving stops on both OK and Cancel, because bIsCancel is not checked.
             m_MetaDirectoryLocator.EndRecive();
+            m_MetaDirectoryLocator.PropertyChanged -= _MetaDirectory_PropertyChanged;
+            m_MetaDirectoryLocator.ListnerEnd -= _MetaDirectory_ListnerEnd;
         }
 
         /// <summary>

@@ -315,6 +315,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
 
             _Worker.WorkerSupportsCancellation = true;
 
+            WorkerHasCanceled = false;
             _Worker.RunWorkerAsync();
         }
 
@@ -523,7 +524,6 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
                 m_Log.Debug("lFileSizeSum:" + lFileSizeSum.ToString());
                 _iEntriesToZip = flength.Count;
 
-                WorkerHasCanceled = false;
                 _ArchiveZip = new ZipFile();
                 _ArchiveZip.TempFileFolder = System.IO.Path.GetTempPath(); 
                 foreach (FileInfo f1 in flength)
