@@ -707,7 +707,11 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin
                 try
                 {
                     resultCollection = pipeline.Invoke();
-                    PowerShellInstance.Streams.Error.ReadAll();
+                    // A non-terminating error of the cmdlet fails the call like a thrown one.
+                    if (pipeline.Error.Count > 0)
+                    {
+                        throw new Exception(pipeline.Error.Read().ToString());
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -777,7 +781,11 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin
                 try
                 {
                     resultCollection = pipeline.Invoke();
-                    PowerShellInstance.Streams.Error.ReadAll();
+                    // A non-terminating error of the cmdlet fails the call like a thrown one.
+                    if (pipeline.Error.Count > 0)
+                    {
+                        throw new Exception(pipeline.Error.Read().ToString());
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -832,7 +840,11 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin
                 try
                 {
                     resultCollection = pipeline.Invoke();
-                    PowerShellInstance.Streams.Error.ReadAll();
+                    // A non-terminating error of the cmdlet fails the call like a thrown one.
+                    if (pipeline.Error.Count > 0)
+                    {
+                        throw new Exception(pipeline.Error.Read().ToString());
+                    }
                 }
                 catch (Exception ex)
                 {
