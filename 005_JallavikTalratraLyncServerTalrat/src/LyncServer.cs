@@ -485,7 +485,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin
                         runspace.Close();
                         m_Log.Error("Result is empty:" + sShellCommand);
                         string sTmp = ResourceServices.GetResourceText(Application.Current.Resources, "error_PowerShellCmd");
-                        sError = string.Format(sTmp, sShellCommand);
+                        sError = string.Format(sTmp, sShellCommand, string.Empty);
 
                         return false;
                     }

@@ -47,7 +47,6 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
             PropertyChanged += new PropertyChangedEventHandler(FileBrowserViewModel_PropertyChanged);
 
             CommandBinding HelpBinding = new CommandBinding(ApplicationCommands.Help, HelpExecuted, HelpCanExecute);
-            CommandManager.RegisterClassCommandBinding(typeof(ConfigManager), HelpBinding);
             CommandBindings.Add(HelpBinding);
 
             // Builds the default archive name from the product string with spaces turned into

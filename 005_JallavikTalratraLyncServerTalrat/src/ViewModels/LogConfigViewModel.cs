@@ -367,13 +367,13 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
             }
         }
         /// <summary>
-        /// Reads and writes ConfigStore.bDontDeleteOldLogFiles exactly as stored.
+        /// Reads and writes the opposite of ConfigStore.bDontDeleteOldLogFiles.
         /// </summary>
         public bool bDeleteOldLogFiles
         {
-            get { return Config.ConfigStore.bDontDeleteOldLogFiles; }
+            get { return !Config.ConfigStore.bDontDeleteOldLogFiles; }
             set {
-                Config.ConfigStore.bDontDeleteOldLogFiles = value;
+                Config.ConfigStore.bDontDeleteOldLogFiles = !value;
                 this.RaisePropertyChanged(() => this.bDeleteOldLogFiles);
             }
         }
