@@ -707,11 +707,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin
                 try
                 {
                     resultCollection = pipeline.Invoke();
-                    // A non-terminating error of the cmdlet fails the call like a thrown one.
-                    if (pipeline.Error.Count > 0)
-                    {
-                        throw new Exception(pipeline.Error.Read().ToString());
-                    }
+                    ThrowOnPipelineError(pipeline);
                 }
                 catch (Exception ex)
                 {
@@ -781,11 +777,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin
                 try
                 {
                     resultCollection = pipeline.Invoke();
-                    // A non-terminating error of the cmdlet fails the call like a thrown one.
-                    if (pipeline.Error.Count > 0)
-                    {
-                        throw new Exception(pipeline.Error.Read().ToString());
-                    }
+                    ThrowOnPipelineError(pipeline);
                 }
                 catch (Exception ex)
                 {
@@ -840,11 +832,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin
                 try
                 {
                     resultCollection = pipeline.Invoke();
-                    // A non-terminating error of the cmdlet fails the call like a thrown one.
-                    if (pipeline.Error.Count > 0)
-                    {
-                        throw new Exception(pipeline.Error.Read().ToString());
-                    }
+                    ThrowOnPipelineError(pipeline);
                 }
                 catch (Exception ex)
                 {
@@ -873,6 +861,17 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin
             return true;
         }
 
+
+        /// <summary>
+        /// A non-terminating error of the cmdlet fails the call like a thrown one.
+        /// </summary>
+        private static void ThrowOnPipelineError(Pipeline pipeline)
+        {
+            if (pipeline.Error.Count > 0)
+            {
+                throw new Exception(pipeline.Error.Read().ToString());
+            }
+        }
 
         /// <summary>
         /// Builds a runspace with the Lync module imported so the Cs cmdlets resolve. Returns null

@@ -87,7 +87,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
 
             try
             {
-                var serverManager = new Microsoft.Web.Administration.ServerManager();
+                using var serverManager = new Microsoft.Web.Administration.ServerManager();
 
                 foreach (Microsoft.Web.Administration.Site siteDefault in serverManager.Sites)
                 {
@@ -106,7 +106,6 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
                                         {
                                             string sApplicationPoolName = application.ApplicationPoolName;
                                             m_Log.Trace("ApplicationPoolName for Port:" + iPort.ToString() + " is " + sApplicationPoolName);
-                                            serverManager.Dispose();
                                             return sApplicationPoolName;
                                         }
                                     }
@@ -116,7 +115,6 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
                     }
 
                 }
-                serverManager.Dispose();
             }
             catch (Exception ex)
             {
