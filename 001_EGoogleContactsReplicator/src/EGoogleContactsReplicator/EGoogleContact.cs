@@ -286,7 +286,7 @@ namespace EGoogleContactsReplicator
             get
             {
                 // Fixed source label. It is the same for every contact in this store.
-                return "Google";
+                return EStatics.DATABASENAME;
             }
             set
             {
@@ -420,7 +420,7 @@ namespace EGoogleContactsReplicator
             get
             {
                 // Fixed database and store identifiers. They are the same for every contact.
-                return "DB39";
+                return EStatics.DB_ID;
             }
             set
             {
@@ -432,7 +432,7 @@ namespace EGoogleContactsReplicator
         {
             get
             {
-                return "GoogleContacts";
+                return EStatics.ENTRYIDSTORE;
             }
             set
             {
