@@ -148,7 +148,7 @@ namespace EGoogleContactsReplicator
                     sUser = "default";
                 }
 
-                if (Task.Factory.StartNew(async () => { await InitAsync((string)bParam0, (string)sPass, (string)sUser); }).Unwrap().Wait(300 * 1000, _cancelToken.Token))
+                if (Task.Factory.StartNew(async () => { await InitAsync((string)bParam0, (string)sPass, (string)sUser); }).Unwrap().Wait(EStatics.iTimeoutSecondsOpenSourceDatabase * 1000, _cancelToken.Token))
                 {
                     return _cancelToken.IsCancellationRequested ? E_RESULT_CODES.eFAILED : E_RESULT_CODES.eOK;
                 }
