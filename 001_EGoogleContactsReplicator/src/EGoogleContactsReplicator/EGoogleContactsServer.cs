@@ -148,7 +148,7 @@ namespace EGoogleContactsReplicator
                     sUser = "default";
                 }
 
-                if (Task.Factory.StartNew(async () => { await InitAsync((string)bParam0, (string)sPass, (string)sUser); }).Unwrap().Wait(EStatics.iTimeoutSecondsOpenSourceDatabase * 1000, _cancelToken.Token))
+                if (Task.Factory.StartNew(async () => { await InitAsync(bParam0, sPass, sUser); }).Unwrap().Wait(EStatics.iTimeoutSecondsOpenSourceDatabase * 1000, _cancelToken.Token))
                 {
                     return _cancelToken.IsCancellationRequested ? E_RESULT_CODES.eFAILED : E_RESULT_CODES.eOK;
                 }
@@ -358,8 +358,8 @@ namespace EGoogleContactsReplicator
         {
             Google.GData.Client.OAuth2Parameters parameters = new Google.GData.Client.OAuth2Parameters()
             {
-                ClientId = clientID.Item1.ToString(),
-                ClientSecret = clientID.Item2.ToString(),
+                ClientId = clientID.Item1,
+                ClientSecret = clientID.Item2,
                 Scope = creds.Token.Scope,
                 AccessToken = creds.Token.AccessToken,
                 RefreshToken = creds.Token.RefreshToken
