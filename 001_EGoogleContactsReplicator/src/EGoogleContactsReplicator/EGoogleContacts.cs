@@ -132,7 +132,6 @@ namespace EGoogleContactsReplicator
         {
             if (this._contactFeed.AtomFeed.NextChunk != null)
             {
-                ContactsQuery query = new ContactsQuery(this._contactFeed.AtomFeed.NextChunk);
                 Uri feedUri = new Uri(this._contactFeed.AtomFeed.NextChunk);
                 using (var responseStream = this._contactsRequest.Service.Query(feedUri))
                 {

@@ -92,7 +92,7 @@ namespace EGoogleContactsReplicator
 
             try
             {
-                var clientId = LoadClientID(sPathClientId);
+                LoadClientID(sPathClientId);
 
                 _ValidatedPathClientId = sPathClientId;
 
@@ -356,7 +356,7 @@ namespace EGoogleContactsReplicator
 
         private Google.GData.Client.OAuth2Parameters GetOldOauthCredentials(UserCredential creds, Tuple<string, string> clientID)
         {
-            Google.GData.Client.OAuth2Parameters parameters = new Google.GData.Client.OAuth2Parameters()
+            return new Google.GData.Client.OAuth2Parameters()
             {
                 ClientId = clientID.Item1,
                 ClientSecret = clientID.Item2,
@@ -364,7 +364,6 @@ namespace EGoogleContactsReplicator
                 AccessToken = creds.Token.AccessToken,
                 RefreshToken = creds.Token.RefreshToken
             };
-            return parameters;
         }
 
         /*
