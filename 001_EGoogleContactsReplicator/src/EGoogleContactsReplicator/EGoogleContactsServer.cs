@@ -276,11 +276,11 @@ namespace EGoogleContactsReplicator
             return new Tuple<string, string>(sClientID, sClientSecret);
         }
 
-        internal async Task InitAsync(string bParam0, string bParam1, string sUser)
+        internal async Task InitAsync(string sClientId, string sClientSecret, string sUser)
         {
             try
             {
-                var clientId = new Tuple<string, string>(bParam0, bParam1);
+                var clientId = new Tuple<string, string>(sClientId, sClientSecret);
 
                 // Reset Auth store
                 ClearAuthStore(clientId.Item1);
