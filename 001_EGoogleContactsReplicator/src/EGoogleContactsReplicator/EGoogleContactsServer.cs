@@ -15,10 +15,10 @@ using Google.Apis.Auth.OAuth2;
 
 namespace EGoogleContactsReplicator
 {
-        [ComVisible(true)]
-        [Guid("D81D11EB-D3C1-4C65-8A72-1A962448CF4D")]
-        [ProgId("EGoogleContactsReplicator.EGoogleContactsServer")]
-            public class EGoogleContactsServer : EICOMContactLib.IContactSrv, IEGoogleContactsConfig
+    [ComVisible(true)]
+    [Guid("D81D11EB-D3C1-4C65-8A72-1A962448CF4D")]
+    [ProgId("EGoogleContactsReplicator.EGoogleContactsServer")]
+    public class EGoogleContactsServer : EICOMContactLib.IContactSrv, IEGoogleContactsConfig
     {
         internal static EGoogleConnectorState eConnectorState { get; private set; }
 
