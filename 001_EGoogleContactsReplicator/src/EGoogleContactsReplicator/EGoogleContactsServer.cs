@@ -15,10 +15,10 @@ using Google.Apis.Auth.OAuth2;
 
 namespace EGoogleContactsReplicator
 {
-        [ComVisible(true)]
-        [Guid("D81D11EB-D3C1-4C65-8A72-1A962448CF4D")]
-        [ProgId("EGoogleContactsReplicator.EGoogleContactsServer")]
-            public class EGoogleContactsServer : EICOMContactLib.IContactSrv, IEGoogleContactsConfig
+    [ComVisible(true)]
+    [Guid("D81D11EB-D3C1-4C65-8A72-1A962448CF4D")]
+    [ProgId("EGoogleContactsReplicator.EGoogleContactsServer")]
+    public class EGoogleContactsServer : EICOMContactLib.IContactSrv, IEGoogleContactsConfig
     {
         internal static EGoogleConnectorState eConnectorState { get; private set; }
 
@@ -92,7 +92,7 @@ namespace EGoogleContactsReplicator
 
             try
             {
-                var clientId = LoadClientID(sPathClientId);
+                LoadClientID(sPathClientId);
 
                 _ValidatedPathClientId = sPathClientId;
 
@@ -148,7 +148,7 @@ namespace EGoogleContactsReplicator
                     sUser = "default";
                 }
 
-                if (Task.Factory.StartNew(async () => { await InitAsync((string)bParam0, (string)sPass, (string)sUser); }).Unwrap().Wait(300 * 1000, _cancelToken.Token))
+                if (Task.Factory.StartNew(async () => { await InitAsync(bParam0, sPass, sUser); }).Unwrap().Wait(EStatics.iTimeoutSecondsOpenSourceDatabase * 1000, _cancelToken.Token))
                 {
                     return _cancelToken.IsCancellationRequested ? E_RESULT_CODES.eFAILED : E_RESULT_CODES.eOK;
                 }
@@ -276,11 +276,11 @@ namespace EGoogleContactsReplicator
             return new Tuple<string, string>(sClientID, sClientSecret);
         }
 
-        internal async Task InitAsync(string bParam0, string bParam1, string sUser)
+        internal async Task InitAsync(string sClientId, string sClientSecret, string sUser)
         {
             try
             {
-                var clientId = new Tuple<string, string>(bParam0, bParam1);
+                var clientId = new Tuple<string, string>(sClientId, sClientSecret);
 
                 // Reset Auth store
                 ClearAuthStore(clientId.Item1);
@@ -356,15 +356,14 @@ namespace EGoogleContactsReplicator
 
         private Google.GData.Client.OAuth2Parameters GetOldOauthCredentials(UserCredential creds, Tuple<string, string> clientID)
         {
-            Google.GData.Client.OAuth2Parameters parameters = new Google.GData.Client.OAuth2Parameters()
+            return new Google.GData.Client.OAuth2Parameters()
             {
-                ClientId = clientID.Item1.ToString(),
-                ClientSecret = clientID.Item2.ToString(),
+                ClientId = clientID.Item1,
+                ClientSecret = clientID.Item2,
                 Scope = creds.Token.Scope,
                 AccessToken = creds.Token.AccessToken,
                 RefreshToken = creds.Token.RefreshToken
             };
-            return parameters;
         }
 
         /*
