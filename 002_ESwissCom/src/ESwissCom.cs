@@ -43,26 +43,26 @@ namespace ESwissCom
         /// </summary>
         private string GetAddressStreet()
         {
-            string sAdress = GetValue("Street");
+            string sAddress = GetValue("Street");
             string sTemp = GetValue("StreetSuffix");
-            if (sTemp.Length > 0) sAdress += " " + sTemp;
+            if (sTemp.Length > 0) sAddress += " " + sTemp;
             
             sTemp = GetValue("HouseNo");
-            if (sTemp.Length > 0) sAdress += " " + sTemp;
+            if (sTemp.Length > 0) sAddress += " " + sTemp;
             
             sTemp = GetValue("HouseDesc");
-            if (sTemp.Length > 0) sAdress += " " + sTemp;
+            if (sTemp.Length > 0) sAddress += " " + sTemp;
             
             sTemp = GetValue("Apartment");
-            if (sTemp.Length > 0) sAdress += " " + sTemp;
+            if (sTemp.Length > 0) sAddress += " " + sTemp;
             
             sTemp = GetValue("Floor");
-            if (sTemp.Length > 0) sAdress += " " + sTemp;
+            if (sTemp.Length > 0) sAddress += " " + sTemp;
             
             sTemp = GetValue("PoBox");
-            if (sTemp.Length > 0) sAdress += " " + sTemp;
+            if (sTemp.Length > 0) sAddress += " " + sTemp;
 
-            return sAdress.TrimStart(' ');
+            return sAddress.TrimStart(' ');
         }
         /// <summary>
         /// Picks the idx-th service whose TypeGrpCode exactly matches sTypeCode, in response order.
