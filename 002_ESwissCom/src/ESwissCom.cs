@@ -1053,8 +1053,7 @@ namespace ESwissCom
                 if (!Access(_sUser, _sPass)) return null;
             }
 
-            var url = apiBase + "/api/etv/searchlight";
-            Uri apiUri = new Uri(url);
+            Uri apiUri = new Uri(apiBase + "/api/etv/searchlight");
             
             StringContent content = new StringContent(jsSearchPattern, Encoding.UTF8, "application/json");
 
@@ -1085,8 +1084,7 @@ namespace ESwissCom
                 if (!Access(_sUser, _sPass)) return null;
             }
 
-            var url = apiBase + "/api/etv/lookuplight";
-            Uri apiUri = new Uri(url);
+            Uri apiUri = new Uri(apiBase + "/api/etv/lookuplight");
 
             StringContent content = new StringContent(jsSearchPattern, Encoding.UTF8, "application/json");
 
