@@ -102,7 +102,7 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
                     {
                         // The probe also stores the server's session cookie under the root
                         // address, for the windows that load the directory pages.
-                        if (DoesUriExits(sUri, GetRootUri(true)))
+                        if (DoesUriExist(sUri, GetRootUri(true)))
                         {
                             m_bConfigOK = true;
                         }
@@ -115,7 +115,7 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
                     {
                         sBaseUri = GetUri(false, false);
                         sUri = sBaseUri + "s=0&c=" + m_Config.iLanguage + "I1I4I1I1I1I4I1item";
-                        if (DoesUriExits(sUri, GetRootUri(false)))
+                        if (DoesUriExist(sUri, GetRootUri(false)))
                         {
                             m_bConfigOK = true;
                         }
@@ -209,10 +209,10 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
         /// is still reachable. Any other status, a timeout after 150 s or any other error gives
         /// false. Redirects are not followed, so a 3xx counts as a failure.
         /// </summary>
-        private bool DoesUriExits(string sUri, string sRootUri)
+        private bool DoesUriExist(string sUri, string sRootUri)
         {
             
-            m_Log.Trace("DoesUriExits Enter Uri:" + sUri + "  sRootUri:" + sRootUri);
+            m_Log.Trace("DoesUriExist Enter Uri:" + sUri + "  sRootUri:" + sRootUri);
             CookieContainer cookies = new CookieContainer();
             HttpWebRequest oHttpWebRequest = (HttpWebRequest)WebRequest.Create(sUri);
             oHttpWebRequest.Method = "GET";
@@ -263,7 +263,7 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
 
                         HttpWebResponse.Close();
                     }
-                    m_Log.Trace("DoesUriExits Exit OK");
+                    m_Log.Trace("DoesUriExist Exit OK");
                     return eStatusCode == HttpStatusCode.OK;
                 }
             }
@@ -274,14 +274,14 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
                     if (((HttpWebResponse)wex.Response).StatusCode == HttpStatusCode.Forbidden ||
                         ((HttpWebResponse)wex.Response).StatusCode == HttpStatusCode.Unauthorized)
                     {
-                        m_Log.Trace("DoesUriExits Exit Unauthorized");
+                        m_Log.Trace("DoesUriExist Exit Unauthorized");
                         oHttpWebRequest = null;
                         return true;
                     }
                         
                 }
                 m_Log.Warn("WebException:" + wex.Message);
-                m_Log.Trace("DoesUriExits Exit");
+                m_Log.Trace("DoesUriExist Exit");
             }
             catch(Exception ex)
             {
