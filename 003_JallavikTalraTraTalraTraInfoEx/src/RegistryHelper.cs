@@ -166,7 +166,7 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
         /// Creates SOFTWARE\JALLAVIK\TalraTraCommunicator under HKCU step by step, making the
         /// parent first only when it does not exist.
         /// </summary>
-        private void GenerateyRegistryBasePath()
+        private void GenerateRegistryBasePath()
         {
             string strSOFTWARE = "SOFTWARE";
 
@@ -235,7 +235,7 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
             if (RegBaseKey == null)
             {
                 m_Log.Trace("Can't find registry key {0}", strRegBasePath + "\\" + sParamKey);
-                GenerateyRegistryBasePath();
+                GenerateRegistryBasePath();
                 // Reopened after generation so the write uses the newly created key.
                 RegBaseKey = Registry.CurrentUser.OpenSubKey(strRegBasePath, true);
             }
