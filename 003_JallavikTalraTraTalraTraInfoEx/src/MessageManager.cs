@@ -698,10 +698,10 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
 
                 if (sTitle.Contains("lync") || sTitle.Contains("skype"))
                 {
-                    float top = wnd.Postion.Top;
-                    float left = wnd.Postion.Left;
-                    int right = wnd.Postion.Right;
-                    int bottom = wnd.Postion.Bottom;
+                    float top = wnd.Position.Top;
+                    float left = wnd.Position.Left;
+                    int right = wnd.Position.Right;
+                    int bottom = wnd.Position.Bottom;
 
                     float iWith = right - left;
                     float iHeight = bottom - top;

@@ -83,11 +83,11 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
         /// </summary>
         private void SetToastPosition(WindowsHelper LyncToast)
         {
-            float iLyncToastTop = LyncToast.Postion.Top;
-            float iLyncToastLeft = LyncToast.Postion.Left;
+            float iLyncToastTop = LyncToast.Position.Top;
+            float iLyncToastLeft = LyncToast.Position.Left;
             // Bottom stays unconverted; it is only logged.
-            float iLyncToastRight = LyncToast.Postion.Right;
-            int iLyncToastBottom = LyncToast.Postion.Bottom;
+            float iLyncToastRight = LyncToast.Position.Right;
+            int iLyncToastBottom = LyncToast.Position.Bottom;
 
             int iPrimaryScreenWidthInPixel = (int)SystemParameters.PrimaryScreenWidth;
             int iPrimaryScreenHeightInPixel = (int)SystemParameters.PrimaryScreenHeight;

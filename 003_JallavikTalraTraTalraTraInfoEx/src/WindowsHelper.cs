@@ -13,7 +13,7 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
     {
         public IntPtr hWnd;
         public string Title;
-        public RECT Postion;
+        public RECT Position;
 
         /// <summary>
         /// Dots per inch of the screen, 96 unscaled.
@@ -57,7 +57,7 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
                 GetWindowText(hWnd, sbTitle, sbTitle.Capacity);
                 RECT rect;
                 if ((bInvisible || IsWindowVisible(hWnd)) && (bNoTitle || sbTitle.Length > 0) && GetWindowRect(hWnd, out rect))
-                    Add(new WindowsHelper { hWnd = hWnd, Title = sbTitle.ToString(), Postion = rect });
+                    Add(new WindowsHelper { hWnd = hWnd, Title = sbTitle.ToString(), Position = rect });
                 return true;
             }, IntPtr.Zero);
         }
