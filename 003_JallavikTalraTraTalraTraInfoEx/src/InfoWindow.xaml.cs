@@ -94,19 +94,19 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
             Web.LoadCompleted += new LoadCompletedEventHandler(Web_LoadCompleted);
             Web.Source = new Uri(sUri);
 
-            int iWindowHeigh = 0;
+            int iWindowHeight = 0;
             int iWindowWidth = 0;
             int iWindowTop = 0;
             int iWindowLeft = 0;
 
             // Clamping order matters: size first, so MoveIntoView uses the reduced width and
             // height.
-            m_Config.GetInfoWindowPosition(out iWindowTop, out iWindowLeft, out iWindowHeigh, out iWindowWidth);
+            m_Config.GetInfoWindowPosition(out iWindowTop, out iWindowLeft, out iWindowHeight, out iWindowWidth);
 
-            SizeToFit(ref iWindowHeigh, ref iWindowWidth);
-            MoveIntoView(ref iWindowTop, ref iWindowLeft, iWindowWidth, iWindowHeigh);
+            SizeToFit(ref iWindowHeight, ref iWindowWidth);
+            MoveIntoView(ref iWindowTop, ref iWindowLeft, iWindowWidth, iWindowHeight);
 
-            this.Height = iWindowHeigh;
+            this.Height = iWindowHeight;
             this.Width = iWindowWidth;
 
             Top = iWindowTop;

@@ -703,10 +703,10 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
                     int right = wnd.Position.Right;
                     int bottom = wnd.Position.Bottom;
 
-                    float iWith = right - left;
+                    float iWidth = right - left;
                     float iHeight = bottom - top;
-                    m_Log.Debug(String.Format("WndName: {0} ToastPos: With:{1} Height:{2} top:{3} left:{4} right:{5} button:{6}", wnd.Title, iWith, iHeight, top, left, right, bottom));
-                    if (iWith >= 100 && iWith < 240)
+                    m_Log.Debug(String.Format("WndName: {0} ToastPos: With:{1} Height:{2} top:{3} left:{4} right:{5} button:{6}", wnd.Title, iWidth, iHeight, top, left, right, bottom));
+                    if (iWidth >= 100 && iWidth < 240)
                     {
                         if (iHeight >= 100 && iHeight < 300)
                         {

@@ -58,8 +58,8 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
                 m_Log.ErrorException("Can't connect to namedpipe ", ex);
                 return false;
             }
-            Thread thLister = new Thread(Listen);
-            thLister.Start();
+            Thread thListener = new Thread(Listen);
+            thListener.Start();
             return true;
         }
         

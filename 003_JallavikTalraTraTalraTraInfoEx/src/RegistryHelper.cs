@@ -138,9 +138,9 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
                     {
                         string strTempPropertyInfo = string.Empty;
                         List<int> tempList = (List<int>)oPropertyInfo;
-                        foreach (int actVolue in tempList)
+                        foreach (int actValue in tempList)
                         {
-                            strTempPropertyInfo = strTempPropertyInfo + actVolue.ToString() + ",";
+                            strTempPropertyInfo = strTempPropertyInfo + actValue.ToString() + ",";
                         }
                         // Removes the trailing comma; an empty list has none to remove.
                         if (strTempPropertyInfo != string.Empty) strTempPropertyInfo = strTempPropertyInfo.Substring(0, strTempPropertyInfo.Length - 1);

@@ -239,12 +239,12 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
             var siblingsField = sourceWindow.GetType().GetField("_keyboardInputSinkChildren", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
             var siblings = siblingsField.GetValue(sourceWindow);
 
-            var sibblingsEnumerable = siblings as System.Collections.Generic.IEnumerable<System.Windows.Interop.IKeyboardInputSite>;
-            if (sibblingsEnumerable == null)
+            var siblingsEnumerable = siblings as System.Collections.Generic.IEnumerable<System.Windows.Interop.IKeyboardInputSite>;
+            if (siblingsEnumerable == null)
                 return;
 
 
-            var webSiblingPair = sibblingsEnumerable.FirstOrDefault(s => (object)s.Sink == (object)Web);
+            var webSiblingPair = siblingsEnumerable.FirstOrDefault(s => (object)s.Sink == (object)Web);
             if (webSiblingPair != null)
                 webSiblingPair.Unregister();
 
