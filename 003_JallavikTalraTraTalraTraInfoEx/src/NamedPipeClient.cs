@@ -19,7 +19,7 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
 	public class NamedPipeClient
 	{
         static NLog.Logger m_Log = NLog.LogManager.GetCurrentClassLogger();
-        string m_SessionPid;
+        string m_UserSid;
         /// <summary>
         /// The user SID is appended to the name, so each signed-in user talks only to their own
         /// main application.
@@ -31,7 +31,7 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
 		public NamedPipeClient()
 		{
 			m_Log.Trace("NamedPipeClient Constructor");
-            m_SessionPid = WindowsIdentity.GetCurrent().User.ToString();
+            m_UserSid = WindowsIdentity.GetCurrent().User.ToString();
 		}
 
         /// <summary>
@@ -41,8 +41,8 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
         public bool Connect()
         {
             m_Log.Trace("NamedPipeClient Connect");
-            String m_sPipeName = m_PipeName + m_SessionPid;
-            m_pipeClient = new NamedPipeClientStream(".", m_sPipeName, PipeDirection.InOut);
+            String sPipeName = m_PipeName + m_UserSid;
+            m_pipeClient = new NamedPipeClientStream(".", sPipeName, PipeDirection.InOut);
 
             try
             {
