@@ -359,8 +359,8 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
                             if (sContactUri.Contains('@'))
                             {
                                 string sDomain = sContactUri.Split('@')[1];
-                                string[] printDomains = m_Config.sHideInfoIfDomain.Split(new char[] { ',' });
-                                foreach (string value in printDomains)
+                                string[] hideDomains = m_Config.sHideInfoIfDomain.Split(new char[] { ',' });
+                                foreach (string value in hideDomains)
                                 {
                                     string sDomainTrim = value.Trim();
                                     // This is a substring match, so "example.com" also hides
@@ -381,8 +381,8 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
                         {
                             string sNumber = sContactUri.Substring(4);
                             m_Log.Debug("INCOMING CALL Telfonnumber: " + sNumber);
-                            string[] printNumbers = m_Config.sHideInfoIfNumber.Split(new char[] { ',' });
-                            foreach (string value in printNumbers)
+                            string[] hideNumbers = m_Config.sHideInfoIfNumber.Split(new char[] { ',' });
+                            foreach (string value in hideNumbers)
                             {
                                 string sNumberTrim = value.Trim();
                                 // A prefix match. An empty entry, such as one from ",,", is
