@@ -520,7 +520,7 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
 			string sUri = GetUri(bIsToast,m_bLyncClientSignedInFromIntranet);
 			//Neuer Intern / extern Ende
 
-            string sTemp = string.Empty;
+            string sSearch = string.Empty;
             m_Log.Debug("sContactUri" + sContactUri);
 			m_Log.Trace("sContactUri:" + sContactUri);
 			
@@ -529,18 +529,18 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
 				string sSubContactUri = sContactUri.Substring(0, 4);
 				if (sSubContactUri == "sip:")
 				{
-                    string[] sArrget = sContactUri.Split(new char[] { '@' });
-                    if(sArrget[sArrget.Length-1].ToLower() == "nomail")
+                    string[] sArrUriParts = sContactUri.Split(new char[] { '@' });
+                    if(sArrUriParts[sArrUriParts.Length-1].ToLower() == "nomail")
                     {
-                        string sNewContactUri = sArrget[0];
+                        string sNewContactUri = sArrUriParts[0];
                         sNewContactUri = sNewContactUri.Substring(4);
                         string sValuesplit = sNewContactUri.Split(new char[] { '_' })[0];
-                        sTemp = sTemp + "searchNumber=+" + sValuesplit;
+                        sSearch = sSearch + "searchNumber=+" + sValuesplit;
                     }
                     else
                     {
                         sContactUri = sContactUri.Replace("sip:", "");
-                        sTemp = sTemp + "orf=" + sContactUri + "|28|31";
+                        sSearch = sSearch + "orf=" + sContactUri + "|28|31";
                     }
 				}
 				if (sSubContactUri == "tel:")
@@ -548,15 +548,15 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
                     string sValuesplit = sContactUri.Substring(4);
                     if(sValuesplit == "*")
                         return string.Empty;
-                    string sTemp1 = Regex.Replace(sValuesplit, @"[^\d]", "");
+                    string sDigits = Regex.Replace(sValuesplit, @"[^\d]", "");
                     
-                    if (sTemp1 == string.Empty)
+                    if (sDigits == string.Empty)
                     {
-                        m_Log.Debug("ConversationProperty.Inviter is not a number return:" + sTemp1);
+                        m_Log.Debug("ConversationProperty.Inviter is not a number return:" + sDigits);
                         return string.Empty;
                     }
                     
-                        sTemp = sTemp + "searchNumber=" + sContactUri.Substring(4);
+                        sSearch = sSearch + "searchNumber=" + sContactUri.Substring(4);
 				}
 			}
             else
@@ -565,7 +565,7 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
                 return string.Empty;
 
             }
-            m_Log.Trace("ConversationProperty.Inviter is OK: " + sTemp);
+            m_Log.Trace("ConversationProperty.Inviter is OK: " + sSearch);
             string sOption = "&s=0&lang=" + m_Config.iLanguage + "&view=3";
             if (bIsToast)
                 sOption = "&s=0&lang=" + m_Config.iLanguage + "&view=4&page=4&count=1&page=1&item=1";
@@ -586,7 +586,7 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
 			sOption += "&MyDisplayName=" + sDisplayName;
             
 
-			sUri = sUri + sTemp + sOption;
+			sUri = sUri + sSearch + sOption;
 			m_Log.Trace(sUri);
             return sUri;
 		}

@@ -177,13 +177,13 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
 
             if (key == null)
             {
-                RegistryKey tmpKey3264 = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(strSOFTWARE, true);
+                RegistryKey softwareKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(strSOFTWARE, true);
 
                 // CreateSubKey is used on a key opened writable, which is why the parent is opened
                 // with true.
-                tmpKey3264.CreateSubKey(PRODUCTROOT).Close();
-                tmpKey3264.Flush();
-                tmpKey3264.Close();
+                softwareKey.CreateSubKey(PRODUCTROOT).Close();
+                softwareKey.Flush();
+                softwareKey.Close();
 
                 key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(strSOFTWARE + "\\" + PRODUCTROOT, true);
             }
