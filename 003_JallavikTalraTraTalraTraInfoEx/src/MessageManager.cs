@@ -469,17 +469,17 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
 		/// </summary>
 		private E_EventType GetConversationType(Conversation oConversation)
 		{
-			E_EventType eProperty = E_EventType.Undefined;
+			E_EventType eType = E_EventType.Undefined;
             if (oConversation.State == ConversationState.Terminated)
 			{
-				eProperty = E_EventType.ConversationEnds;
-				return eProperty; //Conversation is closed!
+				eType = E_EventType.ConversationEnds;
+				return eType; //Conversation is closed!
 			}
 
 			if (oConversation.Modalities.ContainsKey(ModalityTypes.AudioVideo) &&
 				oConversation.Modalities[ModalityTypes.AudioVideo].State == ModalityState.Notified)
 			{
-				eProperty = E_EventType.IncomingCall;
+				eType = E_EventType.IncomingCall;
 
 			}
 			if (oConversation.Modalities.ContainsKey(ModalityTypes.AudioVideo) &&
@@ -487,16 +487,16 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
 				oConversation.Modalities[ModalityTypes.AudioVideo].State != ModalityState.Disconnected)
 			{
 
-				eProperty = E_EventType.OutgoingCall;
+				eType = E_EventType.OutgoingCall;
 			}
 
 
-			if (eProperty == E_EventType.Undefined && oConversation.Modalities.ContainsKey(ModalityTypes.InstantMessage))
+			if (eType == E_EventType.Undefined && oConversation.Modalities.ContainsKey(ModalityTypes.InstantMessage))
 			{
-				eProperty = E_EventType.InstantMessage;
+				eType = E_EventType.InstantMessage;
 			}
 
-			return eProperty;
+			return eType;
 		}
         
 		private String GetMetaSearchUri(Conversation oConversation, bool bIsToast)
