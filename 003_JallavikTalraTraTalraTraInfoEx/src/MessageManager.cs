@@ -138,7 +138,7 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
                     
                     System.Windows.Application.Current.Dispatcher.Invoke(() =>
                     {
-                        System.Windows.Application.Current.Shutdown(); ;
+                        System.Windows.Application.Current.Shutdown();
                     });
                     break;
                 case E_ActionMessage.reload:
