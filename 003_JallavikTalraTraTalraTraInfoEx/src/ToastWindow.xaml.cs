@@ -85,7 +85,7 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
         {
             float iLyncToastTop = LyncToast.Position.Top;
             float iLyncToastLeft = LyncToast.Position.Left;
-            // Bottom stays unconverted; it is only logged.
+            // Bottom stays unconverted; it is not used.
             float iLyncToastRight = LyncToast.Position.Right;
             int iLyncToastBottom = LyncToast.Position.Bottom;
 
