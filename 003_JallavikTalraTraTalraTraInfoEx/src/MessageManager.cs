@@ -102,7 +102,7 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
                     {
                         // The probe also stores the server's session cookie under the root
                         // address, for the windows that load the directory pages.
-                        if (DoesUriExits(sUri, GetRootUri(true)))
+                        if (DoesUriExist(sUri, GetRootUri(true)))
                         {
                             m_bConfigOK = true;
                         }
@@ -115,7 +115,7 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
                     {
                         sBaseUri = GetUri(false, false);
                         sUri = sBaseUri + "s=0&c=" + m_Config.iLanguage + "I1I4I1I1I1I4I1item";
-                        if (DoesUriExits(sUri, GetRootUri(false)))
+                        if (DoesUriExist(sUri, GetRootUri(false)))
                         {
                             m_bConfigOK = true;
                         }
@@ -138,7 +138,7 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
                     
                     System.Windows.Application.Current.Dispatcher.Invoke(() =>
                     {
-                        System.Windows.Application.Current.Shutdown(); ;
+                        System.Windows.Application.Current.Shutdown();
                     });
                     break;
                 case E_ActionMessage.reload:
@@ -209,10 +209,10 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
         /// is still reachable. Any other status, a timeout after 150 s or any other error gives
         /// false. Redirects are not followed, so a 3xx counts as a failure.
         /// </summary>
-        private bool DoesUriExits(string sUri, string sRootUri)
+        private bool DoesUriExist(string sUri, string sRootUri)
         {
             
-            m_Log.Trace("DoesUriExits Enter Uri:" + sUri + "  sRootUri:" + sRootUri);
+            m_Log.Trace("DoesUriExist Enter Uri:" + sUri + "  sRootUri:" + sRootUri);
             CookieContainer cookies = new CookieContainer();
             HttpWebRequest oHttpWebRequest = (HttpWebRequest)WebRequest.Create(sUri);
             oHttpWebRequest.Method = "GET";
@@ -263,7 +263,7 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
 
                         HttpWebResponse.Close();
                     }
-                    m_Log.Trace("DoesUriExits Exit OK");
+                    m_Log.Trace("DoesUriExist Exit OK");
                     return eStatusCode == HttpStatusCode.OK;
                 }
             }
@@ -274,14 +274,14 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
                     if (((HttpWebResponse)wex.Response).StatusCode == HttpStatusCode.Forbidden ||
                         ((HttpWebResponse)wex.Response).StatusCode == HttpStatusCode.Unauthorized)
                     {
-                        m_Log.Trace("DoesUriExits Exit Unauthorized");
+                        m_Log.Trace("DoesUriExist Exit Unauthorized");
                         oHttpWebRequest = null;
                         return true;
                     }
                         
                 }
                 m_Log.Warn("WebException:" + wex.Message);
-                m_Log.Trace("DoesUriExits Exit");
+                m_Log.Trace("DoesUriExist Exit");
             }
             catch(Exception ex)
             {
@@ -359,8 +359,8 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
                             if (sContactUri.Contains('@'))
                             {
                                 string sDomain = sContactUri.Split('@')[1];
-                                string[] printDomains = m_Config.sHideInfoIfDomain.Split(new char[] { ',' });
-                                foreach (string value in printDomains)
+                                string[] hideDomains = m_Config.sHideInfoIfDomain.Split(new char[] { ',' });
+                                foreach (string value in hideDomains)
                                 {
                                     string sDomainTrim = value.Trim();
                                     // This is a substring match, so "example.com" also hides
@@ -381,8 +381,8 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
                         {
                             string sNumber = sContactUri.Substring(4);
                             m_Log.Debug("INCOMING CALL Telfonnumber: " + sNumber);
-                            string[] printNumbers = m_Config.sHideInfoIfNumber.Split(new char[] { ',' });
-                            foreach (string value in printNumbers)
+                            string[] hideNumbers = m_Config.sHideInfoIfNumber.Split(new char[] { ',' });
+                            foreach (string value in hideNumbers)
                             {
                                 string sNumberTrim = value.Trim();
                                 // A prefix match. An empty entry, such as one from ",,", is
@@ -469,17 +469,17 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
 		/// </summary>
 		private E_EventType GetConversationType(Conversation oConversation)
 		{
-			E_EventType eProperty = E_EventType.Undefined;
+			E_EventType eType = E_EventType.Undefined;
             if (oConversation.State == ConversationState.Terminated)
 			{
-				eProperty = E_EventType.ConversationEnds;
-				return eProperty; //Conversation is closed!
+				eType = E_EventType.ConversationEnds;
+				return eType; //Conversation is closed!
 			}
 
 			if (oConversation.Modalities.ContainsKey(ModalityTypes.AudioVideo) &&
 				oConversation.Modalities[ModalityTypes.AudioVideo].State == ModalityState.Notified)
 			{
-				eProperty = E_EventType.IncomingCall;
+				eType = E_EventType.IncomingCall;
 
 			}
 			if (oConversation.Modalities.ContainsKey(ModalityTypes.AudioVideo) &&
@@ -487,16 +487,16 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
 				oConversation.Modalities[ModalityTypes.AudioVideo].State != ModalityState.Disconnected)
 			{
 
-				eProperty = E_EventType.OutgoingCall;
+				eType = E_EventType.OutgoingCall;
 			}
 
 
-			if (eProperty == E_EventType.Undefined && oConversation.Modalities.ContainsKey(ModalityTypes.InstantMessage))
+			if (eType == E_EventType.Undefined && oConversation.Modalities.ContainsKey(ModalityTypes.InstantMessage))
 			{
-				eProperty = E_EventType.InstantMessage;
+				eType = E_EventType.InstantMessage;
 			}
 
-			return eProperty;
+			return eType;
 		}
         
 		private String GetMetaSearchUri(Conversation oConversation, bool bIsToast)
@@ -520,7 +520,7 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
 			string sUri = GetUri(bIsToast,m_bLyncClientSignedInFromIntranet);
 			//Neuer Intern / extern Ende
 
-            string sTemp = string.Empty;
+            string sSearch = string.Empty;
             m_Log.Debug("sContactUri" + sContactUri);
 			m_Log.Trace("sContactUri:" + sContactUri);
 			
@@ -529,18 +529,18 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
 				string sSubContactUri = sContactUri.Substring(0, 4);
 				if (sSubContactUri == "sip:")
 				{
-                    string[] sArrget = sContactUri.Split(new char[] { '@' });
-                    if(sArrget[sArrget.Length-1].ToLower() == "nomail")
+                    string[] sArrUriParts = sContactUri.Split(new char[] { '@' });
+                    if(sArrUriParts[sArrUriParts.Length-1].ToLower() == "nomail")
                     {
-                        string sNewContactUri = sArrget[0];
+                        string sNewContactUri = sArrUriParts[0];
                         sNewContactUri = sNewContactUri.Substring(4);
                         string sValuesplit = sNewContactUri.Split(new char[] { '_' })[0];
-                        sTemp = sTemp + "searchNumber=+" + sValuesplit;
+                        sSearch = sSearch + "searchNumber=+" + sValuesplit;
                     }
                     else
                     {
                         sContactUri = sContactUri.Replace("sip:", "");
-                        sTemp = sTemp + "orf=" + sContactUri + "|28|31";
+                        sSearch = sSearch + "orf=" + sContactUri + "|28|31";
                     }
 				}
 				if (sSubContactUri == "tel:")
@@ -548,15 +548,15 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
                     string sValuesplit = sContactUri.Substring(4);
                     if(sValuesplit == "*")
                         return string.Empty;
-                    string sTemp1 = Regex.Replace(sValuesplit, @"[^\d]", "");
+                    string sDigits = Regex.Replace(sValuesplit, @"[^\d]", "");
                     
-                    if (sTemp1 == string.Empty)
+                    if (sDigits == string.Empty)
                     {
-                        m_Log.Debug("ConversationProperty.Inviter is not a number return:" + sTemp1);
+                        m_Log.Debug("ConversationProperty.Inviter is not a number return:" + sDigits);
                         return string.Empty;
                     }
                     
-                        sTemp = sTemp + "searchNumber=" + sContactUri.Substring(4);
+                        sSearch = sSearch + "searchNumber=" + sContactUri.Substring(4);
 				}
 			}
             else
@@ -565,7 +565,7 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
                 return string.Empty;
 
             }
-            m_Log.Trace("ConversationProperty.Inviter is OK: " + sTemp);
+            m_Log.Trace("ConversationProperty.Inviter is OK: " + sSearch);
             string sOption = "&s=0&lang=" + m_Config.iLanguage + "&view=3";
             if (bIsToast)
                 sOption = "&s=0&lang=" + m_Config.iLanguage + "&view=4&page=4&count=1&page=1&item=1";
@@ -586,7 +586,7 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
 			sOption += "&MyDisplayName=" + sDisplayName;
             
 
-			sUri = sUri + sTemp + sOption;
+			sUri = sUri + sSearch + sOption;
 			m_Log.Trace(sUri);
             return sUri;
 		}
@@ -698,15 +698,15 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
 
                 if (sTitle.Contains("lync") || sTitle.Contains("skype"))
                 {
-                    float top = wnd.Postion.Top;
-                    float left = wnd.Postion.Left;
-                    int right = wnd.Postion.Right;
-                    int bottom = wnd.Postion.Bottom;
+                    float top = wnd.Position.Top;
+                    float left = wnd.Position.Left;
+                    int right = wnd.Position.Right;
+                    int bottom = wnd.Position.Bottom;
 
-                    float iWith = right - left;
+                    float iWidth = right - left;
                     float iHeight = bottom - top;
-                    m_Log.Debug(String.Format("WndName: {0} ToastPos: With:{1} Height:{2} top:{3} left:{4} right:{5} button:{6}", wnd.Title, iWith, iHeight, top, left, right, bottom));
-                    if (iWith >= 100 && iWith < 240)
+                    m_Log.Debug(String.Format("WndName: {0} ToastPos: With:{1} Height:{2} top:{3} left:{4} right:{5} button:{6}", wnd.Title, iWidth, iHeight, top, left, right, bottom));
+                    if (iWidth >= 100 && iWidth < 240)
                     {
                         if (iHeight >= 100 && iHeight < 300)
                         {

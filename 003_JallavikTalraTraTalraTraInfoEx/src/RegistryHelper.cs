@@ -138,9 +138,9 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
                     {
                         string strTempPropertyInfo = string.Empty;
                         List<int> tempList = (List<int>)oPropertyInfo;
-                        foreach (int actVolue in tempList)
+                        foreach (int actValue in tempList)
                         {
-                            strTempPropertyInfo = strTempPropertyInfo + actVolue.ToString() + ",";
+                            strTempPropertyInfo = strTempPropertyInfo + actValue.ToString() + ",";
                         }
                         // Removes the trailing comma; an empty list has none to remove.
                         if (strTempPropertyInfo != string.Empty) strTempPropertyInfo = strTempPropertyInfo.Substring(0, strTempPropertyInfo.Length - 1);
@@ -166,7 +166,7 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
         /// Creates SOFTWARE\JALLAVIK\TalraTraCommunicator under HKCU step by step, making the
         /// parent first only when it does not exist.
         /// </summary>
-        private void GenerateyRegistryBasePath()
+        private void GenerateRegistryBasePath()
         {
             string strSOFTWARE = "SOFTWARE";
 
@@ -177,13 +177,13 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
 
             if (key == null)
             {
-                RegistryKey tmpKey3264 = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(strSOFTWARE, true);
+                RegistryKey softwareKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(strSOFTWARE, true);
 
                 // CreateSubKey is used on a key opened writable, which is why the parent is opened
                 // with true.
-                tmpKey3264.CreateSubKey(PRODUCTROOT).Close();
-                tmpKey3264.Flush();
-                tmpKey3264.Close();
+                softwareKey.CreateSubKey(PRODUCTROOT).Close();
+                softwareKey.Flush();
+                softwareKey.Close();
 
                 key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(strSOFTWARE + "\\" + PRODUCTROOT, true);
             }
@@ -235,7 +235,7 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
             if (RegBaseKey == null)
             {
                 m_Log.Trace("Can't find registry key {0}", strRegBasePath + "\\" + sParamKey);
-                GenerateyRegistryBasePath();
+                GenerateRegistryBasePath();
                 // Reopened after generation so the write uses the newly created key.
                 RegBaseKey = Registry.CurrentUser.OpenSubKey(strRegBasePath, true);
             }

@@ -83,11 +83,11 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
         /// </summary>
         private void SetToastPosition(WindowsHelper LyncToast)
         {
-            float iLyncToastTop = LyncToast.Postion.Top;
-            float iLyncToastLeft = LyncToast.Postion.Left;
-            // Bottom stays unconverted; it is only logged.
-            float iLyncToastRight = LyncToast.Postion.Right;
-            int iLyncToastBottom = LyncToast.Postion.Bottom;
+            float iLyncToastTop = LyncToast.Position.Top;
+            float iLyncToastLeft = LyncToast.Position.Left;
+            // Bottom stays unconverted; it is not used.
+            float iLyncToastRight = LyncToast.Position.Right;
+            int iLyncToastBottom = LyncToast.Position.Bottom;
 
             int iPrimaryScreenWidthInPixel = (int)SystemParameters.PrimaryScreenWidth;
             int iPrimaryScreenHeightInPixel = (int)SystemParameters.PrimaryScreenHeight;
@@ -239,12 +239,12 @@ namespace Jallavik.TalraTra.TalraTraInfoEx
             var siblingsField = sourceWindow.GetType().GetField("_keyboardInputSinkChildren", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
             var siblings = siblingsField.GetValue(sourceWindow);
 
-            var sibblingsEnumerable = siblings as System.Collections.Generic.IEnumerable<System.Windows.Interop.IKeyboardInputSite>;
-            if (sibblingsEnumerable == null)
+            var siblingsEnumerable = siblings as System.Collections.Generic.IEnumerable<System.Windows.Interop.IKeyboardInputSite>;
+            if (siblingsEnumerable == null)
                 return;
 
 
-            var webSiblingPair = sibblingsEnumerable.FirstOrDefault(s => (object)s.Sink == (object)Web);
+            var webSiblingPair = siblingsEnumerable.FirstOrDefault(s => (object)s.Sink == (object)Web);
             if (webSiblingPair != null)
                 webSiblingPair.Unregister();
 
