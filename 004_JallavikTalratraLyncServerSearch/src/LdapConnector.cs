@@ -233,9 +233,8 @@ namespace Jallavik.Talratra.LyncServer.SearchConnector
 
             try
             {
-                string[] LdapAttibutes = m_LdapAttibutes;
                 m_Log.Trace("m_sTargetOU:" + m_sTargetOU + " sFilter:" + sFilter + "iResultCount:" + iResultCount.ToString());
-                SearchRequest searchRequest = new SearchRequest(m_sTargetOU, sFilter, SearchScope.Subtree, LdapAttibutes); // only look in this group!
+                SearchRequest searchRequest = new SearchRequest(m_sTargetOU, sFilter, SearchScope.Subtree, m_LdapAttibutes); // only look in this group!
 
                 // The user name travels as ASCII bytes in a directory control, so the directory
                 // answers for that user. Characters outside ASCII become '?'. The control is
