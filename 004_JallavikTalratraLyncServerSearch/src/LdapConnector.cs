@@ -25,7 +25,7 @@ namespace Jallavik.Talratra.LyncServer.SearchConnector
 
         private string m_sLdap_HostName;
         private int m_iLdap_Port;
-        private string[] m_LdapAttibutes;
+        private string[] m_LdapAttributes;
 
         private bool m_bUseDataSourceLdaps;
 
@@ -43,7 +43,7 @@ namespace Jallavik.Talratra.LyncServer.SearchConnector
             m_iLdap_Port = iPort;
 
             m_mapper = new FieldMapper();
-            m_LdapAttibutes = m_mapper.GetLdapFields();
+            m_LdapAttributes = m_mapper.GetLdapFields();
             m_bUseDataSourceLdaps = bUseDataSourceLdaps;
             m_sPasswort = sPasswort;
             // Connect never throws. Its result decides whether Search sends requests or first
@@ -234,7 +234,7 @@ namespace Jallavik.Talratra.LyncServer.SearchConnector
             try
             {
                 m_Log.Trace("m_sTargetOU:" + m_sTargetOU + " sFilter:" + sFilter + "iResultCount:" + iResultCount.ToString());
-                SearchRequest searchRequest = new SearchRequest(m_sTargetOU, sFilter, SearchScope.Subtree, m_LdapAttibutes); // only look in this group!
+                SearchRequest searchRequest = new SearchRequest(m_sTargetOU, sFilter, SearchScope.Subtree, m_LdapAttributes); // only look in this group!
 
                 // The user name travels as ASCII bytes in a directory control, so the directory
                 // answers for that user. Characters outside ASCII become '?'. The control is
