@@ -240,9 +240,9 @@ namespace Jallavik.Talratra.LyncServer.SearchConnector
                 // answers for that user. Characters outside ASCII become '?'. The control is
                 // non-critical, so a server that does not know it may ignore it instead of failing
                 // the search.
-                byte[] asci = (new ASCIIEncoding()).GetBytes(sUserName);
-                DirectoryControl impersonateAuthotity = new DirectoryControl("1.3.6.1.4.1.10924.233.12", asci, false, true);
-                searchRequest.Controls.Add(impersonateAuthotity);
+                byte[] ascii = (new ASCIIEncoding()).GetBytes(sUserName);
+                DirectoryControl impersonateAuthority = new DirectoryControl("1.3.6.1.4.1.10924.233.12", ascii, false, true);
+                searchRequest.Controls.Add(impersonateAuthority);
                 
                 
                 // A limit of 0 means no limit to an LDAP server. The callers shown here only pass
