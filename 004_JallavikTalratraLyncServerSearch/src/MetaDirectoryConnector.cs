@@ -270,9 +270,9 @@ namespace Jallavik.Talratra.LyncServer.SearchConnector
                     // A message can be read only once. Buffering it and handing a fresh copy back
                     // through ref keeps the request readable by the service while this copy is
                     // parsed.
-                    MessageBuffer ResponseBuf = request.CreateBufferedCopy(int.MaxValue);
-                    request = ResponseBuf.CreateMessage();
-                    Message msg = ResponseBuf.CreateMessage();
+                    MessageBuffer RequestBuf = request.CreateBufferedCopy(int.MaxValue);
+                    request = RequestBuf.CreateMessage();
+                    Message msg = RequestBuf.CreateMessage();
 
                     if (m_Log.IsTraceEnabled)
                     {
