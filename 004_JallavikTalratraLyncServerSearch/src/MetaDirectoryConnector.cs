@@ -738,9 +738,9 @@ namespace Jallavik.Talratra.LyncServer.SearchConnector
             {
                 using (MemoryStream stream = new MemoryStream())
                 {
-                    XmlDictionaryWriter xmlTextWriter = XmlDictionaryWriter.CreateBinaryWriter(stream);
-                    ResponseDoc.WriteTo(xmlTextWriter);
-                    xmlTextWriter.Flush();
+                    XmlDictionaryWriter xmlBinaryWriter = XmlDictionaryWriter.CreateBinaryWriter(stream);
+                    ResponseDoc.WriteTo(xmlBinaryWriter);
+                    xmlBinaryWriter.Flush();
                     stream.Position = 0;
                     XmlDictionaryReaderQuotas Quotas = new XmlDictionaryReaderQuotas()
                     {
