@@ -605,13 +605,13 @@ namespace Jallavik.Talratra.LyncServer.SearchConnector
                 m_Log.Trace("iMaxResult: {0}", iMaxResult);
                 if (iMaxResult > 0)
                 {
-                    XmlNamespaceManager requestNameSpaceManager = new XmlNamespaceManager(ResponseDoc.NameTable);
-                    requestNameSpaceManager.AddNamespace("a", "DistributionListExpander");
-                    requestNameSpaceManager.AddNamespace("b", "http://schemas.microsoft.com/2003/10/Serialization/Arrays");
-                    requestNameSpaceManager.AddNamespace("i", "http://www.w3.org/2001/XMLSchema-instance");
+                    XmlNamespaceManager responseNameSpaceManager = new XmlNamespaceManager(ResponseDoc.NameTable);
+                    responseNameSpaceManager.AddNamespace("a", "DistributionListExpander");
+                    responseNameSpaceManager.AddNamespace("b", "http://schemas.microsoft.com/2003/10/Serialization/Arrays");
+                    responseNameSpaceManager.AddNamespace("i", "http://www.w3.org/2001/XMLSchema-instance");
                     m_Log.Trace("changeSearchs.Count: {0}", entryRequest.changeSearchs.Count);
 
-                    XmlNode itemsNode = ResponseDoc.SelectSingleNode("/a:SearchAbEntryResponse/a:SearchAbEntryResult/a:Items", requestNameSpaceManager);
+                    XmlNode itemsNode = ResponseDoc.SelectSingleNode("/a:SearchAbEntryResponse/a:SearchAbEntryResult/a:Items", responseNameSpaceManager);
 
                     List<string> ldapFilters = new List<string>();
 
