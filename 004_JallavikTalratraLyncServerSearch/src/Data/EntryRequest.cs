@@ -40,12 +40,12 @@ namespace Jallavik.Talratra.LyncServer.SearchConnector.Data
             ns.AddNamespace("xsi", "http://www.w3.org/2001/XMLSchema-instance");
 
             //BasicSearch
-            XmlNode ABEntryRequestNode = RequestDocument.SelectSingleNode("/dle:SearchAbEntry/dle:AbEntryRequest/dle:BasicSearch", ns);
+            XmlNode ABEntryBasicSearchNode = RequestDocument.SelectSingleNode("/dle:SearchAbEntry/dle:AbEntryRequest/dle:BasicSearch", ns);
             // An element with no children counts as absent, so its type is not set.
-            if (ABEntryRequestNode != null && ABEntryRequestNode.ChildNodes.Count > 0)
+            if (ABEntryBasicSearchNode != null && ABEntryBasicSearchNode.ChildNodes.Count > 0)
             {
                 eRequestTyp = ERequestType.BasicSearch;
-                XmlNode ABEntrySearchList = ABEntryRequestNode.SelectSingleNode("dle:SearchList", ns);
+                XmlNode ABEntrySearchList = ABEntryBasicSearchNode.SelectSingleNode("dle:SearchList", ns);
                 if (ABEntrySearchList != null)
                 {
                     // Split keeps empty items and surrounding spaces. For example, "a,,b" gives
@@ -53,14 +53,14 @@ namespace Jallavik.Talratra.LyncServer.SearchConnector.Data
                     // string.
                     this.basicSearch.SearchList = new List<string>(ABEntrySearchList.InnerText.Split(new Char[] { ',' }));
                 }
-                XmlNode ABEntrySearchValue = ABEntryRequestNode.SelectSingleNode("dle:Value", ns);
+                XmlNode ABEntrySearchValue = ABEntryBasicSearchNode.SelectSingleNode("dle:Value", ns);
                 if (ABEntrySearchValue != null)
                 {
                     this.basicSearch.Value = ABEntrySearchValue.InnerText;
                     m_Log.Trace("basicSearchNodeValue.InnerText = " + ABEntrySearchValue.InnerText);
                     m_Log.Trace("basicSearch.Value = " + this.basicSearch.Value);
                 }
-                XmlNode ABEntryVerb = ABEntryRequestNode.SelectSingleNode("dle:Verb", ns);
+                XmlNode ABEntryVerb = ABEntryBasicSearchNode.SelectSingleNode("dle:Verb", ns);
                 if (ABEntryVerb != null)
                 {
                     // Enum.Parse is case-sensitive and throws ArgumentException for any text other
