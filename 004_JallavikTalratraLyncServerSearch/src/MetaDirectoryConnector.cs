@@ -609,14 +609,14 @@ namespace Jallavik.Talratra.LyncServer.SearchConnector
                     responseNameSpaceManager.AddNamespace("a", "DistributionListExpander");
                     responseNameSpaceManager.AddNamespace("b", "http://schemas.microsoft.com/2003/10/Serialization/Arrays");
                     responseNameSpaceManager.AddNamespace("i", "http://www.w3.org/2001/XMLSchema-instance");
-                    m_Log.Trace("changeSearchs.Count: {0}", entryRequest.changeSearchs.Count);
+                    m_Log.Trace("changeSearches.Count: {0}", entryRequest.changeSearches.Count);
 
                     XmlNode itemsNode = ResponseDoc.SelectSingleNode("/a:SearchAbEntryResponse/a:SearchAbEntryResult/a:Items", responseNameSpaceManager);
 
                     List<string> ldapFilters = new List<string>();
 
                     FieldMapper fieldMapper = new FieldMapper();
-                    foreach (ChangeSearch changeSearch in entryRequest.changeSearchs)
+                    foreach (ChangeSearch changeSearch in entryRequest.changeSearches)
                     {
                         m_Log.Trace("SerachOn " + String.Join(",", changeSearch.SearchOn.ToArray()) + ", SearchValue ->" + changeSearch.Value + "<-");
 

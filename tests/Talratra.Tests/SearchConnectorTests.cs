@@ -39,7 +39,7 @@ public class SearchConnectorTests
         EntryRequest r = Read("<ChangeSearch><AbEntryRequest.ChangeSearchQuery><SearchOn>mail</SearchOn><Value>eva@example.org</Value></AbEntryRequest.ChangeSearchQuery>"
             + "<AbEntryRequest.ChangeSearchQuery><SearchOn>sn</SearchOn></AbEntryRequest.ChangeSearchQuery></ChangeSearch>");
         Assert.Equal(ERequestType.ChangeSearch, r.eRequestTyp);
-        ChangeSearch c = Assert.Single(r.changeSearchs);
+        ChangeSearch c = Assert.Single(r.changeSearches);
         Assert.Equal(new[] { "mail" }, c.SearchOn);
         Assert.Equal("eva@example.org", c.Value);
     }

@@ -22,7 +22,7 @@ namespace Jallavik.Talratra.LyncServer.SearchConnector.Data
         /// </summary>
         public ERequestType eRequestTyp = new ERequestType();
         public BasicSearch basicSearch = new BasicSearch();
-        public List<ChangeSearch> changeSearchs = new List<ChangeSearch>();
+        public List<ChangeSearch> changeSearches = new List<ChangeSearch>();
         public SearchMetadata metadata = new SearchMetadata();
         public DateTime dateRequestStart = new DateTime();
         public string sUserName = string.Empty;
@@ -99,9 +99,9 @@ namespace Jallavik.Talratra.LyncServer.SearchConnector.Data
                                 changeSearch.Value = ChangeSearchValue.InnerText;
                                 m_Log.Trace("Value = " + changeSearch.Value);
                                 // An entry is kept only when it has both SearchOn and Value. A
-                                // query lacking Value is logged and dropped, so changeSearchs can
+                                // query lacking Value is logged and dropped, so changeSearches can
                                 // stay empty even when eRequestTyp is ChangeSearch.
-                                this.changeSearchs.Add(changeSearch);
+                                this.changeSearches.Add(changeSearch);
                             }
                             else
                             {
