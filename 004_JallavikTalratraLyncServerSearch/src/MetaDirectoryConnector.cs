@@ -276,8 +276,7 @@ namespace Jallavik.Talratra.LyncServer.SearchConnector
 
                     if (m_Log.IsTraceEnabled)
                     {
-                        string m = msg.ToString();
-                        m_Log.Trace("Received:{0}", m);
+                        m_Log.Trace("Received:{0}", msg.ToString());
                     }
                     if (!msg.IsEmpty)
                     {
@@ -442,8 +441,7 @@ namespace Jallavik.Talratra.LyncServer.SearchConnector
                                                 m_Log.Trace("------------------------------------------------------------------------------------------------");
                                                 m_Log.Trace("-------------------------- RESPONSE DoBasicSearch");
                                                 m_Log.Trace("------------------------------------------------------------------------------------------------");
-                                                string sLogLine1 = sr1.ReadToEnd();
-                                                m_Log.Trace(sLogLine1);
+                                                m_Log.Trace(sr1.ReadToEnd());
                                             }
 
 
@@ -493,8 +491,7 @@ namespace Jallavik.Talratra.LyncServer.SearchConnector
                                                     m_Log.Trace("------------------------------------------------------------------------------------------------");
                                                     m_Log.Trace("-------------------------- RESPONSE DoChangeSearch");
                                                     m_Log.Trace("------------------------------------------------------------------------------------------------");
-                                                    string sLogLine1 = sr1.ReadToEnd();
-                                                    m_Log.Trace(sLogLine1);
+                                                    m_Log.Trace(sr1.ReadToEnd());
                                                 }
                                                 AddDataToOutput(ResponseBuf, XML, ref reply, ds);
                                             }
@@ -704,8 +701,7 @@ namespace Jallavik.Talratra.LyncServer.SearchConnector
                             List<AbEntry> SearchResult = new List<AbEntry>();
                             // Results found here are added to the reply but do not update the
                             // cache.
-                            int iCount2 = abEntries.Add(ResponseDoc, entryRequest.metadata.ReturnList, LDAPsearchResponse, iMaxResult, m_sShareName, m_sServiceID, out SearchResult);
-                            iCount += iCount2;
+                            iCount += abEntries.Add(ResponseDoc, entryRequest.metadata.ReturnList, LDAPsearchResponse, iMaxResult, m_sShareName, m_sServiceID, out SearchResult);
                         }
                         else
                         {
