@@ -628,7 +628,6 @@ namespace Jallavik.Talratra.LyncServer.SearchConnector
                                 {
                                     if (CachedEntry.sEntryIdMeta == sChangeSearchValue)
                                     {
-                                        AbEntries abEntries = new AbEntries();
                                         m_Log.Trace("Found entryIDMeta " + CachedEntry.sEntryIdMeta + "==" + sChangeSearchValue);
                                         CachedEntry.Add(ResponseDoc, itemsNode, entryRequest.metadata.ReturnList);
                                         iCount++;
@@ -645,7 +644,6 @@ namespace Jallavik.Talratra.LyncServer.SearchConnector
                                 {
                                     if (CachedEntry.sMail == sChangeSearchValue)
                                     {
-                                        AbEntries abEntries = new AbEntries();
                                         m_Log.Trace(CachedEntry.sMail + "==" + sChangeSearchValue);
                                         CachedEntry.Add(ResponseDoc, itemsNode, entryRequest.metadata.ReturnList);
                                         iCount++;

@@ -78,7 +78,6 @@ namespace Jallavik.Talratra.LyncServer.SearchConnector.Data
                 // When a request carries both BasicSearch and ChangeSearch, this later assignment
                 // wins, so the request is treated as a change search.
                 eRequestTyp = ERequestType.ChangeSearch;
-                XmlNodeList AbEntryChangeSearchQueryNodes = ABEntryChangeSearchNode.SelectNodes("dle:AbEntryRequest.ChangeSearchQuery", ns);
                 // Every direct child of ChangeSearch is visited as a query. A child without a
                 // SearchOn element is skipped silently.
                 foreach (XmlNode changeSearchQueryNode in ABEntryChangeSearchNode)
