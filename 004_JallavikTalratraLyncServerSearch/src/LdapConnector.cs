@@ -25,7 +25,7 @@ namespace Jallavik.Talratra.LyncServer.SearchConnector
 
         private string m_sLdap_HostName;
         private int m_iLdap_Port;
-        private string[] m_LdapAttibutes;
+        private string[] m_LdapAttributes;
 
         private bool m_bUseDataSourceLdaps;
 
@@ -43,7 +43,7 @@ namespace Jallavik.Talratra.LyncServer.SearchConnector
             m_iLdap_Port = iPort;
 
             m_mapper = new FieldMapper();
-            m_LdapAttibutes = m_mapper.GetLdapFields();
+            m_LdapAttributes = m_mapper.GetLdapFields();
             m_bUseDataSourceLdaps = bUseDataSourceLdaps;
             m_sPasswort = sPasswort;
             // Connect never throws. Its result decides whether Search sends requests or first
@@ -233,17 +233,16 @@ namespace Jallavik.Talratra.LyncServer.SearchConnector
 
             try
             {
-                string[] LdapAttibutes = m_LdapAttibutes;
                 m_Log.Trace("m_sTargetOU:" + m_sTargetOU + " sFilter:" + sFilter + "iResultCount:" + iResultCount.ToString());
-                SearchRequest searchRequest = new SearchRequest(m_sTargetOU, sFilter, SearchScope.Subtree, LdapAttibutes); // only look in this group!
+                SearchRequest searchRequest = new SearchRequest(m_sTargetOU, sFilter, SearchScope.Subtree, m_LdapAttributes); // only look in this group!
 
                 // The user name travels as ASCII bytes in a directory control, so the directory
                 // answers for that user. Characters outside ASCII become '?'. The control is
                 // non-critical, so a server that does not know it may ignore it instead of failing
                 // the search.
-                byte[] asci = (new ASCIIEncoding()).GetBytes(sUserName);
-                DirectoryControl impersonateAuthotity = new DirectoryControl("1.3.6.1.4.1.10924.233.12", asci, false, true);
-                searchRequest.Controls.Add(impersonateAuthotity);
+                byte[] ascii = (new ASCIIEncoding()).GetBytes(sUserName);
+                DirectoryControl impersonateAuthority = new DirectoryControl("1.3.6.1.4.1.10924.233.12", ascii, false, true);
+                searchRequest.Controls.Add(impersonateAuthority);
                 
                 
                 // A limit of 0 means no limit to an LDAP server. The callers shown here only pass

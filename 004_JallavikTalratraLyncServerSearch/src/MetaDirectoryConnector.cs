@@ -270,14 +270,13 @@ namespace Jallavik.Talratra.LyncServer.SearchConnector
                     // A message can be read only once. Buffering it and handing a fresh copy back
                     // through ref keeps the request readable by the service while this copy is
                     // parsed.
-                    MessageBuffer ResponseBuf = request.CreateBufferedCopy(int.MaxValue);
-                    request = ResponseBuf.CreateMessage();
-                    Message msg = ResponseBuf.CreateMessage();
+                    MessageBuffer RequestBuf = request.CreateBufferedCopy(int.MaxValue);
+                    request = RequestBuf.CreateMessage();
+                    Message msg = RequestBuf.CreateMessage();
 
                     if (m_Log.IsTraceEnabled)
                     {
-                        string m = msg.ToString();
-                        m_Log.Trace("Received:{0}", m);
+                        m_Log.Trace("Received:{0}", msg.ToString());
                     }
                     if (!msg.IsEmpty)
                     {
@@ -442,8 +441,7 @@ namespace Jallavik.Talratra.LyncServer.SearchConnector
                                                 m_Log.Trace("------------------------------------------------------------------------------------------------");
                                                 m_Log.Trace("-------------------------- RESPONSE DoBasicSearch");
                                                 m_Log.Trace("------------------------------------------------------------------------------------------------");
-                                                string sLogLine1 = sr1.ReadToEnd();
-                                                m_Log.Trace(sLogLine1);
+                                                m_Log.Trace(sr1.ReadToEnd());
                                             }
 
 
@@ -493,8 +491,7 @@ namespace Jallavik.Talratra.LyncServer.SearchConnector
                                                     m_Log.Trace("------------------------------------------------------------------------------------------------");
                                                     m_Log.Trace("-------------------------- RESPONSE DoChangeSearch");
                                                     m_Log.Trace("------------------------------------------------------------------------------------------------");
-                                                    string sLogLine1 = sr1.ReadToEnd();
-                                                    m_Log.Trace(sLogLine1);
+                                                    m_Log.Trace(sr1.ReadToEnd());
                                                 }
                                                 AddDataToOutput(ResponseBuf, XML, ref reply, ds);
                                             }
@@ -605,18 +602,18 @@ namespace Jallavik.Talratra.LyncServer.SearchConnector
                 m_Log.Trace("iMaxResult: {0}", iMaxResult);
                 if (iMaxResult > 0)
                 {
-                    XmlNamespaceManager requestNameSpaceManager = new XmlNamespaceManager(ResponseDoc.NameTable);
-                    requestNameSpaceManager.AddNamespace("a", "DistributionListExpander");
-                    requestNameSpaceManager.AddNamespace("b", "http://schemas.microsoft.com/2003/10/Serialization/Arrays");
-                    requestNameSpaceManager.AddNamespace("i", "http://www.w3.org/2001/XMLSchema-instance");
-                    m_Log.Trace("changeSearchs.Count: {0}", entryRequest.changeSearchs.Count);
+                    XmlNamespaceManager responseNameSpaceManager = new XmlNamespaceManager(ResponseDoc.NameTable);
+                    responseNameSpaceManager.AddNamespace("a", "DistributionListExpander");
+                    responseNameSpaceManager.AddNamespace("b", "http://schemas.microsoft.com/2003/10/Serialization/Arrays");
+                    responseNameSpaceManager.AddNamespace("i", "http://www.w3.org/2001/XMLSchema-instance");
+                    m_Log.Trace("changeSearches.Count: {0}", entryRequest.changeSearches.Count);
 
-                    XmlNode itemsNode = ResponseDoc.SelectSingleNode("/a:SearchAbEntryResponse/a:SearchAbEntryResult/a:Items", requestNameSpaceManager);
+                    XmlNode itemsNode = ResponseDoc.SelectSingleNode("/a:SearchAbEntryResponse/a:SearchAbEntryResult/a:Items", responseNameSpaceManager);
 
                     List<string> ldapFilters = new List<string>();
 
                     FieldMapper fieldMapper = new FieldMapper();
-                    foreach (ChangeSearch changeSearch in entryRequest.changeSearchs)
+                    foreach (ChangeSearch changeSearch in entryRequest.changeSearches)
                     {
                         m_Log.Trace("SerachOn " + String.Join(",", changeSearch.SearchOn.ToArray()) + ", SearchValue ->" + changeSearch.Value + "<-");
 
@@ -631,7 +628,6 @@ namespace Jallavik.Talratra.LyncServer.SearchConnector
                                 {
                                     if (CachedEntry.sEntryIdMeta == sChangeSearchValue)
                                     {
-                                        AbEntries abEntries = new AbEntries();
                                         m_Log.Trace("Found entryIDMeta " + CachedEntry.sEntryIdMeta + "==" + sChangeSearchValue);
                                         CachedEntry.Add(ResponseDoc, itemsNode, entryRequest.metadata.ReturnList);
                                         iCount++;
@@ -648,7 +644,6 @@ namespace Jallavik.Talratra.LyncServer.SearchConnector
                                 {
                                     if (CachedEntry.sMail == sChangeSearchValue)
                                     {
-                                        AbEntries abEntries = new AbEntries();
                                         m_Log.Trace(CachedEntry.sMail + "==" + sChangeSearchValue);
                                         CachedEntry.Add(ResponseDoc, itemsNode, entryRequest.metadata.ReturnList);
                                         iCount++;
@@ -704,8 +699,7 @@ namespace Jallavik.Talratra.LyncServer.SearchConnector
                             List<AbEntry> SearchResult = new List<AbEntry>();
                             // Results found here are added to the reply but do not update the
                             // cache.
-                            int iCount2 = abEntries.Add(ResponseDoc, entryRequest.metadata.ReturnList, LDAPsearchResponse, iMaxResult, m_sShareName, m_sServiceID, out SearchResult);
-                            iCount += iCount2;
+                            iCount += abEntries.Add(ResponseDoc, entryRequest.metadata.ReturnList, LDAPsearchResponse, iMaxResult, m_sShareName, m_sServiceID, out SearchResult);
                         }
                         else
                         {
@@ -738,9 +732,9 @@ namespace Jallavik.Talratra.LyncServer.SearchConnector
             {
                 using (MemoryStream stream = new MemoryStream())
                 {
-                    XmlDictionaryWriter xmlTextWriter = XmlDictionaryWriter.CreateBinaryWriter(stream);
-                    ResponseDoc.WriteTo(xmlTextWriter);
-                    xmlTextWriter.Flush();
+                    XmlDictionaryWriter xmlBinaryWriter = XmlDictionaryWriter.CreateBinaryWriter(stream);
+                    ResponseDoc.WriteTo(xmlBinaryWriter);
+                    xmlBinaryWriter.Flush();
                     stream.Position = 0;
                     XmlDictionaryReaderQuotas Quotas = new XmlDictionaryReaderQuotas()
                     {
