@@ -230,7 +230,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
     {
       get
       {
-        var c = (!ConfigStore.IsEqual(m_ToolConfigOriginal));
+        var bConfigChanged = (!ConfigStore.IsEqual(m_ToolConfigOriginal));
         bool bUsersChanged = false;
         if (m_Users != null)
         {
@@ -241,7 +241,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
         {
           bPoliciesChanged = m_Policies.HasChanged();
         }
-        return (c || bUsersChanged || bPoliciesChanged);
+        return (bConfigChanged || bUsersChanged || bPoliciesChanged);
       }
     }
 
@@ -502,8 +502,8 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
     }
     private bool CF_GetWebServiceStatus(object obj, out string sError)
     {
-      bool bExternalService = (bool)obj;
-      return m_LyncServer.GetWebServiceStatus(ConfigStore, m_sSearchConnectorPublicKeyToken, bExternalService, out sError);
+      bool bInternWebService = (bool)obj;
+      return m_LyncServer.GetWebServiceStatus(ConfigStore, m_sSearchConnectorPublicKeyToken, bInternWebService, out sError);
     }
     private bool CF_LyncServerGetLyncWebServiceInfos(object obj, out string sError)
     {
@@ -577,9 +577,9 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
     }
     private bool CF_AddWebService(object obj, out string sError)
     {
-      bool bIswInternWebService = (bool)obj;
+      bool bInternWebService = (bool)obj;
       sError = string.Empty;
-      if (bIswInternWebService)
+      if (bInternWebService)
       {
         return Common.WebServerTools.ChangeORAddConfig(m_LyncServer.sGroupExpansionDirIntern, ConfigStore, m_sSearchConnectorPublicKeyToken, m_LyncServer.sShareName, m_LyncServer.sServiceID, out sError);
       }
@@ -590,9 +590,9 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
     }
     private bool CF_RemoveConfig(object obj, out string sError)
     {
-      bool bIswInternWebService = (bool)obj;
+      bool bInternWebService = (bool)obj;
       sError = string.Empty;
-      if (bIswInternWebService)
+      if (bInternWebService)
       {
 
         return Common.WebServerTools.RemoveConfig(m_LyncServer.sGroupExpansionDirIntern, out sError);
@@ -806,16 +806,16 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
     private bool CF_DeleteWebServiceFiles(object obj, out string sError)
     {
       bool bInternWebService = (bool)obj;
-      string sServiceName = string.Empty;
+      string sServiceDir = string.Empty;
       if (bInternWebService)
       {
-        sServiceName = m_LyncServer.sGroupExpansionDirIntern;
+        sServiceDir = m_LyncServer.sGroupExpansionDirIntern;
       }
       else
       {
-        sServiceName = m_LyncServer.sGroupExpansionDirExtern;
+        sServiceDir = m_LyncServer.sGroupExpansionDirExtern;
       }
-      return Common.WebServerTools.RemoveFiles(sServiceName, out sError, false);
+      return Common.WebServerTools.RemoveFiles(sServiceDir, out sError, false);
     }
     private bool DoConfigFunction(string sFunctionName, object obj = null, string sMsgParameter = null, bool? bIntern = null)
     {
