@@ -242,21 +242,21 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
         /// with sError set on a missing path, a failed backup, a failed load or a failed save. A
         /// failure while editing returns false with sError left empty.
         /// </summary>
-        public static bool ChangeORAddConfig(string sWebConfigFilePath, ConfigurationStore CurrectConfig, string sPublicKeyToken, string sShareName, string sWebserviceId, out string sError)
+        public static bool ChangeORAddConfig(string sWebConfigDir, ConfigurationStore CurrectConfig, string sPublicKeyToken, string sShareName, string sWebserviceId, out string sError)
         {
             bool bSave = false;
             m_Log.Trace("sPublicKeyToken: " + sPublicKeyToken);
             sError = string.Empty;
 
-            // sWebConfigFilePath is the folder holding Web.config, not the file itself.
-            if (sWebConfigFilePath == null)
+            // sWebConfigDir is the folder holding Web.config, not the file itself.
+            if (sWebConfigDir == null)
             {
                 string sFormat = ResourceServices.GetResourceText(System.Windows.Application.Current.Resources, "error_OpenConfigFile");
                 sError = string.Format(sFormat, "");
                 return false;
             }
 
-            string sFilePath = Path.Combine(sWebConfigFilePath, "Web.config");
+            string sFilePath = Path.Combine(sWebConfigDir, "Web.config");
       
             try
             {
@@ -422,18 +422,18 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
         /// and then deletes the backup. Failing to delete the backup is only logged and still
         /// returns true.
         /// </summary>
-        public static bool RemoveConfig(String sWebConfigFilePath, out string sError)
+        public static bool RemoveConfig(String sWebConfigDir, out string sError)
         {
             sError = string.Empty;
 
-            if (sWebConfigFilePath == null)
+            if (sWebConfigDir == null)
             {
                 string sFormat = ResourceServices.GetResourceText(System.Windows.Application.Current.Resources, "error_OpenConfigFile");
                 sError = string.Format(sFormat, "");
                 return false;
             }
 
-            string sFilePath = Path.Combine(sWebConfigFilePath, "Web.config");
+            string sFilePath = Path.Combine(sWebConfigDir, "Web.config");
 
             try
             {
