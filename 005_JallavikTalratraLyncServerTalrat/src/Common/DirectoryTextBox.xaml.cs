@@ -16,7 +16,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
     {
         string _sNewFolder;
         string _sOrginalFolderName = null;
-        bool _bTextHasNotChanged = false;
+        bool _bTextHasChanged = false;
         bool _bEnterIsPressed = false;
         /// <summary>   
         /// The logger.
@@ -130,9 +130,9 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
         {
             // Any edit, also by Backspace or Delete, may have cleared a duplicate name.
             _bFolderNameExists = false;
-            if (DataContext != null && DataContext.GetType() == typeof(FolderModel) && ((FolderModel)DataContext).bIsFresh && ((FolderModel)DataContext).bIsSelected && !_bTextHasNotChanged)
+            if (DataContext != null && DataContext.GetType() == typeof(FolderModel) && ((FolderModel)DataContext).bIsFresh && ((FolderModel)DataContext).bIsSelected && !_bTextHasChanged)
             {
-                _bTextHasNotChanged = true;
+                _bTextHasChanged = true;
                 _sOrginalFolderName = TB.Text;
                 TB.SelectAll();
                 TB.Focus();

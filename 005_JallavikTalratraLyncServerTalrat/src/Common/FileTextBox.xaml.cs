@@ -12,7 +12,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
     /// </summary>
     public partial class FileTextBox : UserControl
     {
-        bool _bTextHasNotChanged = false;
+        bool _bTextHasChanged = false;
         bool _bEnterIsPressed = false;
         /// <summary>   
         /// The logger.
@@ -84,9 +84,9 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
 
         void TB_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
         {
-            if (DataContext != null && DataContext.GetType() == typeof(FileModel) && ((FileModel)DataContext).bIsFresh && ((FileModel)DataContext).bIsSelected && !_bTextHasNotChanged)
+            if (DataContext != null && DataContext.GetType() == typeof(FileModel) && ((FileModel)DataContext).bIsFresh && ((FileModel)DataContext).bIsSelected && !_bTextHasChanged)
             {
-                _bTextHasNotChanged = true;
+                _bTextHasChanged = true;
                 _sOrginalFileName = TB.Text;
                 TB.SelectAll();
                 TB.Focus();
