@@ -37,14 +37,14 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
         /// Ends a search after iTimeOutCheckStartIntervall (30 s) at the latest. EndRecive disposes
         /// the timer, so the 10 s period normally never applies.
         /// </summary>
-        private Timer m_LogOffTimer;
+        private Timer m_TimeOutCheckTimer;
         private const int iTimeOutCheckIntervall = 10000;
         private const int iTimeOutCheckStartIntervall = 30000;
 		
         /// <summary>
         /// Timeout check
         /// </summary>
-        public void LogOffTimerTimerAction(object stateInfo)
+        public void TimeOutCheckTimerAction(object stateInfo)
         {
             EndRecive();
         }
@@ -119,8 +119,8 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
             lock (m_SyncRoot)
             {
                 //Timer
-                TimerCallback LogOffChecker = new TimerCallback(LogOffTimerTimerAction);
-                m_LogOffTimer = new Timer(LogOffChecker, null, iTimeOutCheckStartIntervall, iTimeOutCheckIntervall);          
+                TimerCallback TimeOutChecker = new TimerCallback(TimeOutCheckTimerAction);
+                m_TimeOutCheckTimer = new Timer(TimeOutChecker, null, iTimeOutCheckStartIntervall, iTimeOutCheckIntervall);          
 
                 m_UdpClients.Clear();
                 m_MetasrvList.Clear();
@@ -220,10 +220,10 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
                     m_UdpClients[i].client.Close();
                 }
 
-                if(m_LogOffTimer != null)
+                if(m_TimeOutCheckTimer != null)
                 {
-                    m_LogOffTimer.Dispose();
-                    m_LogOffTimer = null;
+                    m_TimeOutCheckTimer.Dispose();
+                    m_TimeOutCheckTimer = null;
                 }
             }
         }
