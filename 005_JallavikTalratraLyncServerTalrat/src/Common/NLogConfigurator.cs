@@ -87,17 +87,17 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
             bool bresult = false;
 
             // Gives SearchLogIntern.log or SearchLogExtern.log inside sLogDirectory.
-            string sLogFileNamePrefix = "SearchLog";
+            string sLogFileName = "SearchLog";
             if (bIntern)
             {
-                sLogFileNamePrefix += "Intern.log";
+                sLogFileName += "Intern.log";
             }
             else
             {
-                sLogFileNamePrefix += "Extern.log";
+                sLogFileName += "Extern.log";
             }
 
-            string sNewLogFilePath = Path.Combine(ConfigStore.sLogDirectory, sLogFileNamePrefix);
+            string sNewLogFilePath = Path.Combine(ConfigStore.sLogDirectory, sLogFileName);
 
             foreach (object o in _NlogConfig.Items)
             {
@@ -184,17 +184,17 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
             string sFileName = Path.Combine(sPath, sLogConfigFileName);
             try
             {
-                string sLogFileNamePrefix = "SearchLog";
+                string sLogFileName = "SearchLog";
                 if (bIntern)
                 {
-                    sLogFileNamePrefix += "Intern.log";
+                    sLogFileName += "Intern.log";
                 }
                 else
                 {
-                    sLogFileNamePrefix += "Extern.log";
+                    sLogFileName += "Extern.log";
                 }
 
-                string sNewLogFilePath = Path.Combine(ConfigStore.sLogDirectory, sLogFileNamePrefix);
+                string sNewLogFilePath = Path.Combine(ConfigStore.sLogDirectory, sLogFileName);
                 foreach (object o in _NlogConfig.Items)
                 {
                     if (o.GetType() == typeof(NLog4XML.NLogTargets))

@@ -82,16 +82,16 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
             {
                 foreach (KeyValuePair<string, PropertyInfo> enumKey in ConfigStore.GetPropertyDictionary())
                 {
-                    object oPropertyInfo = enumKey.Value.GetValue(ConfigStore, null);
+                    object oValue = enumKey.Value.GetValue(ConfigStore, null);
 
                     // List<int> values are stored as a comma-joined string, as Load reads them.
                     if (enumKey.Value.PropertyType == typeof(List<int>))
                     {
-                        bRetSuccess &= SaveRegistryValue(enumKey.Key, string.Join(",", (List<int>)oPropertyInfo), typeof(string));
+                        bRetSuccess &= SaveRegistryValue(enumKey.Key, string.Join(",", (List<int>)oValue), typeof(string));
                     }
                     else
                     {
-                        bRetSuccess &= SaveRegistryValue(enumKey.Key, oPropertyInfo, enumKey.Value.PropertyType);
+                        bRetSuccess &= SaveRegistryValue(enumKey.Key, oValue, enumKey.Value.PropertyType);
                     }
                 }
             }

@@ -193,13 +193,13 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
         {
             try
             {
-                LyncUser LyncUser2Clone = new LyncUser();
-                LyncUser2Clone.bIsSelected = this.bIsSelected;
-                LyncUser2Clone.ClientPolicy = this.ClientPolicy;
-                LyncUser2Clone.sDisplayName = this.sDisplayName;
-                LyncUser2Clone.sIdentity = this.sIdentity;
-                LyncUser2Clone.sSamAccountName = this.sSamAccountName;
-                return LyncUser2Clone;
+                LyncUser ClonedUser = new LyncUser();
+                ClonedUser.bIsSelected = this.bIsSelected;
+                ClonedUser.ClientPolicy = this.ClientPolicy;
+                ClonedUser.sDisplayName = this.sDisplayName;
+                ClonedUser.sIdentity = this.sIdentity;
+                ClonedUser.sSamAccountName = this.sSamAccountName;
+                return ClonedUser;
             }
             catch (Exception exp)
             {

@@ -52,10 +52,10 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
             // Builds the default archive name from the product string with spaces turned into
             // underscores plus a minute timestamp, e.g. "A B" at 14:05 on 3 March 2024 gives
             // "A_B_20240303_1405.zip".
-            string sLog = Pcoem.OEMGetString("PN_SEARCHINTERCEPTOR_LONG");
-            sLog = sLog.Replace(' ', '_');
+            string sProductName = Pcoem.OEMGetString("PN_SEARCHINTERCEPTOR_LONG");
+            sProductName = sProductName.Replace(' ', '_');
             string sDate = DateTime.Now.ToString("yyyyMMdd_HHmm");
-            string sFileName = string.Format("{0}_{1}.zip", sLog, sDate);
+            string sFileName = string.Format("{0}_{1}.zip", sProductName, sDate);
             // The archive model is created once here and reused whenever a folder rather than a
             // file is selected, so the user's typed name survives changes of folder.
             _NewArchiveFile = new FileModel(sFileName, sSelectedFolderPath, false, this, true);

@@ -183,8 +183,8 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
           
             FileBrowserViewModel fileVM = new FileBrowserViewModel(ResourceServices.GetResourceText(Application.Current.Resources, "titleFileSelect"));
             fileVM.LoadTreeForFile();
-            string sProgDir = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Desktop);
-            fileVM.DoExpandDir(sProgDir);
+            string sDesktopDir = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Desktop);
+            fileVM.DoExpandDir(sDesktopDir);
             FolderBrowserDialog dialog = new FolderBrowserDialog()
             {
                 DataContext = fileVM

@@ -425,7 +425,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
 
                 #region Files
                 
-                List<FileInfo> flength = new List<FileInfo>();
+                List<FileInfo> lLogFiles = new List<FileInfo>();
                 bool bServiceLogfileFound = false;
 
                 string sActualDir = Config.GetActualLogfileDir();
@@ -445,7 +445,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
                             foreach (string s1 in filesInDir)
                             {
                                 FileInfo fi = new FileInfo(Path.Combine(sActualDir ,s1));
-                                flength.Add(fi);
+                                lLogFiles.Add(fi);
                                 m_Log.Debug("Add Logfile: " + s1);
                             }
                         }
@@ -477,7 +477,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
                     foreach (string s1 in filesInDirAdmin)
                     {
                         FileInfo fi = new FileInfo(Path.Combine(sActual, s1));
-                        flength.Add(fi);
+                        lLogFiles.Add(fi);
                         m_Log.Debug("Add Logfile: " + s1);
                     }
                 }
@@ -513,16 +513,16 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
                 // indeterminate to a real percentage.
                 bIsProgressIndeterminate = false;
 
-                foreach (FileInfo f1 in flength)
+                foreach (FileInfo f1 in lLogFiles)
                 {
                     lFileSizeSum += (double)f1.Length;
                 }
                 m_Log.Debug("lFileSizeSum:" + lFileSizeSum.ToString());
-                _iEntriesToZip = flength.Count;
+                _iEntriesToZip = lLogFiles.Count;
 
                 _ArchiveZip = new ZipFile();
                 _ArchiveZip.TempFileFolder = System.IO.Path.GetTempPath(); 
-                foreach (FileInfo f1 in flength)
+                foreach (FileInfo f1 in lLogFiles)
                 {
                     string sFile = System.IO.Path.Combine(f1.DirectoryName,f1.Name);
                     m_Log.Debug("add File to archive:" + sFile);
