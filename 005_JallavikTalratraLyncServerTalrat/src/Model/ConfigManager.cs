@@ -21,7 +21,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
   public sealed class ConfigManager : ModelBase
   {
     private static NLog.Logger m_Log = LogManager.GetCurrentClassLogger();
-    public delegate void ConfigBusyHandler(object sender, E_CONFIGSATUS eStatus, Type TargetView, string sReason);
+    public delegate void ConfigBusyHandler(object sender, E_CONFIGSTATUS eStatus, Type TargetView, string sReason);
     private E_STARTTYPE m_eStartType = E_STARTTYPE.Normal;
     public delegate void GetDataMethod();
     public delegate void GetUsersMethod(bool bRaiseBusy);
@@ -47,7 +47,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
     private bool m_EndAfterSave = false;
     public bool bStartAdminAfterWizard = false;
     private string m_sSearchConnectorPublicKeyToken = String.Empty;
-    private E_CONFIGSATUS m_eConfigStatus = E_CONFIGSATUS.FREE;
+    private E_CONFIGSTATUS m_eConfigStatus = E_CONFIGSTATUS.FREE;
     public bool bExitInProgress = false;
     private Stack<MessageDialog> _Dialogs = new Stack<MessageDialog>();
     private bool m_IsMainEnabled = true;
@@ -200,7 +200,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
     }
 
 
-    public E_CONFIGSATUS eConfigStatus
+    public E_CONFIGSTATUS eConfigStatus
     {
       get
       {
@@ -372,7 +372,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
       }
     }
 
-    private void OnConfigBusyChange(E_CONFIGSATUS eStatus, Type TargetView, string sReason)
+    private void OnConfigBusyChange(E_CONFIGSTATUS eStatus, Type TargetView, string sReason)
     {
       if (ConfigBusyChange != null)
       {
@@ -428,10 +428,10 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
       m_CurrentMainPage = new StatusViewModel();
       RaisePropertyChanged(() => this.CurrentMainPage);
 
-      eConfigStatus = E_CONFIGSATUS.BUSY;
+      eConfigStatus = E_CONFIGSTATUS.BUSY;
       m_Log.Trace("SaveAsync " + eConfigStatus.ToString());
       string sReason = Common.ResourceServices.GetResourceText(Application.Current.Resources, "SaveInfo");
-      OnConfigBusyChange(E_CONFIGSATUS.BUSY, null, sReason);
+      OnConfigBusyChange(E_CONFIGSTATUS.BUSY, null, sReason);
       m_Log.Trace("SaveAsync after BusyChange: " + eConfigStatus.ToString());
       SaveStateInfo.Clear();
       // BeginInvoke runs Save on a thread-pool thread. Anything in Save that touches the UI or
@@ -538,11 +538,11 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
       Application.Current.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
       {
         m_Policies.bLoadInProgress = true;
-        OnConfigBusyChange(E_CONFIGSATUS.BUSY, typeof(LyncPolicyViewModel), "");
+        OnConfigBusyChange(E_CONFIGSTATUS.BUSY, typeof(LyncPolicyViewModel), "");
         bSuccess = m_LyncServer.GetClientPolicy(m_Policies, out sErrorIntern);
         m_Policies.bLoadInProgress = false;
         m_Policies.CloneFromOriginal();
-        OnConfigBusyChange(E_CONFIGSATUS.FREE, typeof(LyncPolicyViewModel), "");
+        OnConfigBusyChange(E_CONFIGSTATUS.FREE, typeof(LyncPolicyViewModel), "");
       }));
       sError = sErrorIntern;
       return bSuccess;
@@ -1176,12 +1176,12 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
       // here: a message was shown, a save was started, or the user cancelled.
       if (bFromX)
       {
-        if (this.eConfigStatus == E_CONFIGSATUS.ERROR)
+        if (this.eConfigStatus == E_CONFIGSTATUS.ERROR)
         {
           return false;
         }
         string sDialogTitle = Common.ResourceServices.GetResourceText(Application.Current.Resources, "msgHeaderLeaveProgram");
-        if (this.eConfigStatus == E_CONFIGSATUS.BUSY)
+        if (this.eConfigStatus == E_CONFIGSTATUS.BUSY)
         {
           MessageBox.Show(Common.ResourceServices.GetResourceText(Application.Current.Resources, "msgSaveInProgress"),
                                             sDialogTitle, MessageBoxButton.OK, MessageBoxImage.Exclamation);
@@ -1202,7 +1202,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
             // and has finished.
             if (this.m_CurrentMainPage.GetType() == typeof(StatusViewModel))
             {
-              if (bApplyConfigSuccessfully && eConfigStatus == E_CONFIGSATUS.FREE)
+              if (bApplyConfigSuccessfully && eConfigStatus == E_CONFIGSTATUS.FREE)
               {
                 return false;
               }
@@ -1213,7 +1213,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
           {
             if (this.m_CurrentMainPage.GetType() == typeof(StatusViewModel))
             {
-              if (bApplyConfigSuccessfully && eConfigStatus == E_CONFIGSATUS.FREE)
+              if (bApplyConfigSuccessfully && eConfigStatus == E_CONFIGSTATUS.FREE)
               {
                 return false;
               }
@@ -1283,8 +1283,8 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
           m_Users.CloneFromOriginal();
           m_Log.Trace("Raise PorpertyChange");
           RaisePropertyChanged(() => this.bHasChanged);
-          this.eConfigStatus = E_CONFIGSATUS.FREE;
-          OnConfigBusyChange(E_CONFIGSATUS.FREE, null, "");
+          this.eConfigStatus = E_CONFIGSTATUS.FREE;
+          OnConfigBusyChange(E_CONFIGSTATUS.FREE, null, "");
 
           bSaveComplete = true;
         }));
@@ -1313,9 +1313,9 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
     private void UpdateAsync()
     {
       bSaveComplete = false;
-      eConfigStatus = E_CONFIGSATUS.BUSY;
+      eConfigStatus = E_CONFIGSTATUS.BUSY;
       string sReason = Common.ResourceServices.GetResourceText(Application.Current.Resources, "SaveInfo");
-      OnConfigBusyChange(E_CONFIGSATUS.BUSY, null, sReason);
+      OnConfigBusyChange(E_CONFIGSTATUS.BUSY, null, sReason);
       SaveStateInfo.Clear();
       this.m_AsyncInvoker = new AsyncMethod(this.Update);
       IAsyncResult result = m_AsyncInvoker.BeginInvoke(new AsyncCallback(UpdateCallback), null);
@@ -1343,8 +1343,8 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
       Application.Current.Dispatcher.Invoke(new Action(() =>
       {
         m_Log.Trace("Raise PorpertyChange");
-        this.eConfigStatus = E_CONFIGSATUS.FREE;
-        OnConfigBusyChange(E_CONFIGSATUS.FREE, null, "");
+        this.eConfigStatus = E_CONFIGSTATUS.FREE;
+        OnConfigBusyChange(E_CONFIGSTATUS.FREE, null, "");
         bSaveComplete = true;
         RaisePropertyChanged(() => this.bHasChanged);
 
@@ -1446,13 +1446,13 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
     private void GetData()
     {
       string sMessage = Common.ResourceServices.GetResourceText(Application.Current.Resources, "LoadInfo");
-      OnConfigBusyChange(E_CONFIGSATUS.BUSY, typeof(LyncPolicyViewModel), sMessage);
+      OnConfigBusyChange(E_CONFIGSTATUS.BUSY, typeof(LyncPolicyViewModel), sMessage);
       //GetClientPolicy
       m_Policies.bLoadInProgress = true;
       // The busy state is raised for the users view here because the user load starts only after
       // the policy load.
       sMessage = Common.ResourceServices.GetResourceText(Application.Current.Resources, "LoadInfoUsers");
-      OnConfigBusyChange(E_CONFIGSATUS.BUSY, typeof(UsersConfigViewModel), sMessage);
+      OnConfigBusyChange(E_CONFIGSTATUS.BUSY, typeof(UsersConfigViewModel), sMessage);
       string sError = string.Empty;
       if (!m_LyncServer.GetClientPolicy(m_Policies, out sError))
       {
@@ -1460,8 +1460,8 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
         {
           this.ShowErrorDialog();
           AddOrChangeSaveState("error_ReadLyncConfig", sError, E_SAVESTATEMSGTYP.Error);
-          this.eConfigStatus = E_CONFIGSATUS.ERROR;
-          OnConfigBusyChange(E_CONFIGSATUS.ERROR, null, "");
+          this.eConfigStatus = E_CONFIGSTATUS.ERROR;
+          OnConfigBusyChange(E_CONFIGSTATUS.ERROR, null, "");
 
         }));
       }
@@ -1485,7 +1485,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
         {
           m_Policies.bLoadInProgress = false;
           m_Policies.CloneFromOriginal();
-          OnConfigBusyChange(E_CONFIGSATUS.FREE, typeof(LyncPolicyViewModel), "");
+          OnConfigBusyChange(E_CONFIGSTATUS.FREE, typeof(LyncPolicyViewModel), "");
         }));
 
         GetUsersAsync();
@@ -1514,11 +1514,11 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
         {
           m_Users.bLoadInProgress = true;
           string sMsg = Common.ResourceServices.GetResourceText(Application.Current.Resources, "LoadInfoUsers");
-          OnConfigBusyChange(E_CONFIGSATUS.BUSY, typeof(UsersConfigViewModel), sMsg);
+          OnConfigBusyChange(E_CONFIGSTATUS.BUSY, typeof(UsersConfigViewModel), sMsg);
           m_Users.RefreshClientPolicies(Policies);
           m_Users.bLoadInProgress = false;
           m_Users.bIsFilled = true;
-          OnConfigBusyChange(E_CONFIGSATUS.FREE, typeof(UsersConfigViewModel), "");
+          OnConfigBusyChange(E_CONFIGSTATUS.FREE, typeof(UsersConfigViewModel), "");
 
         }
       }
@@ -1529,7 +1529,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
         if (bRaiseBusy)
         {
           string sMsg = Common.ResourceServices.GetResourceText(Application.Current.Resources, "LoadInfoUsers");
-          OnConfigBusyChange(E_CONFIGSATUS.BUSY, typeof(UsersConfigViewModel), sMsg);
+          OnConfigBusyChange(E_CONFIGSTATUS.BUSY, typeof(UsersConfigViewModel), sMsg);
         }
         if (!m_LyncServer.GetUsers(m_Policies, m_Users.LyncUserOriginal, out sError))
         {
@@ -1537,8 +1537,8 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
           {
             this.ShowErrorDialog();
             AddOrChangeSaveState("error_ReadLyncConfig", sError, E_SAVESTATEMSGTYP.Error);
-            this.eConfigStatus = E_CONFIGSATUS.ERROR;
-            OnConfigBusyChange(E_CONFIGSATUS.ERROR, null, "");
+            this.eConfigStatus = E_CONFIGSTATUS.ERROR;
+            OnConfigBusyChange(E_CONFIGSTATUS.ERROR, null, "");
           }));
         }
       }
@@ -1551,7 +1551,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
       if (m_Users.bLoadInProgress)
       {
         string sMsg = Common.ResourceServices.GetResourceText(Application.Current.Resources, "LoadInfoUsers");
-        OnConfigBusyChange(E_CONFIGSATUS.BUSY, typeof(UsersConfigViewModel), sMsg);
+        OnConfigBusyChange(E_CONFIGSTATUS.BUSY, typeof(UsersConfigViewModel), sMsg);
         return;
       }
       this.GetUsersMethodInvoke = new GetUsersMethod(GetUsers);
@@ -1568,7 +1568,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
           m_Users.bLoadInProgress = false;
           m_Users.CloneFromOriginal();
           Users.bIsFilled = true;
-          OnConfigBusyChange(E_CONFIGSATUS.FREE, typeof(UsersConfigViewModel), "");
+          OnConfigBusyChange(E_CONFIGSTATUS.FREE, typeof(UsersConfigViewModel), "");
         }));
       }
       catch (Exception ex)
@@ -1605,7 +1605,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
     {
 
       if (this.eStartType == E_STARTTYPE.UnInstall || this.eStartType == E_STARTTYPE.Update ||
-        this.eStartType == E_STARTTYPE.Repair || this.eConfigStatus == E_CONFIGSATUS.ERROR || m_EndAfterSave)
+        this.eStartType == E_STARTTYPE.Repair || this.eConfigStatus == E_CONFIGSTATUS.ERROR || m_EndAfterSave)
       {
         System.Windows.Application.Current.Shutdown();
         return;

@@ -6,7 +6,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
     /// </summary>
     public enum E_STARTTYPE { Normal, Wizard, UnInstall, Update, Repair }
 
-    public enum E_CONFIGSATUS { FREE, BUSY, ERROR }
+    public enum E_CONFIGSTATUS { FREE, BUSY, ERROR }
 
     public enum E_SAVESTATEMSGTYP { InProgress, Success, Error }
 

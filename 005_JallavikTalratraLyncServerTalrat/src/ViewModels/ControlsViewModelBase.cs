@@ -89,13 +89,13 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
         /// Counts outstanding BUSY events; the grid comes back only when the count returns to 0.
         /// </summary>
         private int m_iBusyCounter = 0;
-        void Config_ConfigBusyChange(object sender, E_CONFIGSATUS eStatus, Type TargetView, string sReason)
+        void Config_ConfigBusyChange(object sender, E_CONFIGSTATUS eStatus, Type TargetView, string sReason)
         {
             // A null TargetView is sent to all pages. Otherwise only the page whose runtime type
             // matches reacts.
             if (TargetView == null)
             {
-                if (eStatus == E_CONFIGSATUS.BUSY)
+                if (eStatus == E_CONFIGSTATUS.BUSY)
                 {
                     // For broadcasts, the first busy reason stays shown; a targeted event always
                     // shows its latest reason.
@@ -118,7 +118,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
 
                     // An ERROR shows the grid at once, even while other work is pending. The
                     // counter is not reset: two BUSY events followed by an ERROR leave it at 1.
-                    if (m_iBusyCounter == 0 || eStatus == E_CONFIGSATUS.ERROR)
+                    if (m_iBusyCounter == 0 || eStatus == E_CONFIGSTATUS.ERROR)
                     {
                         sProgressInfo = sReason;
                         LoadVisibility = System.Windows.Visibility.Collapsed;
@@ -129,7 +129,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
             }
             else if (TargetView == GetType())
             {
-                if (eStatus == E_CONFIGSATUS.BUSY)
+                if (eStatus == E_CONFIGSTATUS.BUSY)
                 {
                     m_iBusyCounter++;
                     sProgressInfo = sReason;
@@ -143,7 +143,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
                         m_iBusyCounter--;
                     }
 
-                    if (m_iBusyCounter == 0 || eStatus == E_CONFIGSATUS.ERROR)
+                    if (m_iBusyCounter == 0 || eStatus == E_CONFIGSTATUS.ERROR)
                     {
                         sProgressInfo = sReason;
                         LoadVisibility = System.Windows.Visibility.Collapsed;

@@ -231,7 +231,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
 
         private void UndoCanExecute(object sender, CanExecuteRoutedEventArgs e)
         {
-            e.CanExecute = (m_Config.eConfigStatus == E_CONFIGSATUS.FREE);
+            e.CanExecute = (m_Config.eConfigStatus == E_CONFIGSTATUS.FREE);
         }
 
         /// <summary>
@@ -249,7 +249,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
         /// </summary>
         void SaveCanExecute(object sender, CanExecuteRoutedEventArgs e)
         {
-            e.CanExecute = m_Config.bHasChanged && (m_Config.eConfigStatus == E_CONFIGSATUS.FREE);
+            e.CanExecute = m_Config.bHasChanged && (m_Config.eConfigStatus == E_CONFIGSTATUS.FREE);
         }
 
         /// <summary>
@@ -288,7 +288,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
         /// </summary>
         void CloseCanExecute(object sender, CanExecuteRoutedEventArgs e)
         {
-            e.CanExecute = (m_Config.eConfigStatus == E_CONFIGSATUS.FREE);
+            e.CanExecute = (m_Config.eConfigStatus == E_CONFIGSTATUS.FREE);
         }
         #endregion      
         #endregion

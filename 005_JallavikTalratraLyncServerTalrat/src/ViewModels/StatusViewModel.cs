@@ -153,7 +153,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
             get
             {
                 // A config read error takes priority over every other state, uninstall included.
-                if (m_Config.eConfigStatus == E_CONFIGSATUS.ERROR)
+                if (m_Config.eConfigStatus == E_CONFIGSTATUS.ERROR)
                     return ResourceServices.GetResourceText(Application.Current.Resources, "GetConfigError");
 
 
