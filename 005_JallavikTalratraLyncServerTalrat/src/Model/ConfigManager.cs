@@ -1782,23 +1782,23 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
       return sMsg;
     }
 
-    public void AddOrChangeSaveState(String sActiomName, string sMessage, E_SAVESTATEMSGTYP eMessageType, bool? bIntern = null)
+    public void AddOrChangeSaveState(String sActionName, string sMessage, E_SAVESTATEMSGTYP eMessageType, bool? bIntern = null)
     {
-      m_Log.Trace("ActionName=" + sActiomName + " Message=" + sMessage + " MessageType=" + eMessageType.ToString() + " Intern=" + bIntern);
+      m_Log.Trace("ActionName=" + sActionName + " Message=" + sMessage + " MessageType=" + eMessageType.ToString() + " Intern=" + bIntern);
       // "Intern" or "Extern" is appended before the resource lookup. For example,
       // "status_StopService" becomes "status_StopServiceIntern", so each service gets its own
       // status row.
       if (bIntern == true)
       {
-        sActiomName += "Intern";
+        sActionName += "Intern";
       }
       else
         if (bIntern == false)
         {
-          sActiomName += "Extern";
+          sActionName += "Extern";
         }
 
-      string sTransActiomName = Common.ResourceServices.GetResourceText(Application.Current.Resources, sActiomName);
+      string sTransActionName = Common.ResourceServices.GetResourceText(Application.Current.Resources, sActionName);
 
       // SaveStateInfo is bound to the UI and is changed from the background save thread. Every
       // change is therefore marshalled to the dispatcher.
@@ -1806,9 +1806,9 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
       {
 
         // When there is no resource text for the key, the raw key is shown as the row name.
-        if (sTransActiomName != null)
+        if (sTransActionName != null)
         {
-          sActiomName = sTransActiomName;
+          sActionName = sTransActionName;
         }
         if (eMessageType == E_SAVESTATEMSGTYP.Success && sMessage == string.Empty)
         {
@@ -1828,7 +1828,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
         // one step therefore update one row instead of adding three.
         for (int i = 0; i < this.SaveStateInfo.Count; i++)
         {
-          if (this.SaveStateInfo[i].sActiomName == sActiomName)
+          if (this.SaveStateInfo[i].sActionName == sActionName)
           {
             bFound = true;
             SaveStateInfo[i].sMessage = sMessage;
@@ -1838,7 +1838,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
         }
         if (!bFound)
         {
-          this.SaveStateInfo.Add(new SaveState(sActiomName, sMessage, eMessageType));
+          this.SaveStateInfo.Add(new SaveState(sActionName, sMessage, eMessageType));
         }
 
       }));

@@ -7,13 +7,13 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
     /// </summary>
     public class SaveState : ModelBase
     {
-        private string m_sActiomName;
+        private string m_sActionName;
         private string m_sMessage;
         private E_SAVESTATEMSGTYP m_eMessageType;
 
-        public SaveState(string sActiomName, string sMessage, E_SAVESTATEMSGTYP eMessageType)
+        public SaveState(string sActionName, string sMessage, E_SAVESTATEMSGTYP eMessageType)
         {
-            m_sActiomName = sActiomName;
+            m_sActionName = sActionName;
             m_sMessage = sMessage;
             m_eMessageType = eMessageType;
             // Milliseconds, on the same scale as App.lStartTime.
@@ -22,10 +22,10 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
 
         public long lAddTime { get; private set; }
 
-        public string sActiomName
+        public string sActionName
         {
-            get { return m_sActiomName; }
-            set { m_sActiomName = value; RaisePropertyChanged(() => sActiomName); }
+            get { return m_sActionName; }
+            set { m_sActionName = value; RaisePropertyChanged(() => sActionName); }
         }
 
         public string sMessage
