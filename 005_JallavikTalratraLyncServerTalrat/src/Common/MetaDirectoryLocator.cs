@@ -34,7 +34,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
         private const int m_iServerPort = 7300;
         private List<metasrv> m_MetasrvList = new List<metasrv>();
         /// <summary>
-        /// Ends a search after iTimeOutCheckStartIntervall (30 s) at the latest. EndRecive disposes
+        /// Ends a search after iTimeOutCheckStartIntervall (30 s) at the latest. EndReceive disposes
         /// the timer, so the 10 s period normally never applies.
         /// </summary>
         private Timer m_TimeOutCheckTimer;
@@ -46,11 +46,11 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
         /// </summary>
         public void TimeOutCheckTimerAction(object stateInfo)
         {
-            EndRecive();
+            EndReceive();
         }
 
         /// <summary>
-        /// Per-socket record, kept so that EndRecive can close every client of the current search.
+        /// Per-socket record, kept so that EndReceive can close every client of the current search.
         /// </summary>
         struct UdpClientInfos
         {
@@ -69,7 +69,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
         /// <summary>
         /// Number of sockets still waiting for replies. Setting it to 0 through this property ends
         /// the search, so GetMetaserv resets the field directly and opening a search does not call
-        /// EndRecive.
+        /// EndReceive.
         /// </summary>
         public int iListenerCount
         {
@@ -82,7 +82,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
                 m_iListenerCount = value;
                 if(m_iListenerCount == 0)
                 {
-                    EndRecive();
+                    EndReceive();
                 }
             }
         }
@@ -112,7 +112,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
         /// <summary>
         /// Starts a search. It opens one broadcast socket per masked IPv4 address on every adapter
         /// that is up, plus one multicast socket for the first IPv6 address found. Replies collect
-        /// in MetasrvList, and ListnerEnd signals the end.
+        /// in MetasrvList, and ListenerEnd signals the end.
         /// </summary>
         public void GetMetaserv(IPAddress[] ipAddresses)
         {
@@ -203,16 +203,16 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
         }
 
         /// <summary>
-        /// Ends the search. It notifies ListnerEnd, closes all sockets so that pending receives
+        /// Ends the search. It notifies ListenerEnd, closes all sockets so that pending receives
         /// complete with ObjectDisposedException, and stops the timer. It is called by the timer,
-        /// by the listener count reaching 0, or directly, so ListnerEnd can fire more than once per
+        /// by the listener count reaching 0, or directly, so ListenerEnd can fire more than once per
         /// search.
         /// </summary>
-        public void EndRecive()
+        public void EndReceive()
         {
-            OnListnerEnd();
+            OnListenerEnd();
             
-            m_Log.Trace("EndRecive");
+            m_Log.Trace("EndReceive");
             lock (m_SyncRoot)
             {
                 for (int i = 0; i < m_UdpClients.Count; i++)
@@ -283,7 +283,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
                 {
                     if (Interlocked.Decrement(ref m_iListenerCount) == 0)
                     {
-                        EndRecive();
+                        EndReceive();
                     }
                     client.Close();                    
                 }
@@ -329,13 +329,13 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
         }
 
         /// <summary>
-        /// Angehängte EventHandler bei Listnerende informieren
+        /// Angehängte EventHandler bei Listenerende informieren
         /// </summary>
-        private void OnListnerEnd()
+        private void OnListenerEnd()
         {
-            if (ListnerEnd != null)
+            if (ListenerEnd != null)
             {
-                ListnerEnd();
+                ListenerEnd();
             }
         }
 
@@ -371,11 +371,11 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
                 RaisePropertyChanged(() => MetasrvList);
             }
         }
-        public delegate void ListnerEndHandler();
+        public delegate void ListenerEndHandler();
         /// <summary>
         /// Suche beendet
         /// </summary>
-        public event ListnerEndHandler ListnerEnd;
+        public event ListenerEndHandler ListenerEnd;
 
         /// <summary>
         /// String to XML object deserializing

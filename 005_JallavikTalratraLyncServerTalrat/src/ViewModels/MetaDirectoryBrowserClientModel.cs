@@ -80,7 +80,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
             // The handlers are attached to a shared singleton and are detached in EndDialog, when
             // the dialog closes.
             m_MetaDirectoryLocator.PropertyChanged += new PropertyChangedEventHandler(_MetaDirectory_PropertyChanged);
-            m_MetaDirectoryLocator.ListnerEnd += new MetaDirectoryLocator.ListnerEndHandler(_MetaDirectory_ListnerEnd);
+            m_MetaDirectoryLocator.ListenerEnd += new MetaDirectoryLocator.ListenerEndHandler(_MetaDirectory_ListenerEnd);
 
             m_MetaServerCollection = new ObservableCollection<metasrv>();
             this.sTitle = sTitle;
@@ -141,9 +141,9 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
         /// <summary>
         /// The listening receive function is end
         /// </summary>
-        private void _MetaDirectory_ListnerEnd()
+        private void _MetaDirectory_ListenerEnd()
         {
-            m_Log.Trace("_MetaDirectory_ListnerEnd ENTER");
+            m_Log.Trace("_MetaDirectory_ListenerEnd ENTER");
             // The listener end event can arrive off the UI thread, so the visibility change is
             // sent through the dispatcher before bindings see it.
             Application.Current.Dispatcher.Invoke(
@@ -225,9 +225,9 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
         public override void EndDialog(bool bIsCancel)
         {
             // Receiving stops on both OK and Cancel, because bIsCancel is not checked.
-            m_MetaDirectoryLocator.EndRecive();
+            m_MetaDirectoryLocator.EndReceive();
             m_MetaDirectoryLocator.PropertyChanged -= _MetaDirectory_PropertyChanged;
-            m_MetaDirectoryLocator.ListnerEnd -= _MetaDirectory_ListnerEnd;
+            m_MetaDirectoryLocator.ListenerEnd -= _MetaDirectory_ListenerEnd;
         }
 
         /// <summary>
