@@ -182,7 +182,6 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
         /// <returns></returns>
         private int GetNewFolderIndex(int iIndex, string sNewFolder)
         {
-            int iNewIndex = iIndex;
             string sNewFolderTemp = sNewFolder;
             // Index 0 means the plain name; from 1 on, " (n)" is appended, e.g. "New Folder (2)".
             if (iIndex > 0)
@@ -197,13 +196,12 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
                 FolderModel fItem = fsItem as FolderModel;
                 if (fItem != null && fItem.sFolderName == sNewFolderTemp)
                 {
-                    int iNewIndexT = iIndex + 1;
                     // Tries the next index until a free name is found, so with "New Folder" and
                     // "New Folder (1)" present the result is 2.
-                    return GetNewFolderIndex(iNewIndexT, sNewFolder);
+                    return GetNewFolderIndex(iIndex + 1, sNewFolder);
                 }
             }
-            return iNewIndex;
+            return iIndex;
         }
 
         /// <summary>
@@ -427,14 +425,12 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
                             bool bIsSelected = sFolderPathToLoad == sNewSubPath;
                             if (bIsInSearch || bIsSelected)
                             {
-                                bool bIsSelectedT = bIsSelected;
-                                bool bIsExpandedT = bIsInSearch;
                                 // Reuses a child already loaded so a repeated expand does not add
                                 // duplicates.
                                 FolderModel fModel = GetSubFolder(sDirName);
                                 if (fModel == null)
                                 {
-                                    fModel = new FolderModel(sDirName, sNameAndPath, bIsSelectedT, bIsExpandedT, FolderBrowserVM, ref _Folders, false, -1, false, _bLoadFiles);
+                                    fModel = new FolderModel(sDirName, sNameAndPath, bIsSelected, bIsInSearch, FolderBrowserVM, ref _Folders, false, -1, false, _bLoadFiles);
                                     Folders.Add(fModel);
                                 }
                                 if (sFolderPathToLoad.Contains(sNewSubPath2Sep))
@@ -444,7 +440,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
                                 }
                                 // The target folder also loads its own children; it stays expanded
                                 // only when files are shown.
-                                if (bIsSelectedT)
+                                if (bIsSelected)
                                 {
                                     m_Log.Trace("SubLoad for Selected " + sNewSubPath);
                                     fModel.LoadFolders();

@@ -121,7 +121,6 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
             new Action(() =>
             {
                 System.Drawing.Bitmap img = Jallavik.Shared.Pcoem.OEMGetWizardTopBitmap();
-                Image HeaderImageTemp = new Image();
                 BitmapImage bmpi = new BitmapImage();
                 bmpi.BeginInit();
                 System.IO.MemoryStream m = new System.IO.MemoryStream();

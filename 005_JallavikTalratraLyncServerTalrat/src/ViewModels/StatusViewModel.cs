@@ -94,7 +94,6 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
             // The header bitmap goes through a BMP memory stream because WPF cannot bind a
             // System.Drawing.Bitmap directly; the stream must be rewound before EndInit reads it.
             System.Drawing.Bitmap img = Jallavik.Shared.Pcoem.OEMGetWizardTopBitmap();
-            Image HeaderImageTemp = new Image();
             BitmapImage bmpi = new BitmapImage();
             bmpi.BeginInit();
             System.IO.MemoryStream m = new System.IO.MemoryStream();

@@ -185,7 +185,6 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
         private void SetHeaderImage()
         {
             Bitmap img = Jallavik.Shared.Pcoem.OEMGetWizardTopBitmap();
-            System.Windows.Controls.Image HeaderImageTemp = new System.Windows.Controls.Image();
             BitmapImage bmpi = new BitmapImage();
             bmpi.BeginInit();
             System.IO.MemoryStream m = new System.IO.MemoryStream();

@@ -115,7 +115,6 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
         {
             // Converts the bitmap into a WPF image through a BMP in memory.
             System.Drawing.Bitmap HeaderBitmap = Jallavik.Shared.Pcoem.OEMGetWizardTopBitmap();
-            Image oImage = new Image();
             System.Windows.Media.Imaging.BitmapImage bImgSrc = new System.Windows.Media.Imaging.BitmapImage();
             bImgSrc.BeginInit();
 

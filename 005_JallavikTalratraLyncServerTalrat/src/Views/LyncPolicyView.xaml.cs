@@ -35,7 +35,6 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Views
                 return;
             }
 
-            var selectedItem = PolicyGrid.SelectedItem;
             var viewmodel = (LyncPolicyViewModel)this.DataContext;
             if (viewmodel != null)
             {

@@ -42,7 +42,6 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Views
                 return;
             }
 
-            var selectedItem = UserGrid.SelectedItem;
             var viewmodel = (UsersConfigViewModel)this.DataContext;
             if (viewmodel != null)
             {
