@@ -107,7 +107,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
                     {
                         if (t.GetType() == typeof(NLog4XML.File))
                         {
-                            NLog4XML.File f = (object)t as NLog4XML.File;
+                            NLog4XML.File f = t as NLog4XML.File;
                             int iVal = int.MaxValue;
                             // TryParse sets iVal to 0 on failure, so a missing or non-numeric
                             // maxArchiveFiles counts as a change in both modes.
@@ -203,7 +203,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
                         {
                             if (t.GetType() == typeof(NLog4XML.File))
                             {
-                                NLog4XML.File f = (object)t as NLog4XML.File;
+                                NLog4XML.File f = t as NLog4XML.File;
                                 if (ConfigStore.bDontDeleteOldLogFiles)
                                 {
                                     f.maxArchiveFiles = int.MaxValue.ToString();

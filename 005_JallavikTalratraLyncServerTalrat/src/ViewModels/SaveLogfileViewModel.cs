@@ -515,7 +515,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
 
                 foreach (FileInfo f1 in lLogFiles)
                 {
-                    lFileSizeSum += (double)f1.Length;
+                    lFileSizeSum += f1.Length;
                 }
                 m_Log.Debug("lFileSizeSum:" + lFileSizeSum.ToString());
                 _iEntriesToZip = lLogFiles.Count;
