@@ -30,7 +30,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin
         {
             // Ticks are 100 ns units, so dividing by 10000 gives milliseconds. For example, 20000
             // ticks gives 2 ms.
-            lStartTime = DateTime.Now.Ticks / 10000;
+            lStartTime = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
             String startarg = "";
 
             if (e.Args.Length > 0)
@@ -70,7 +70,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin
             // ConfigManager.
             ConfigManager.Instance.eStartType = eStartMode;
 
-            long lInit_time = DateTime.Now.Ticks / 10000;
+            long lInit_time = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
             m_Log.Trace("Start TimeLeft " + (lInit_time - lStartTime).ToString());
 
 
