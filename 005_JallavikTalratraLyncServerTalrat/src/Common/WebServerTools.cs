@@ -128,10 +128,10 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
 
         /// <summary>
         /// Reads Web.config under sPath and reports whether the search settings are missing, differ
-        /// from CurrectConfig and the given share and web service id, or already match. Any load or
+        /// from CurrentConfig and the given share and web service id, or already match. Any load or
         /// read failure returns ERROR with sError filled in.
         /// </summary>
-        public static E_WEBCONFIGSTATUS IsInstalledOrHasChanged(string sPath, ConfigurationStore CurrectConfig, string sPublicKeyToken, string sShareName, string sWebserviceId, out string sOldPSCVersion, out string sError)
+        public static E_WEBCONFIGSTATUS IsInstalledOrHasChanged(string sPath, ConfigurationStore CurrentConfig, string sPublicKeyToken, string sShareName, string sWebserviceId, out string sOldPSCVersion, out string sError)
         {
             bool bHasinstalled = false;
             bool bHasChanged = false;
@@ -167,14 +167,14 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
                 if (sMetaHost != null) bHasinstalled = true;
 
                 //pruefe ob Metahost umkonfiguriert werden muss
-                if (sMetaHost != CurrectConfig.sDataSourceHostName) bHasChanged = true;
+                if (sMetaHost != CurrentConfig.sDataSourceHostName) bHasChanged = true;
 
                 //pruefe ob MetaHostPort konfiguriert ist
                 string sMetaHostPort = GetConfigValue(xmlDocument, "MetaHostPort");
                 if (sMetaHostPort == null) bHasinstalled = false;
 
                 //pruefe ob MetaHostPort umkonfiguriert werden muss
-                if (sMetaHostPort != CurrectConfig.sDataSourcePort) bHasChanged = true;
+                if (sMetaHostPort != CurrentConfig.sDataSourcePort) bHasChanged = true;
 
                 //pruefe ob UseDataSourceLdaps konfiguriert ist
                 if (GetConfigValue(xmlDocument, "UseDataSourceLdaps") != null)
@@ -183,33 +183,33 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
                     bool.TryParse(GetConfigValue(xmlDocument, "UseDataSourceLdaps"), out bLDAPS);
 
                     //pruefe ob UseDataSourceLdaps umkonfiguriert werden muss
-                    if (CurrectConfig.bUseDataSourceLdaps != bLDAPS) bHasChanged = true;
+                    if (CurrentConfig.bUseDataSourceLdaps != bLDAPS) bHasChanged = true;
                 }
 
                 //pruefe ob PSCVersion konfiguriert ist
-                string sPSCVErsion = GetConfigValue(xmlDocument, "PSCVersion");
+                string sPSCVersion = GetConfigValue(xmlDocument, "PSCVersion");
                 // sOldPSCVersion stays null when PSCVersion is absent. When it is present, it
                 // holds the stored version if that differs, otherwise the current product version.
-                if (sPSCVErsion != null)
+                if (sPSCVersion != null)
                 {
-                    bool bHasPSCVErsion = false;
-                    bool.TryParse(GetConfigValue(xmlDocument, "PSCVersion"), out bHasPSCVErsion);
+                    bool bHasPSCVersion = false;
+                    bool.TryParse(GetConfigValue(xmlDocument, "PSCVersion"), out bHasPSCVersion);
 
-                    //pruefe ob PSCVErsion umkonfiguriert werden muss
-                    if (CurrectConfig.sProductVersion != sPSCVErsion)
+                    //pruefe ob PSCVersion umkonfiguriert werden muss
+                    if (CurrentConfig.sProductVersion != sPSCVersion)
                     {
                         bHasChanged = true;
-                        sOldPSCVersion = sPSCVErsion;
+                        sOldPSCVersion = sPSCVersion;
                     }
                     else
-                        sOldPSCVersion = CurrectConfig.sProductVersion;
+                        sOldPSCVersion = CurrentConfig.sProductVersion;
                 }
 
                 //pruefe Kennwort
                 string sPassword = GetConfigValue(xmlDocument, "DataSourcePass");
                 // The stored password is compared in its encrypted form against
                 // sDataSourcePassCrypt, not in clear text.
-                if (CurrectConfig.sDataSourcePassCrypt != sPassword) bHasChanged = true;
+                if (CurrentConfig.sDataSourcePassCrypt != sPassword) bHasChanged = true;
 
                 //pruefe ShareName
                 if (GetConfigValue(xmlDocument, "Share") != sShareName) bHasChanged = true;
@@ -238,11 +238,11 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
 
         /// <summary>
         /// Brings the appSettings keys, the behavior extension and the service behavior element in
-        /// line with CurrectConfig. The file is only written when something differs. Returns false
+        /// line with CurrentConfig. The file is only written when something differs. Returns false
         /// with sError set on a missing path, a failed backup, a failed load or a failed save. A
         /// failure while editing returns false with sError left empty.
         /// </summary>
-        public static bool ChangeORAddConfig(string sWebConfigDir, ConfigurationStore CurrectConfig, string sPublicKeyToken, string sShareName, string sWebserviceId, out string sError)
+        public static bool ChangeORAddConfig(string sWebConfigDir, ConfigurationStore CurrentConfig, string sPublicKeyToken, string sShareName, string sWebserviceId, out string sError)
         {
             bool bSave = false;
             m_Log.Trace("sPublicKeyToken: " + sPublicKeyToken);
@@ -303,20 +303,20 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
                     string sOldValue;
 
                     //Wert MetaHost pruefen und ggfls aktualisieren
-                    if (ChangeConfigValue(xmlDocument, xmlAppSettings, "MetaHost", CurrectConfig.sDataSourceHostName, out sOldValue)) bSave = true;
+                    if (ChangeConfigValue(xmlDocument, xmlAppSettings, "MetaHost", CurrentConfig.sDataSourceHostName, out sOldValue)) bSave = true;
 
 
                     //Wert MetaHostPort pruefen und ggfls aktualisieren
-                    if (ChangeConfigValue(xmlDocument, xmlAppSettings, "MetaHostPort", CurrectConfig.sDataSourcePort, out sOldValue))  bSave = true;
+                    if (ChangeConfigValue(xmlDocument, xmlAppSettings, "MetaHostPort", CurrentConfig.sDataSourcePort, out sOldValue))  bSave = true;
 
                     //Wert PSCVersion pruefen und ggfls aktualisieren
-                    if (ChangeConfigValue(xmlDocument, xmlAppSettings, "PSCVersion", CurrectConfig.sProductVersion, out sOldValue)) bSave = true;
+                    if (ChangeConfigValue(xmlDocument, xmlAppSettings, "PSCVersion", CurrentConfig.sProductVersion, out sOldValue)) bSave = true;
 
                     //Wert UseDataSourceLdaps pruefen und ggfls aktualisieren
-                    if (ChangeConfigValue(xmlDocument, xmlAppSettings, "UseDataSourceLdaps", CurrectConfig.bUseDataSourceLdaps.ToString(), out sOldValue)) bSave = true;
+                    if (ChangeConfigValue(xmlDocument, xmlAppSettings, "UseDataSourceLdaps", CurrentConfig.bUseDataSourceLdaps.ToString(), out sOldValue)) bSave = true;
 
                     //Wert Password pruefen und ggfls aktualisieren
-                    if (ChangeConfigValue(xmlDocument, xmlAppSettings, "DataSourcePass", CurrectConfig.sDataSourcePassCrypt, out sOldValue)) bSave = true;
+                    if (ChangeConfigValue(xmlDocument, xmlAppSettings, "DataSourcePass", CurrentConfig.sDataSourcePassCrypt, out sOldValue)) bSave = true;
 
                     //Wert Share pruefen und ggfls aktualisieren
                     if (ChangeConfigValue(xmlDocument, xmlAppSettings, "Share", sShareName, out sOldValue)) bSave = true;
@@ -910,12 +910,12 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
 
             sAppPoolStatus = sAppPool.Stop();
 
-            int iWaiForStopped = 0;
+            int iWaitForStopped = 0;
 
             //Wait until service stopped or error
-            while (sAppPoolStatus == ObjectState.Stopping && iWaiForStopped < m_iIISApplicationPoolTimeOutSec)
+            while (sAppPoolStatus == ObjectState.Stopping && iWaitForStopped < m_iIISApplicationPoolTimeOutSec)
             {
-                iWaiForStopped += 3;
+                iWaitForStopped += 3;
                 Thread.Sleep(3000);
                 sAppPoolStatus = sAppPool.State;
             }

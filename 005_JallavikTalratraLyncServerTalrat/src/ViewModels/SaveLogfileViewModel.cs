@@ -399,7 +399,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
         }
 
         private double lFileSizeSum ;
-        private double lCurrectBytes2 ;
+        private double lCurrentBytes ;
         private long   lBytesTransf;
         
         /// <summary>
@@ -421,7 +421,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
                 }
 
                 lFileSizeSum     = 0.0;
-                lCurrectBytes2   = 0.0;
+                lCurrentBytes   = 0.0;
 
                 #region Files
                 
@@ -596,32 +596,32 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
                 // BytesTransferred is the running count for the current entry only, so just the
                 // increase since the last event is added to the archive-wide total; lBytesTransf
                 // is reset to 0 after each entry is written.
-                lCurrectBytes2 += e.BytesTransferred - lBytesTransf;
+                lCurrentBytes += e.BytesTransferred - lBytesTransf;
                 lBytesTransf = e.BytesTransferred;
                 // The unit is chosen from the total size, and the current count uses the same
                 // divisor so both numbers in the text share one unit; the current count therefore
                 // reads 0 kB until 1024 bytes are read.
                 long lFileSizeSumKB   = (long)lFileSizeSum / 1024 / 1024;
-                long lCurrectBytes2KB = 0;
+                long lCurrentBytesKB = 0;
                 string sSizeUnit = "MB";
                 if (lFileSizeSumKB <= 0)
                 {
                     lFileSizeSumKB    = (long)lFileSizeSum / 1024;
-                    lCurrectBytes2KB = (long)lCurrectBytes2/ 1024;
+                    lCurrentBytesKB = (long)lCurrentBytes/ 1024;
                     sSizeUnit         = "kB";
                 }
                 else
                 {
-                    lCurrectBytes2KB = (long)lCurrectBytes2 / 1024/ 1024;
+                    lCurrentBytesKB = (long)lCurrentBytes / 1024/ 1024;
                 }
                 sArchivFileStatusInfoName  = String.Format(_sArchivFileStatusInfoNameText, e.CurrentEntry.FileName);
                 // _iFilesCompleted counts entries already written, so one is added to show the
                 // entry being compressed, as "3 of 7".
                 sActualArchivFileInfo      = String.Format(_sArchivFileStatusInfoText, _iFilesCompleted + 1, _iEntriesToZip);
-                sActualArchivFileInfoSize  = String.Format(_sArchivFileStatusInfoSizeText, lCurrectBytes2KB, lFileSizeSumKB, sSizeUnit);
+                sActualArchivFileInfoSize  = String.Format(_sArchivFileStatusInfoSizeText, lCurrentBytesKB, lFileSizeSumKB, sSizeUnit);
                 // Scaled by 1000 rather than 100, so the bound progress bar has to use a maximum
                 // of 1000; e.g. 2.5 MB read of 10 MB gives 250.
-                double dCurrent            = (lCurrectBytes2 / lFileSizeSum) * 1000.0;
+                double dCurrent            = (lCurrentBytes / lFileSizeSum) * 1000.0;
                 this.CurrentProgress       = (int) dCurrent;
             }
         }
