@@ -231,7 +231,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
         /// <summary>
         /// Always hidden in this base class; the value is fixed and raises no change notification.
         /// </summary>
-        public Visibility VisibilityCreateFoldeButton
+        public Visibility VisibilityCreateFolderButton
         {
             get
             {

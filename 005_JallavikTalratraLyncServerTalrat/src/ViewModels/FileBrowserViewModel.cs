@@ -187,7 +187,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
             }
         }
 
-        public Visibility VisibilityCreateFoldeButton
+        public Visibility VisibilityCreateFolderButton
         {
             get
             {

@@ -61,7 +61,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
             e.CanExecute = true;
         }
 
-        public Visibility VisibilityCreateFoldeButton
+        public Visibility VisibilityCreateFolderButton
         {
             get
             {

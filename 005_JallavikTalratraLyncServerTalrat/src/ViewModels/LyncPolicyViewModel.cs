@@ -129,7 +129,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
         {
             this.RaisePropertyChanged(() => this.Policies);
             this.RaisePropertyChanged(() => this.DefaultLyncPolicy);
-            this.RaisePropertyChanged(() => this.bIsSerachDefaultActiv);
+            this.RaisePropertyChanged(() => this.bIsSearchDefaultActive);
             this.RaisePropertyChanged(() => this.EmptyRecordMessageVisibility);
         }
 
@@ -169,7 +169,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
             }
         }
 
-        public bool bIsSerachDefaultActiv
+        public bool bIsSearchDefaultActive
         {
             get
             {
@@ -188,7 +188,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
                 // RefreshDefaultClientPolicies throws, the cursor is not reset.
                 Mouse.OverrideCursor = Cursors.Wait;
                 this.Config.Users.RefreshDefaultClientPolicies(this.Config.Policies.DefaultLyncPolicy);
-                this.RaisePropertyChanged(() => this.bIsSerachDefaultActiv);
+                this.RaisePropertyChanged(() => this.bIsSearchDefaultActive);
                 Mouse.OverrideCursor = null;
             }
         }

@@ -79,9 +79,9 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
             // Every change on ConfigManager refreshes all derived status properties, because any
             // of them may depend on bSaveComplete or the status flags.
             RaisePropertyChanged(() => SaveStateInfo);
-            RaisePropertyChanged(() => ProgressBarVisiblity);
+            RaisePropertyChanged(() => ProgressBarVisibility);
             RaisePropertyChanged(() => this.sSaveInfoText);
-            RaisePropertyChanged(() => this.ProgressBarVisiblity);
+            RaisePropertyChanged(() => this.ProgressBarVisibility);
 
             RaisePropertyChanged(() => this.bShowProgressBarRow);
         }
@@ -133,7 +133,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
         /// <summary>
         /// Help button visability only shown in normal mode and in wizard mode
         /// </summary>
-        public Visibility HelpBtnVisiblility
+        public Visibility HelpBtnVisibility
         {
             get 
             {
@@ -195,7 +195,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
         }
 
         /// Visability of the progress bar
-        public Visibility ProgressBarVisiblity
+        public Visibility ProgressBarVisibility
         {
             get
             {
