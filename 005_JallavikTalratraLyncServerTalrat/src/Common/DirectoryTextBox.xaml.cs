@@ -15,7 +15,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
     public partial class DirectoryTextBox : UserControl
     {
         string _sNewFolder;
-        string _sOrginalFolderName = null;
+        string _sOriginalFolderName = null;
         bool _bTextHasChanged = false;
         bool _bEnterIsPressed = false;
         /// <summary>   
@@ -56,7 +56,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
 
             if (TB.Text.Trim() == String.Empty)
             {
-                TB.Text = _sOrginalFolderName;
+                TB.Text = _sOriginalFolderName;
             }
 
             if (DataContext.GetType() == typeof(FolderModel))
@@ -133,7 +133,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
             if (DataContext != null && DataContext.GetType() == typeof(FolderModel) && ((FolderModel)DataContext).bIsFresh && ((FolderModel)DataContext).bIsSelected && !_bTextHasChanged)
             {
                 _bTextHasChanged = true;
-                _sOrginalFolderName = TB.Text;
+                _sOriginalFolderName = TB.Text;
                 TB.SelectAll();
                 TB.Focus();
                 if (((FolderModel)DataContext).FolderBrowserVM.GetType() == typeof(ViewModels.FolderBrowserViewModel))

@@ -19,7 +19,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
         /// </summary>
         static NLog.Logger m_Log = NLog.LogManager.GetCurrentClassLogger();
 
-        private string _sOrginalFileName;
+        private string _sOriginalFileName;
         public FileTextBox()
         {
             InitializeComponent();
@@ -45,7 +45,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
 
             if (TB.Text.Trim() == String.Empty)
             {
-                TB.Text = _sOrginalFileName;
+                TB.Text = _sOriginalFileName;
             }
 
             if (DataContext.GetType() == typeof(FileModel))
@@ -87,7 +87,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
             if (DataContext != null && DataContext.GetType() == typeof(FileModel) && ((FileModel)DataContext).bIsFresh && ((FileModel)DataContext).bIsSelected && !_bTextHasChanged)
             {
                 _bTextHasChanged = true;
-                _sOrginalFileName = TB.Text;
+                _sOriginalFileName = TB.Text;
                 TB.SelectAll();
                 TB.Focus();
                 ((FileModel)DataContext).FolderBrowserVM.bCanApply = true;

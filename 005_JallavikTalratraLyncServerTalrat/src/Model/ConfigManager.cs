@@ -515,7 +515,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
     }
     private bool CF_LyncServerGetUsers(object obj, out string sError)
     {
-      bool bGetUsersSucccessfully = m_LyncServer.GetUsers(Policies, Users.LyncUserOriginal, out sError);
+      bool bGetUsersSuccessfully = m_LyncServer.GetUsers(Policies, Users.LyncUserOriginal, out sError);
       // Copying the loaded users into the bound collection is done on the UI thread because the
       // view observes that collection.
       Application.Current.Dispatcher.Invoke(new Action(() =>
@@ -525,7 +525,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
       // The users are marked as filled even when GetUsers fails, so Save does not load them a
       // second time in the same run.
       m_Users.bIsFilled = true;
-      return bGetUsersSucccessfully;
+      return bGetUsersSuccessfully;
     }
     private bool CF_LyncServerGetClientPolicy(object obj, out string sError)
     {
@@ -652,12 +652,12 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
         {
           if (bInternWebService)
           {
-            n_bInternalLogConfigHasChanges = true;
+            m_bInternalLogConfigHasChanges = true;
 
           }
           else
           {
-            n_bExternalLogConfigHasChanges = true;
+            m_bExternalLogConfigHasChanges = true;
 
           }
         }
@@ -665,11 +665,11 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
         {
           if (bInternWebService)
           {
-            n_bInternalLogConfigHasChanges = false;
+            m_bInternalLogConfigHasChanges = false;
           }
           else
           {
-            n_bExternalLogConfigHasChanges = false;
+            m_bExternalLogConfigHasChanges = false;
           }
         }
       }
@@ -698,8 +698,8 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
     /// These flags are set by CF_CheckLogConfig and read by Save immediately afterwards to decide
     /// whether ChangeLogConfig must run for that service.
     /// </summary>
-    private bool n_bInternalLogConfigHasChanges = false;
-    private bool n_bExternalLogConfigHasChanges = false;
+    private bool m_bInternalLogConfigHasChanges = false;
+    private bool m_bExternalLogConfigHasChanges = false;
     private bool bLogDirMissing = false;
 
     private bool CF_ChangeLogConfig(object obj, out string sError)
@@ -737,10 +737,10 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
                 foreach (var sSourceFileMask in LogFileNames)
                 {
                   string sFileName = Path.GetFileName(sSourceFileMask);
-                  string sOriginalLofFileName = Path.Combine(m_ToolConfigOriginal.sLogDirectory, sFileName);
+                  string sOriginalLogFileName = Path.Combine(m_ToolConfigOriginal.sLogDirectory, sFileName);
                   string sLogFileName = Path.Combine(ConfigStore.sLogDirectory, sFileName);
-                  File.Copy(sOriginalLofFileName, sLogFileName, true);
-                  m_Log.Debug("copy Logfile from  " + sOriginalLofFileName + " to " + sLogFileName);
+                  File.Copy(sOriginalLogFileName, sLogFileName, true);
+                  m_Log.Debug("copy Logfile from  " + sOriginalLogFileName + " to " + sLogFileName);
                 }
               }
             }
@@ -1076,7 +1076,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
           {
             return;
           }
-          bool bLogConfigNeedsChanges = bIsIntern ? n_bInternalLogConfigHasChanges : n_bExternalLogConfigHasChanges;
+          bool bLogConfigNeedsChanges = bIsIntern ? m_bInternalLogConfigHasChanges : m_bExternalLogConfigHasChanges;
           if (bLogConfigNeedsChanges || bLogDirMissing)
           {
             if (!DoConfigFunction("ChangeLogConfig", bIsIntern, null, bIsIntern))

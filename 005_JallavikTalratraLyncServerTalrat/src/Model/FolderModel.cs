@@ -155,7 +155,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
 
             // Each folder subscribes to the browser's broadcast events, so every loaded folder
             // decides for itself whether a request is meant for it.
-            FolderBrowserVM.CollapsAllEvent += new DirectoryBrowserViewModelBase.CollapsAllHandler(FolderBrowserVM_CollapsAllEvent);
+            FolderBrowserVM.CollapseAllEvent += new DirectoryBrowserViewModelBase.CollapseAllHandler(FolderBrowserVM_CollapseAllEvent);
             FolderBrowserVM.ExpandDirEvent += new DirectoryBrowserViewModelBase.ExpandDirHandler(FolderBrowserVM_ExpandDirEvent);
             FolderBrowserVM.CreateDirEvent += new DirectoryBrowserViewModelBase.CreateDirHandler(FolderBrowserVM_CreateDirEvent);
             
@@ -289,10 +289,10 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
         }
 
         /// <summary>
-        /// Folders the browser_ collaps all event.
+        /// Folders the browser_ collapse all event.
         /// </summary>
         /// <param name="sender">The sender.</param>
-        private void FolderBrowserVM_CollapsAllEvent(object sender)
+        private void FolderBrowserVM_CollapseAllEvent(object sender)
         {
             if(_bIsExpanded)
             {

@@ -86,7 +86,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
         /// <summary>
         /// The default policy's own name always counts as free, even though it is not in this list.
         /// </summary>
-        public bool NameAllreadyExists(string sName)
+        public bool NameAlreadyExists(string sName)
         {
             Boolean result = false;
 
@@ -346,23 +346,23 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
             }
             else
             {
-                LyncPolicy newLycPolicy;
+                LyncPolicy newLyncPolicy;
                 if (bABWQActiv == true)
                 {
-                    newLycPolicy = new LyncPolicy(sPolicyName, true, "WebSearchOnly");
+                    newLyncPolicy = new LyncPolicy(sPolicyName, true, "WebSearchOnly");
                 }
                 else
                 {
-                    newLycPolicy = new LyncPolicy(sPolicyName, true, "WebSearchAndFileDownload");                    
+                    newLyncPolicy = new LyncPolicy(sPolicyName, true, "WebSearchAndFileDownload");                    
                 }
                 // The new policy gets no PropertyChanged hook here, so its later edits raise no
                 // PoliciesChange until the next clone.
-                this.Add(newLycPolicy);
+                this.Add(newLyncPolicy);
 
                 // Add already raises the event through CollectionChanged, so listeners are
                 // notified twice.
                 OnPoliciesChange();
-                return newLycPolicy;
+                return newLyncPolicy;
             }            
         }
 

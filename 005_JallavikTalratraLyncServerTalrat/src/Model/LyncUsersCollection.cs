@@ -68,7 +68,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
             OnUserChange();
         }
 
-        public void SelectOrDiselect(LyncUser usr)
+        public void SelectOrDeselect(LyncUser usr)
         {
             if (usr == null)
                 return;
@@ -147,12 +147,12 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
             {
                 if (LyncUserOriginal.Count > 0)
                 {
-                    foreach (LyncUser usrOrginal in LyncUserOriginal)
+                    foreach (LyncUser usrOriginal in LyncUserOriginal)
                     {
                         // Null when an original user is gone; CompareTo then returns -1, which
                         // counts as a change.
-                        LyncUser usr4Compare = this.ToList().Find(x => x.sIdentity == usrOrginal.sIdentity);
-                        if (usrOrginal.CompareTo(usr4Compare) != 0)
+                        LyncUser usr4Compare = this.ToList().Find(x => x.sIdentity == usrOriginal.sIdentity);
+                        if (usrOriginal.CompareTo(usr4Compare) != 0)
                         {
                             bModifiedOccured = true;
                             break;  

@@ -173,7 +173,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
             // The command is created on first use and the same instance is returned afterwards.
             if (m_SearchCommand == null)
             {
-              m_SearchCommand = new Common.RelayCommand(() => this.SearchMedatadirectorServers());
+              m_SearchCommand = new Common.RelayCommand(() => this.SearchMetadirectoryServers());
             }
             return m_SearchCommand;
           }
@@ -258,7 +258,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
         /// <summary>
         /// Starts the dialog to search Metadirectory Servers.
         /// </summary>
-        private void SearchMedatadirectorServers()
+        private void SearchMetadirectoryServers()
         {
             String loc_sTitle = ResourceServices.GetResourceText(Application.Current.Resources, "titleMetaDirectorySearch");
             MetaDirectoryBrowser loc_oWindow = new MetaDirectoryBrowser();

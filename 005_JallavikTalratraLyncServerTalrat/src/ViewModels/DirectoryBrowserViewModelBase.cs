@@ -36,8 +36,8 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
         public delegate void CreateDirHandler(object sender);
         public event CreateDirHandler CreateDirEvent;
 
-        public delegate void CollapsAllHandler(object sender);
-        public event CollapsAllHandler CollapsAllEvent;
+        public delegate void CollapseAllHandler(object sender);
+        public event CollapseAllHandler CollapseAllEvent;
 
         #endregion
 
@@ -179,7 +179,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
 
         }
 
-        private void DoCollapsAll(string sOld, string sNew)
+        private void DoCollapseAll(string sOld, string sNew)
         {
             // Nothing happens when the name did not change; otherwise all folders collapse only
             // when the new name matches a top-level folder, and only the first match raises the
@@ -193,9 +193,9 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
             {
                 if ( f.sFolderName  == sNew)
                 {
-                    if (CollapsAllEvent != null)
+                    if (CollapseAllEvent != null)
                     {
-                        this.CollapsAllEvent(this);
+                        this.CollapseAllEvent(this);
                     }
                     break;
                 }

@@ -240,7 +240,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
             m_Log.Trace("Enter DeleteLogfile");
             string sLogDir = Config.GetActualLogfileDir();
             string sFileName = string.Empty;
-            bool bInvalideFileOperation = false;
+            bool bInvalidFileOperation = false;
             bool bFoundLogfiles = false;
             m_Log.Trace("DeleteLogfile in Dir: " + sLogDir);
             if (System.IO.Directory.Exists(sLogDir))
@@ -289,7 +289,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
                 catch (Exception e)
                 {
                     m_Log.Warn("File to delete:" + sFileName, e);
-                    bInvalideFileOperation = true;
+                    bInvalidFileOperation = true;
                 }
             }
             else
@@ -298,7 +298,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
             }
             string sHeader = ResourceServices.GetResourceText(Application.Current.Resources, "msgHeaderLogsDeleted");
             // A failure shows the error message even if some files were already deleted.
-            if (bInvalideFileOperation)
+            if (bInvalidFileOperation)
             {
                 System.Windows.MessageBox.Show(
                     ResourceServices.GetResourceText(Application.Current.Resources, "msgLogsDeletedError"),

@@ -59,7 +59,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
             this.Config.PropertyChanged += new PropertyChangedEventHandler(config_PropertyChanged);
             m_bIsCallFromUninstall = bIsCallFromUninstall;
             // Starts as an empty list rather than null, so AreEditPropertiesEnabled and
-            // SelectOrDiselect can read Count and call Add without a null check.
+            // SelectOrDeselect can read Count and call Add without a null check.
             SelectedPolicy = new List<LyncPolicy>();
         }
         #endregion
@@ -234,7 +234,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
         /// removed items are taken out. A null Selection clears the whole list, and DeSelection is
         /// then ignored. Nothing stops the same policy from being added twice.
         /// </summary>
-        public void SelectOrDiselect(System.Collections.IList Selection, System.Collections.IList DeSelection)
+        public void SelectOrDeselect(System.Collections.IList Selection, System.Collections.IList DeSelection)
         {
             // menage multiple selections of client list
             if (Selection == null)

@@ -395,7 +395,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels {
         /// appended and removed users dropped. Unlike SelectUser, this does not skip users already
         /// in the list.
         /// </summary>
-        public void SelectOrDiselect (System.Collections.IList Selection, System.Collections.IList DeSelection)
+        public void SelectOrDeselect (System.Collections.IList Selection, System.Collections.IList DeSelection)
         {
             if (Selection == null)
             {

@@ -89,18 +89,18 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Views
             var viewmodel = (LyncPolicyViewModel)this.DataContext;
             if (viewmodel != null)
             {
-                viewmodel.SelectOrDiselect(e.AddedItems, e.RemovedItems);
+                viewmodel.SelectOrDeselect(e.AddedItems, e.RemovedItems);
             }
         }
 
         private void LyncPolicyView_Loaded(object sender, RoutedEventArgs e)
         {
-            // On load both lists are passed as null, so SelectOrDiselect must accept null
+            // On load both lists are passed as null, so SelectOrDeselect must accept null
             // arguments.
             var viewmodel = (LyncPolicyViewModel)this.DataContext;
             if (viewmodel != null)
             {
-                viewmodel.SelectOrDiselect(null, null);
+                viewmodel.SelectOrDeselect(null, null);
             }
 
         }

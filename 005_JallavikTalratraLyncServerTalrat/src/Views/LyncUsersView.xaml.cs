@@ -90,7 +90,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Views
             var viewmodel = (UsersConfigViewModel)this.DataContext;
             if (viewmodel != null)
             {
-                viewmodel.SelectOrDiselect(null, null);
+                viewmodel.SelectOrDeselect(null, null);
             }
 
         }
@@ -100,7 +100,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Views
             var viewmodel = (UsersConfigViewModel)this.DataContext;
             if (viewmodel != null)
             {
-                viewmodel.SelectOrDiselect(e.AddedItems, e.RemovedItems);
+                viewmodel.SelectOrDeselect(e.AddedItems, e.RemovedItems);
             }
         }
 
