@@ -537,7 +537,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
                     }
                 }
                 
-                _ArchiveZip.SaveProgress += new EventHandler<SaveProgressEventArgs>(zip1_SaveProgress);
+                _ArchiveZip.SaveProgress += new EventHandler<SaveProgressEventArgs>(ArchiveZip_SaveProgress);
                 _ArchiveZip.CompressionLevel = Ionic.Zlib.CompressionLevel.BestCompression;
                 _ArchiveZip.Save(_sFileNameAndPath);
                 _ArchiveZip.ZipError += new EventHandler<ZipErrorEventArgs>(ArchiveZip_ZipError);
@@ -559,7 +559,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
             m_Log.Warn("ZipError:" , e.Exception);
         }
 
-        void zip1_SaveProgress(object sender, SaveProgressEventArgs e)
+        void ArchiveZip_SaveProgress(object sender, SaveProgressEventArgs e)
         {
             switch (e.EventType)
             {

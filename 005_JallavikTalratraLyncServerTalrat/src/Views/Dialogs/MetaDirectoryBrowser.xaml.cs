@@ -34,7 +34,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Views.Dialogs
             this.SetWindowPosition();
         }
 
-        private void btnOK(object sender, RoutedEventArgs e)
+        private void btnOK_Click(object sender, RoutedEventArgs e)
         {
             DialogResult = true;
         }

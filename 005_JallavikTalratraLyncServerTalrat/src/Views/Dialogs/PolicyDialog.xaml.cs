@@ -17,11 +17,11 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Views.Dialogs
 
             // Focus is set on Loaded because the text box cannot take focus before it is in the
             // visual tree.
-            Loaded += new RoutedEventHandler(AddItemWindow_Loaded);
+            Loaded += new RoutedEventHandler(PolicyDialog_Loaded);
 
         }
 
-        private void AddItemWindow_Loaded(object sender, System.Windows.RoutedEventArgs e)
+        private void PolicyDialog_Loaded(object sender, System.Windows.RoutedEventArgs e)
         {
             tBNewName.Focus();
         }
@@ -33,7 +33,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Views.Dialogs
             this.SetWindowPosition();
         }
 
-        private void btnOK(object sender, RoutedEventArgs e)
+        private void btnOK_Click(object sender, RoutedEventArgs e)
         {
             DialogResult = true;
         }
