@@ -38,7 +38,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
         private LyncPolicy m_DefaultPolicyForSimulator = null;
         #endregion
 
-        #region private memever
+        #region private members
         private List<LyncPolicy> m_sPolicyListForSimulator = new List<LyncPolicy>();
         private List<LyncUser> m_LyncUsersForSimulator = new List<LyncUser>();
         private E_WEBCONFIGSTATUS m_WebConfigStatusIntern = E_WEBCONFIGSTATUS.UNKNOWN;

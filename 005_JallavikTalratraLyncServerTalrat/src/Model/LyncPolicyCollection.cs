@@ -382,7 +382,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
 
         }
         #endregion
-        #region sienk
+        #region event handlers
         private void policy4Add_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             OnPoliciesChange();

@@ -96,7 +96,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
        
         #endregion
 
-        #region private memebers
+        #region private methods
 
         void Config_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {

@@ -72,7 +72,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
         #region Construction
 
         /// <summary>
-        /// Constructoir
+        /// Constructor
         /// </summary>
         public MetaDirectoryBrowserClientModel (string sTitle)
         {

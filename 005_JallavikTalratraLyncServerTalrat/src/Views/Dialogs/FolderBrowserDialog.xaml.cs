@@ -15,7 +15,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Views.Dialogs
         bool _bIsInFront;
 
         /// <summary>
-        /// Construtor
+        /// Constructor
         /// </summary>
         public FolderBrowserDialog()
         {
