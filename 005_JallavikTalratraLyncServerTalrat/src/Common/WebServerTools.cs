@@ -794,31 +794,31 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
 
 
             ServerManager serverManager = new ServerManager();
-            var sAppPool = serverManager.ApplicationPools.SingleOrDefault(apool => apool.Name.Equals(sApplicationPoolName, StringComparison.InvariantCultureIgnoreCase));
+            var oAppPool = serverManager.ApplicationPools.SingleOrDefault(apool => apool.Name.Equals(sApplicationPoolName, StringComparison.InvariantCultureIgnoreCase));
 
-            if (sAppPool == null)
+            if (oAppPool == null)
             {
                 serverManager.Dispose();
                 return false;
             }
 
-            ObjectState sAppPoolStatus = ObjectState.Unknown;
+            ObjectState eAppPoolStatus = ObjectState.Unknown;
 
             // Reading State can throw right after a configuration change. It is read once more
             // after 5 seconds, and a second failure propagates to the caller.
             try
             {
-                sAppPoolStatus = sAppPool.State;
+                eAppPoolStatus = oAppPool.State;
             }
             catch (Exception ex)
             {
                 m_Log.Debug<Exception>("Error Starting AppPool" , ex);
                 m_Log.Trace("Waiting 5 secs for AppPoolStatus");
                 Thread.Sleep(5000);
-                sAppPoolStatus = sAppPool.State;
+                eAppPoolStatus = oAppPool.State;
             }
 
-            if (sAppPoolStatus == ObjectState.Started)
+            if (eAppPoolStatus == ObjectState.Started)
             {
                 serverManager.Dispose();
                 return true;
@@ -826,33 +826,33 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
 
             int iRetryStop = 0;
             //Wait until to stopping
-            while (sAppPoolStatus != ObjectState.Stopped && iRetryStop < 4)
+            while (eAppPoolStatus != ObjectState.Stopped && iRetryStop < 4)
             {
                 iRetryStop++;
                 Thread.Sleep(1000);
-                sAppPoolStatus = sAppPool.State;
+                eAppPoolStatus = oAppPool.State;
             }
 
             //AppPool is still not stopped, cannot start
-            if (sAppPool.State != ObjectState.Stopped)
+            if (oAppPool.State != ObjectState.Stopped)
             {
                 serverManager.Dispose();
                 return false;
             }
 
-            sAppPoolStatus = sAppPool.Start();
+            eAppPoolStatus = oAppPool.Start();
 
             int iWaitForRunning = 0;
 
             //Wait until service running or error
-            while (sAppPoolStatus == ObjectState.Starting && iWaitForRunning < m_iIISApplicationPoolTimeOutSec)
+            while (eAppPoolStatus == ObjectState.Starting && iWaitForRunning < m_iIISApplicationPoolTimeOutSec)
             {
                 iWaitForRunning += 3;
                 Thread.Sleep(3000);
-                sAppPoolStatus = sAppPool.State;
+                eAppPoolStatus = oAppPool.State;
             }
 
-            m_Log.Debug("StartAppPool has state {0}", sAppPool.State);
+            m_Log.Debug("StartAppPool has state {0}", oAppPool.State);
 
             serverManager.Dispose();
             return true;
@@ -880,49 +880,49 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
            
 
             ServerManager serverManager = new ServerManager();
-            var sAppPool = serverManager.ApplicationPools.SingleOrDefault(apool => apool.Name.Equals(sApplicationPoolName, StringComparison.InvariantCultureIgnoreCase));
+            var oAppPool = serverManager.ApplicationPools.SingleOrDefault(apool => apool.Name.Equals(sApplicationPoolName, StringComparison.InvariantCultureIgnoreCase));
 
-            if (sAppPool == null || sAppPool.State != ObjectState.Started)
+            if (oAppPool == null || oAppPool.State != ObjectState.Started)
             {
                 serverManager.Dispose();
                 return false;
             }
 
-            ObjectState sAppPoolStatus = ObjectState.Unknown;
+            ObjectState eAppPoolStatus = ObjectState.Unknown;
 
             try
             {
-                sAppPoolStatus = sAppPool.State;
+                eAppPoolStatus = oAppPool.State;
             }
             catch (Exception ex)
             {
                 m_Log.Debug<Exception>("Error Stopping AppPool" , ex);
                 m_Log.Trace("Waiting 5 secs for AppPoolStatus");
                 Thread.Sleep(5000);
-                sAppPoolStatus = sAppPool.State;
+                eAppPoolStatus = oAppPool.State;
             }
 
-            if (sAppPoolStatus == ObjectState.Stopped)
+            if (eAppPoolStatus == ObjectState.Stopped)
             {
                 serverManager.Dispose();
                 return true;
             }
 
-            sAppPoolStatus = sAppPool.Stop();
+            eAppPoolStatus = oAppPool.Stop();
 
             int iWaitForStopped = 0;
 
             //Wait until service stopped or error
-            while (sAppPoolStatus == ObjectState.Stopping && iWaitForStopped < m_iIISApplicationPoolTimeOutSec)
+            while (eAppPoolStatus == ObjectState.Stopping && iWaitForStopped < m_iIISApplicationPoolTimeOutSec)
             {
                 iWaitForStopped += 3;
                 Thread.Sleep(3000);
-                sAppPoolStatus = sAppPool.State;
+                eAppPoolStatus = oAppPool.State;
             }
 
-            m_Log.Debug("StoppAppPool has state {0}", sAppPool.State);
+            m_Log.Debug("StoppAppPool has state {0}", oAppPool.State);
 
-            if (sAppPool.State != ObjectState.Stopped)
+            if (oAppPool.State != ObjectState.Stopped)
             {
                 serverManager.Dispose();
                 return false;

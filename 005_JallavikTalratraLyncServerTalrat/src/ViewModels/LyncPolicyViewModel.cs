@@ -302,7 +302,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
 
             PolicyDialog Dialog = new PolicyDialog();
 
-            Boolean? sActive = null;
+            Boolean? bActiveDefault = null;
             String sName = null;
             PolicyPropertiesViewModel PolicieContent;
             bool bIsActive;
@@ -311,7 +311,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
             // set values
             if (SelectedPolicy.Count == 1)
             {
-                sActive = this.SelectedPolicy[0].bIsEnabled;
+                bActiveDefault = this.SelectedPolicy[0].bIsEnabled;
                 sName = this.SelectedPolicy[0].sName;
             }
             else
@@ -320,13 +320,13 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
                 // becomes null (indeterminate) as soon as one policy differs. Example: states
                 // true, true, false give null. States true, true give true.
                 bIsActive = this.SelectedPolicy[0].bIsEnabled;
-                sActive = bIsActive;
+                bActiveDefault = bIsActive;
                 for (int i = 1; i < this.SelectedPolicy.Count; i++)
                 {
                     if (bIsActive != this.SelectedPolicy[i].bIsEnabled)
                     {
                         // Value is indetermindate
-                        sActive = null;
+                        bActiveDefault = null;
                         break;
                     }
                 }
@@ -335,7 +335,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
             PolicieContent = new PolicyPropertiesViewModel(  sTitle,
                                                                 sPolicyName,
                                                                 "",                                           
-                                                                sActive,
+                                                                bActiveDefault,
                                                                 sName,
                                                                 false);
 
