@@ -120,7 +120,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
             // Status der Prüfung vom Versionsabruf
             bool _bVersionRight = false;
             // Status der Prüfung der Verwaltungsversion.
-            bool _bVersionUserMangementActiv = false;
+            bool _bVersionUserManagementActive = false;
 
             sError = string.Empty;
 
@@ -177,7 +177,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
 
                 if ((iMetaFeatures & 4) != 0)
                 {
-                    _bVersionUserMangementActiv = true;
+                    _bVersionUserManagementActive = true;
                     m_Log.Trace("User Managment is active.");
                 }
                 else
@@ -199,10 +199,10 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
             }
 
             // Returns true only when both feature bits were found.
-            if (!_bVersionRight || !_bVersionUserMangementActiv)
+            if (!_bVersionRight || !_bVersionUserManagementActive)
                 return false;
 
-            return _bVersionRight & _bVersionUserMangementActiv;
+            return _bVersionRight & _bVersionUserManagementActive;
         }
 
         /// <summary>

@@ -629,24 +629,24 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
       sError = string.Empty;
       sError = string.Empty;
       NLogConfigurator nLogConfigurator = new NLogConfigurator();
-      bool? bSucess = true;
+      bool? bSuccess = true;
       string sFilePfad = m_LyncServer.sGroupExpansionDirIntern;
       if (!bInternWebService)
       {
         sFilePfad = m_LyncServer.sGroupExpansionDirExtern;
       }
-      bSucess = nLogConfigurator.ReadConfigFile(sFilePfad);
+      bSuccess = nLogConfigurator.ReadConfigFile(sFilePfad);
       // ReadConfigFile returns null when the NLog file is missing and false when reading fails.
       // Only the null case triggers copying a default file and reading it again.
-      if (bSucess == null)   //if there is no NLog config, try to copy the missing file
+      if (bSuccess == null)   //if there is no NLog config, try to copy the missing file
       {
-        bSucess = Common.WebServerTools.CopyLogConfigFile(sFilePfad, out sError, bInternWebService);
-        if (bSucess == true)
+        bSuccess = Common.WebServerTools.CopyLogConfigFile(sFilePfad, out sError, bInternWebService);
+        if (bSuccess == true)
         {
-          bSucess = nLogConfigurator.ReadConfigFile(sFilePfad);
+          bSuccess = nLogConfigurator.ReadConfigFile(sFilePfad);
         }
       }
-      if (bSucess == true)
+      if (bSuccess == true)
       {
         if (nLogConfigurator.HasChanges(ConfigStore, bInternWebService))
         {
@@ -685,7 +685,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
         bLogDirMissing = false;
       }
 
-      if (bSucess != true)
+      if (bSuccess != true)
       {
         return false;
       }
@@ -707,7 +707,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
       bool bInternWebService = (bool)obj;
       sError = string.Empty;
       NLogConfigurator nLogConfigurator = new NLogConfigurator();
-      bool? bSucess = true;
+      bool? bSuccess = true;
       bool bLogDirMoved = false;
 
       if (!Directory.Exists(ConfigStore.sLogDirectory))
@@ -762,20 +762,20 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
       {
         sFilePfad = m_LyncServer.sGroupExpansionDirExtern;
       }
-      bSucess = nLogConfigurator.ReadConfigFile(sFilePfad);
-      if (bSucess == null)
+      bSuccess = nLogConfigurator.ReadConfigFile(sFilePfad);
+      if (bSuccess == null)
       {
-        bSucess = Common.WebServerTools.CopyLogConfigFile(sFilePfad, out sError, bInternWebService);
-        if (bSucess == true)
+        bSuccess = Common.WebServerTools.CopyLogConfigFile(sFilePfad, out sError, bInternWebService);
+        if (bSuccess == true)
         {
-          bSucess = nLogConfigurator.ReadConfigFile(sFilePfad);
+          bSuccess = nLogConfigurator.ReadConfigFile(sFilePfad);
         }
       }
-      if (bSucess == true)
+      if (bSuccess == true)
       {
         if (nLogConfigurator.HasChanges(ConfigStore, bInternWebService))
         {
-          bSucess = nLogConfigurator.ModifyAndWrite(sFilePfad, ConfigStore, bInternWebService);
+          bSuccess = nLogConfigurator.ModifyAndWrite(sFilePfad, ConfigStore, bInternWebService);
         }
       }
       else
@@ -791,7 +791,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
         Common.Tools.RemoveLogDir(m_ToolConfigOriginal.sLogDirectory, m_ToolConfigOriginal.iCountLogSubDirectorysCreated);
       }
 
-      if (bSucess != true)
+      if (bSuccess != true)
       {
         return false;
       }
