@@ -422,12 +422,12 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin
                     PowerShell PowerShellInstance = PowerShell.Create();
                     PowerShellInstance.Runspace = runspace;
 
-                    Command setCmd = new Command("Get-CsUser");
-                    pipeline.Commands.Add(setCmd);
+                    Command getCmd = new Command("Get-CsUser");
+                    pipeline.Commands.Add(getCmd);
 
                     Command selectCmd = new Command("Select-Object");
-                    string[] setValues = new string[] { "Identity", "ClientPolicy", "DisplayName", "SamAccountName" };
-                    selectCmd.Parameters.Add("Property", setValues);
+                    string[] getValues = new string[] { "Identity", "ClientPolicy", "DisplayName", "SamAccountName" };
+                    selectCmd.Parameters.Add("Property", getValues);
 
                     sShellCommand = "Get-CsUser | Select-Object Identity,ClientPolicy,DisplayName,SamAccountName";
                     Collection<PSObject> resultCollection = null;
@@ -599,12 +599,12 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin
                 PowerShell PowerShellInstance = PowerShell.Create();
                 PowerShellInstance.Runspace = runspace;
 
-                Command setCmd = new Command("Get-CsClientPolicy");
-                pipeline.Commands.Add(setCmd);
+                Command getCmd = new Command("Get-CsClientPolicy");
+                pipeline.Commands.Add(getCmd);
 
                 Command selectCmd = new Command("Select-Object");
-                string[] setValues = new string[] { "Identity", "AddressBookAvailability"};
-                selectCmd.Parameters.Add("Property", setValues);
+                string[] getValues = new string[] { "Identity", "AddressBookAvailability"};
+                selectCmd.Parameters.Add("Property", getValues);
 
                 sShellCommand = "Get-CsClientPolicy | Select-Object Identity, AddressBookAvailability";
                 m_Log.Trace("Shell Command: " + sShellCommand);
