@@ -376,14 +376,14 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
                     // Whole megabytes by integer division; below 1 MB this is 0 and the size is
                     // shown in kB instead, e.g. 3,670,016 bytes gives 3 MB, 524,288 bytes gives 0
                     // MB and then 512 kB.
-                    long lKbyteSizeOfLogArchive            = fLogfileinfo.Length / 1024 / 1024;
-                    string sKB                             = "MB";
-                    if (lKbyteSizeOfLogArchive <= 0)
+                    long lSizeOfLogArchive            = fLogfileinfo.Length / 1024 / 1024;
+                    string sSizeUnit                             = "MB";
+                    if (lSizeOfLogArchive <= 0)
                     {
-                        lKbyteSizeOfLogArchive = fLogfileinfo.Length / 1024;
-                        sKB = "kB";
+                        lSizeOfLogArchive = fLogfileinfo.Length / 1024;
+                        sSizeUnit = "kB";
                     }
-                    this.sActualArchivFileInfoSize         = string.Format(sArchivFileSizeinfo, lKbyteSizeOfLogArchive, sKB);
+                    this.sActualArchivFileInfoSize         = string.Format(sArchivFileSizeinfo, lSizeOfLogArchive, sSizeUnit);
                 }
                 else
                 {
@@ -601,24 +601,24 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
                 // The unit is chosen from the total size, and the current count uses the same
                 // divisor so both numbers in the text share one unit; the current count therefore
                 // reads 0 kB until 1024 bytes are read.
-                long lFileSizeSumKB   = (long)lFileSizeSum / 1024 / 1024;
-                long lCurrentBytesKB = 0;
+                long lFileSizeSumInUnit   = (long)lFileSizeSum / 1024 / 1024;
+                long lCurrentBytesInUnit = 0;
                 string sSizeUnit = "MB";
-                if (lFileSizeSumKB <= 0)
+                if (lFileSizeSumInUnit <= 0)
                 {
-                    lFileSizeSumKB    = (long)lFileSizeSum / 1024;
-                    lCurrentBytesKB = (long)lCurrentBytes/ 1024;
+                    lFileSizeSumInUnit    = (long)lFileSizeSum / 1024;
+                    lCurrentBytesInUnit = (long)lCurrentBytes/ 1024;
                     sSizeUnit         = "kB";
                 }
                 else
                 {
-                    lCurrentBytesKB = (long)lCurrentBytes / 1024/ 1024;
+                    lCurrentBytesInUnit = (long)lCurrentBytes / 1024/ 1024;
                 }
                 sArchivFileStatusInfoName  = String.Format(_sArchivFileStatusInfoNameText, e.CurrentEntry.FileName);
                 // _iFilesCompleted counts entries already written, so one is added to show the
                 // entry being compressed, as "3 of 7".
                 sActualArchivFileInfo      = String.Format(_sArchivFileStatusInfoText, _iFilesCompleted + 1, _iEntriesToZip);
-                sActualArchivFileInfoSize  = String.Format(_sArchivFileStatusInfoSizeText, lCurrentBytesKB, lFileSizeSumKB, sSizeUnit);
+                sActualArchivFileInfoSize  = String.Format(_sArchivFileStatusInfoSizeText, lCurrentBytesInUnit, lFileSizeSumInUnit, sSizeUnit);
                 // Scaled by 1000 rather than 100, so the bound progress bar has to use a maximum
                 // of 1000; e.g. 2.5 MB read of 10 MB gives 250.
                 double dCurrent            = (lCurrentBytes / lFileSizeSum) * 1000.0;
