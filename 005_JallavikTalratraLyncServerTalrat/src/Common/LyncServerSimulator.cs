@@ -39,7 +39,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
         #endregion
 
         #region private members
-        private List<LyncPolicy> m_sPolicyListForSimulator = new List<LyncPolicy>();
+        private List<LyncPolicy> m_PolicyListForSimulator = new List<LyncPolicy>();
         private List<LyncUser> m_LyncUsersForSimulator = new List<LyncUser>();
         private E_WEBCONFIGSTATUS m_WebConfigStatusIntern = E_WEBCONFIGSTATUS.UNKNOWN;
         private E_WEBCONFIGSTATUS m_WebConfigStatusExtern = E_WEBCONFIGSTATUS.UNKNOWN;
@@ -120,22 +120,22 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
         private LyncServerSimulator()
         {
             // Simulate default Policy
-            m_sPolicyListForSimulator.Add(new LyncPolicy("Global", false, "WebSearchAndFileDownload"));
+            m_PolicyListForSimulator.Add(new LyncPolicy("Global", false, "WebSearchAndFileDownload"));
 
             // Twelve non-global policies are needed, since GetUsers picks indexes 0 to 11 from the
             // collection.
-            m_sPolicyListForSimulator.Add(new LyncPolicy("1", true, "WebSearchOnly"));
-            m_sPolicyListForSimulator.Add(new LyncPolicy("2", false, "WebSearchAndFileDownload"));
-            m_sPolicyListForSimulator.Add(new LyncPolicy("3", true, "WebSearchOnly"));
-            m_sPolicyListForSimulator.Add(new LyncPolicy("4", false, "WebSearchAndFileDownload"));
-            m_sPolicyListForSimulator.Add(new LyncPolicy("12", true, "WebSearchOnly"));
-            m_sPolicyListForSimulator.Add(new LyncPolicy("22", false, "WebSearchAndFileDownload"));
-            m_sPolicyListForSimulator.Add(new LyncPolicy("32", true, "WebSearchOnly"));
-            m_sPolicyListForSimulator.Add(new LyncPolicy("42", false, "WebSearchAndFileDownload"));
-            m_sPolicyListForSimulator.Add(new LyncPolicy("13", true, "WebSearchOnly"));
-            m_sPolicyListForSimulator.Add(new LyncPolicy("23", false, "WebSearchAndFileDownload"));
-            m_sPolicyListForSimulator.Add(new LyncPolicy("33", true, "WebSearchOnly"));
-            m_sPolicyListForSimulator.Add(new LyncPolicy("43", false, "WebSearchAndFileDownload"));
+            m_PolicyListForSimulator.Add(new LyncPolicy("1", true, "WebSearchOnly"));
+            m_PolicyListForSimulator.Add(new LyncPolicy("2", false, "WebSearchAndFileDownload"));
+            m_PolicyListForSimulator.Add(new LyncPolicy("3", true, "WebSearchOnly"));
+            m_PolicyListForSimulator.Add(new LyncPolicy("4", false, "WebSearchAndFileDownload"));
+            m_PolicyListForSimulator.Add(new LyncPolicy("12", true, "WebSearchOnly"));
+            m_PolicyListForSimulator.Add(new LyncPolicy("22", false, "WebSearchAndFileDownload"));
+            m_PolicyListForSimulator.Add(new LyncPolicy("32", true, "WebSearchOnly"));
+            m_PolicyListForSimulator.Add(new LyncPolicy("42", false, "WebSearchAndFileDownload"));
+            m_PolicyListForSimulator.Add(new LyncPolicy("13", true, "WebSearchOnly"));
+            m_PolicyListForSimulator.Add(new LyncPolicy("23", false, "WebSearchAndFileDownload"));
+            m_PolicyListForSimulator.Add(new LyncPolicy("33", true, "WebSearchOnly"));
+            m_PolicyListForSimulator.Add(new LyncPolicy("43", false, "WebSearchAndFileDownload"));
 
             // Users are created once per instance, so every GetUsers call returns the same user
             // objects with new random policies.
@@ -272,7 +272,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
             sError = string.Empty;
             LyncPolicies.LyncPolicyOriginal.Clear();
             // Hole die List aus Lync 
-            foreach (LyncPolicy Policy in m_sPolicyListForSimulator)
+            foreach (LyncPolicy Policy in m_PolicyListForSimulator)
             {
                 // The policy named exactly "Global" becomes the default and is left out of the
                 // indexed list.
@@ -316,9 +316,9 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
             Thread.Sleep(m_iDelayCommand);
 
             if (newPolicy.bIsEnabled)
-                m_sPolicyListForSimulator.Add(new LyncPolicy("Tag:" + newPolicy.sName, true, "WebSearchOnly"));
+                m_PolicyListForSimulator.Add(new LyncPolicy("Tag:" + newPolicy.sName, true, "WebSearchOnly"));
             else if (!newPolicy.bIsEnabled)
-                m_sPolicyListForSimulator.Add(new LyncPolicy("Tag:" + newPolicy.sName, true, "WebSearchAndFileDownload"));
+                m_PolicyListForSimulator.Add(new LyncPolicy("Tag:" + newPolicy.sName, true, "WebSearchAndFileDownload"));
 
 
             sError = string.Empty;
@@ -369,7 +369,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
         {
             // Only the first five policies, "Global" through "4", can be picked.
             int number = new Random(Guid.NewGuid().GetHashCode()).Next(0, 5);
-            return m_sPolicyListForSimulator[number];
+            return m_PolicyListForSimulator[number];
         }
 
         private string GetRandomUserName()

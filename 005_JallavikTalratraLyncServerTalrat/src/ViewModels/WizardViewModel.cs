@@ -115,17 +115,17 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
         {
             // Converts the bitmap into a WPF image through a BMP in memory.
             System.Drawing.Bitmap HeaderBitmap = Jallavik.Shared.Pcoem.OEMGetWizardTopBitmap();
-            System.Windows.Media.Imaging.BitmapImage bImgSrc = new System.Windows.Media.Imaging.BitmapImage();
-            bImgSrc.BeginInit();
+            System.Windows.Media.Imaging.BitmapImage bmpi = new System.Windows.Media.Imaging.BitmapImage();
+            bmpi.BeginInit();
 
             MemoryStream ImageStream = new MemoryStream();
             HeaderBitmap.Save(ImageStream, System.Drawing.Imaging.ImageFormat.Bmp);
             // Save leaves the stream position at the end, and BitmapImage reads from the current
             // position, so the stream is rewound first.
             ImageStream.Seek(0, SeekOrigin.Begin);
-            bImgSrc.StreamSource = ImageStream;
-            bImgSrc.EndInit(); 
-            this.HeaderImage = bImgSrc;
+            bmpi.StreamSource = ImageStream;
+            bmpi.EndInit(); 
+            this.HeaderImage = bmpi;
         }
 
         #region Pages
