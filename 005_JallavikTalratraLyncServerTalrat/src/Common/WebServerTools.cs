@@ -661,7 +661,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
                 // stay in place.
                 foreach (var fi in diSourceDirectory.GetFiles())
                 {
-                    //only file names in List to keept the others
+                    //only file names in List to keep the others
                     if (sFileNames.Contains(fi.Name))
                     {
                         sFile = fi.Name;

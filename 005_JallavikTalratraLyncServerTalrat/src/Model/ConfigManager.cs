@@ -1473,7 +1473,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
     }
 
     /// <summary>
-    /// Is executed, when the Rsults of Policies are loaded.
+    /// Is executed, when the results of Policies are loaded.
     /// </summary>
     public void GetDataCallback(IAsyncResult Result)
     {

@@ -301,7 +301,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
         }
 
         /// <summary>
-        /// Determines whether [this user] [the specified dir] hase rights for reading this directory.
+        /// Determines whether [this user] [the specified dir] has rights for reading this directory.
         /// </summary>
         /// <param name="dir">The dir.</param>
         /// <returns>

@@ -400,7 +400,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
             get { return null; }
         }
 
-        //overwrite indexer; we could use propertyname, but it is harcoded here
+        //overwrite indexer; we could use propertyname, but it is hardcoded here
         public string this[string columnName]
         {
             get

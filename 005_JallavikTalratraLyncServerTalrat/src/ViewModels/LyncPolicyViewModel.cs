@@ -236,7 +236,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
         /// </summary>
         public void SelectOrDeselect(System.Collections.IList Selection, System.Collections.IList DeSelection)
         {
-            // menage multiple selections of client list
+            // manage multiple selections of client list
             if (Selection == null)
             {
                 SelectedPolicy.Clear();
@@ -325,7 +325,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
                 {
                     if (bIsActive != this.SelectedPolicy[i].bIsEnabled)
                     {
-                        // Value is indetermindate
+                        // Value is indeterminate
                         bActiveDefault = null;
                         break;
                     }

@@ -245,7 +245,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
         }
 
         /// <summary>
-        /// The save command can only be exceuted if someting has changed.
+        /// The save command can only be executed if something has changed.
         /// </summary>
         void SaveCanExecute(object sender, CanExecuteRoutedEventArgs e)
         {
@@ -253,7 +253,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
         }
 
         /// <summary>
-        /// Investigate weather all pages have valid config values.
+        /// Investigate whether all pages have valid config values.
         /// </summary>
         public bool ArePagesValid()
         {

@@ -72,7 +72,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
         }
 
         
-        /// Property to change the canged text in the dialog. set and raise the corresponding event
+        /// Property to change the changed text in the dialog. set and raise the corresponding event
         public string sHeaderDescription
         {
             get { return m_sHeaderDescription; }
@@ -83,7 +83,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
             }
         }
 
-        /// Property to change the canged text in the dialog. set and raise the corresponding event
+        /// Property to change the changed text in the dialog. set and raise the corresponding event
         public string sHeader
         {
             get { return m_sHeader; }
@@ -94,7 +94,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
             }
         }
 
-        /// Property to change the canged image in the dialog. set and raise the corresponding event
+        /// Property to change the changed image in the dialog. set and raise the corresponding event
         public ImageSource HeaderImage
         {
             get { return m_HeaderImage; }

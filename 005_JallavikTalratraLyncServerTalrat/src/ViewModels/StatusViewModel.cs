@@ -111,7 +111,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
         #region WPF Propertys
 
         /// <summary>
-        /// Get and set if ohe ok button has the focus
+        /// Get and set if the OK button has the focus
         /// </summary>
         public bool IsOKFocused
         {
@@ -131,7 +131,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
         }
 
         /// <summary>
-        /// Help button visability only shown in normal mode and in wizard mode
+        /// Help button visibility only shown in normal mode and in wizard mode
         /// </summary>
         public Visibility HelpBtnVisibility
         {
@@ -194,7 +194,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
             get { return m_SortedSaveStateInfo; }
         }
 
-        /// Visability of the progress bar
+        /// Visibility of the progress bar
         public Visibility ProgressBarVisibility
         {
             get

@@ -67,7 +67,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
             }
         }
 
-        /// Property to change the canged text in the dialog. set and raise the corresponding event
+        /// Property to change the changed text in the dialog. set and raise the corresponding event
         public string sHeaderDescription
         {
             get { return m_sHeaderDescription; }
@@ -78,7 +78,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
             }
         }
 
-        /// Property to change the canged text in the dialog. set and raise the corresponding event
+        /// Property to change the changed text in the dialog. set and raise the corresponding event
         public string sHeader
         {
             get { return m_sHeader; }
@@ -112,7 +112,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
                 CreatePages();
             }
 
-            // Start always wit the welcome page
+            // Start always with the welcome page
             CurrentPage = m_pages[0];
 
             SetHeaderImage();
@@ -124,7 +124,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
         #region WPF Propertys
 
         /// <summary>
-        /// Compleate status
+        /// Complete status
         /// </summary>
         public bool bSaveInProgress
         {

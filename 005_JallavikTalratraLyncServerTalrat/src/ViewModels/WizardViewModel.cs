@@ -130,7 +130,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
 
         #region Pages
         /// <summary>
-        /// Gets a read-only lsit of all page data objects in this dialog.
+        /// Gets a read-only list of all page data objects in this dialog.
         /// </summary>
         public ReadOnlyCollection<ControlsViewModelBase> Pages
         {
@@ -200,7 +200,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
         }
 
         /// <summary>
-        /// Returns true if the UI is currenting showing the last page.
+        /// Returns true if the UI is currently showing the last page.
         /// </summary>
         public bool IsOnLastPage
         {
