@@ -242,7 +242,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
         /// with sError set on a missing path, a failed backup, a failed load or a failed save. A
         /// failure while editing returns false with sError left empty.
         /// </summary>
-        public static bool ChangeORAddConfig(string sWebConfigDir, ConfigurationStore CurrentConfig, string sPublicKeyToken, string sShareName, string sWebserviceId, out string sError)
+        public static bool ChangeOrAddConfig(string sWebConfigDir, ConfigurationStore CurrentConfig, string sPublicKeyToken, string sShareName, string sWebserviceId, out string sError)
         {
             bool bSave = false;
             m_Log.Trace("sPublicKeyToken: " + sPublicKeyToken);
@@ -418,7 +418,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
         }
 
         /// <summary>
-        /// Takes out every key and element that ChangeORAddConfig adds, always saves Web.config,
+        /// Takes out every key and element that ChangeOrAddConfig adds, always saves Web.config,
         /// and then deletes the backup. Failing to delete the backup is only logged and still
         /// returns true.
         /// </summary>

@@ -581,11 +581,11 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
       sError = string.Empty;
       if (bInternWebService)
       {
-        return Common.WebServerTools.ChangeORAddConfig(m_LyncServer.sGroupExpansionDirIntern, ConfigStore, m_sSearchConnectorPublicKeyToken, m_LyncServer.sShareName, m_LyncServer.sServiceID, out sError);
+        return Common.WebServerTools.ChangeOrAddConfig(m_LyncServer.sGroupExpansionDirIntern, ConfigStore, m_sSearchConnectorPublicKeyToken, m_LyncServer.sShareName, m_LyncServer.sServiceID, out sError);
       }
       else
       {
-        return Common.WebServerTools.ChangeORAddConfig(m_LyncServer.sGroupExpansionDirExtern, ConfigStore, m_sSearchConnectorPublicKeyToken, m_LyncServer.sShareName, m_LyncServer.sServiceID, out sError);
+        return Common.WebServerTools.ChangeOrAddConfig(m_LyncServer.sGroupExpansionDirExtern, ConfigStore, m_sSearchConnectorPublicKeyToken, m_LyncServer.sShareName, m_LyncServer.sServiceID, out sError);
       }
     }
     private bool CF_RemoveConfig(object obj, out string sError)

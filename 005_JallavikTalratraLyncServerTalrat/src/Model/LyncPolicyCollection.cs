@@ -271,7 +271,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
         /// </summary>
         public List<LyncPolicy> GetNewPolicies()
         {
-            List<LyncPolicy> lciRetVal = new List<LyncPolicy>();
+            List<LyncPolicy> lNewPolicies = new List<LyncPolicy>();
             try
             {
                 foreach (LyncPolicy pol4Lync in this)
@@ -281,7 +281,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
                     if (orgPol == null)
                     {
                         m_Log.Trace("New Policy: " + polName + " " + pol4Lync.sAddressBookAvailability + " Selected:" + pol4Lync.bIsEnabled.ToString());
-                            lciRetVal.Add(pol4Lync);
+                            lNewPolicies.Add(pol4Lync);
                     }
                 }
 
@@ -290,9 +290,9 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
             {
                 m_Log.Error("Error", e);
             }
-            m_Log.Trace("New Policys Found Count:" + lciRetVal.Count.ToString());
+            m_Log.Trace("New Policys Found Count:" + lNewPolicies.Count.ToString());
             
-            return lciRetVal;
+            return lNewPolicies;
         }
 
         /// <summary>

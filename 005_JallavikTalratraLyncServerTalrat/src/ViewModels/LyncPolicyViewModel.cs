@@ -144,7 +144,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
                 // The collection is only enumerated here, so entries are counted by hand. Any
                 // count above zero hides the message.
                 int i = 0;
-                foreach (LyncPolicy Policie in this.Config.Policies)
+                foreach (LyncPolicy Policy in this.Config.Policies)
                     i++;
 
                 if (i > 0)
@@ -304,7 +304,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
 
             Boolean? bActiveDefault = null;
             String sName = null;
-            PolicyPropertiesViewModel PolicieContent;
+            PolicyPropertiesViewModel PolicyContent;
             bool bIsActive;
             
 
@@ -332,14 +332,14 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
                 }
             }
 
-            PolicieContent = new PolicyPropertiesViewModel(  sTitle,
+            PolicyContent = new PolicyPropertiesViewModel(  sTitle,
                                                                 sPolicyName,
                                                                 "",                                           
                                                                 bActiveDefault,
                                                                 sName,
                                                                 false);
 
-            Dialog.DataContext = PolicieContent;
+            Dialog.DataContext = PolicyContent;
             Boolean? DialogResult = Dialog.ShowDialog();
 
             if (DialogResult == true)
@@ -347,7 +347,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
                 Mouse.OverrideCursor = Cursors.Wait;
                 
                 // property dialog confirmed
-                bool? bActive = PolicieContent.bActive;
+                bool? bActive = PolicyContent.bActive;
 
                 // The cast throws if the dialog returns with bActive still null, that is, the
                 // indeterminate state was left untouched.
