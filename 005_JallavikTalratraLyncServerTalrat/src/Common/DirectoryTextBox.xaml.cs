@@ -15,8 +15,8 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
     public partial class DirectoryTextBox : UserControl
     {
         string _sNewFolder;
-        string _sOrginalFolderName = null;
-        bool _bTextHasNotChanged = false;
+        string _sOriginalFolderName = null;
+        bool _bTextHasChanged = false;
         bool _bEnterIsPressed = false;
         /// <summary>   
         /// The logger.
@@ -56,7 +56,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
 
             if (TB.Text.Trim() == String.Empty)
             {
-                TB.Text = _sOrginalFolderName;
+                TB.Text = _sOriginalFolderName;
             }
 
             if (DataContext.GetType() == typeof(FolderModel))
@@ -130,10 +130,10 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
         {
             // Any edit, also by Backspace or Delete, may have cleared a duplicate name.
             _bFolderNameExists = false;
-            if (DataContext != null && DataContext.GetType() == typeof(FolderModel) && ((FolderModel)DataContext).bIsFresh && ((FolderModel)DataContext).bIsSelected && !_bTextHasNotChanged)
+            if (DataContext != null && DataContext.GetType() == typeof(FolderModel) && ((FolderModel)DataContext).bIsFresh && ((FolderModel)DataContext).bIsSelected && !_bTextHasChanged)
             {
-                _bTextHasNotChanged = true;
-                _sOrginalFolderName = TB.Text;
+                _bTextHasChanged = true;
+                _sOriginalFolderName = TB.Text;
                 TB.SelectAll();
                 TB.Focus();
                 if (((FolderModel)DataContext).FolderBrowserVM.GetType() == typeof(ViewModels.FolderBrowserViewModel))

@@ -12,14 +12,14 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
     /// </summary>
     public partial class FileTextBox : UserControl
     {
-        bool _bTextHasNotChanged = false;
+        bool _bTextHasChanged = false;
         bool _bEnterIsPressed = false;
         /// <summary>   
         /// The logger.
         /// </summary>
         static NLog.Logger m_Log = NLog.LogManager.GetCurrentClassLogger();
 
-        private string _sOrginalFileName;
+        private string _sOriginalFileName;
         public FileTextBox()
         {
             InitializeComponent();
@@ -45,7 +45,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
 
             if (TB.Text.Trim() == String.Empty)
             {
-                TB.Text = _sOrginalFileName;
+                TB.Text = _sOriginalFileName;
             }
 
             if (DataContext.GetType() == typeof(FileModel))
@@ -84,10 +84,10 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
 
         void TB_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
         {
-            if (DataContext != null && DataContext.GetType() == typeof(FileModel) && ((FileModel)DataContext).bIsFresh && ((FileModel)DataContext).bIsSelected && !_bTextHasNotChanged)
+            if (DataContext != null && DataContext.GetType() == typeof(FileModel) && ((FileModel)DataContext).bIsFresh && ((FileModel)DataContext).bIsSelected && !_bTextHasChanged)
             {
-                _bTextHasNotChanged = true;
-                _sOrginalFileName = TB.Text;
+                _bTextHasChanged = true;
+                _sOriginalFileName = TB.Text;
                 TB.SelectAll();
                 TB.Focus();
                 ((FileModel)DataContext).FolderBrowserVM.bCanApply = true;

@@ -87,17 +87,17 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
             bool bresult = false;
 
             // Gives SearchLogIntern.log or SearchLogExtern.log inside sLogDirectory.
-            string sLogFileNamePrefix = "SearchLog";
+            string sLogFileName = "SearchLog";
             if (bIntern)
             {
-                sLogFileNamePrefix += "Intern.log";
+                sLogFileName += "Intern.log";
             }
             else
             {
-                sLogFileNamePrefix += "Extern.log";
+                sLogFileName += "Extern.log";
             }
 
-            string sNewLogFilePath = Path.Combine(ConfigStore.sLogDirectory, sLogFileNamePrefix);
+            string sNewLogFilePath = Path.Combine(ConfigStore.sLogDirectory, sLogFileName);
 
             foreach (object o in _NlogConfig.Items)
             {
@@ -107,7 +107,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
                     {
                         if (t.GetType() == typeof(NLog4XML.File))
                         {
-                            NLog4XML.File f = (object)t as NLog4XML.File;
+                            NLog4XML.File f = t as NLog4XML.File;
                             int iVal = int.MaxValue;
                             // TryParse sets iVal to 0 on failure, so a missing or non-numeric
                             // maxArchiveFiles counts as a change in both modes.
@@ -184,17 +184,17 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
             string sFileName = Path.Combine(sPath, sLogConfigFileName);
             try
             {
-                string sLogFileNamePrefix = "SearchLog";
+                string sLogFileName = "SearchLog";
                 if (bIntern)
                 {
-                    sLogFileNamePrefix += "Intern.log";
+                    sLogFileName += "Intern.log";
                 }
                 else
                 {
-                    sLogFileNamePrefix += "Extern.log";
+                    sLogFileName += "Extern.log";
                 }
 
-                string sNewLogFilePath = Path.Combine(ConfigStore.sLogDirectory, sLogFileNamePrefix);
+                string sNewLogFilePath = Path.Combine(ConfigStore.sLogDirectory, sLogFileName);
                 foreach (object o in _NlogConfig.Items)
                 {
                     if (o.GetType() == typeof(NLog4XML.NLogTargets))
@@ -203,7 +203,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
                         {
                             if (t.GetType() == typeof(NLog4XML.File))
                             {
-                                NLog4XML.File f = (object)t as NLog4XML.File;
+                                NLog4XML.File f = t as NLog4XML.File;
                                 if (ConfigStore.bDontDeleteOldLogFiles)
                                 {
                                     f.maxArchiveFiles = int.MaxValue.ToString();

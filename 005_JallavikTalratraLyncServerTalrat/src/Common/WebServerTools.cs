@@ -128,10 +128,10 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
 
         /// <summary>
         /// Reads Web.config under sPath and reports whether the search settings are missing, differ
-        /// from CurrectConfig and the given share and web service id, or already match. Any load or
+        /// from CurrentConfig and the given share and web service id, or already match. Any load or
         /// read failure returns ERROR with sError filled in.
         /// </summary>
-        public static E_WEBCONFIGSTATUS IsInstalledOrHasChanged(string sPath, ConfigurationStore CurrectConfig, string sPublicKeyToken, string sShareName, string sWebserviceId, out string sOldPSCVersion, out string sError)
+        public static E_WEBCONFIGSTATUS IsInstalledOrHasChanged(string sPath, ConfigurationStore CurrentConfig, string sPublicKeyToken, string sShareName, string sWebserviceId, out string sOldPSCVersion, out string sError)
         {
             bool bHasinstalled = false;
             bool bHasChanged = false;
@@ -167,14 +167,14 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
                 if (sMetaHost != null) bHasinstalled = true;
 
                 //pruefe ob Metahost umkonfiguriert werden muss
-                if (sMetaHost != CurrectConfig.sDataSourceHostName) bHasChanged = true;
+                if (sMetaHost != CurrentConfig.sDataSourceHostName) bHasChanged = true;
 
                 //pruefe ob MetaHostPort konfiguriert ist
                 string sMetaHostPort = GetConfigValue(xmlDocument, "MetaHostPort");
                 if (sMetaHostPort == null) bHasinstalled = false;
 
                 //pruefe ob MetaHostPort umkonfiguriert werden muss
-                if (sMetaHostPort != CurrectConfig.sDataSourcePort) bHasChanged = true;
+                if (sMetaHostPort != CurrentConfig.sDataSourcePort) bHasChanged = true;
 
                 //pruefe ob UseDataSourceLdaps konfiguriert ist
                 if (GetConfigValue(xmlDocument, "UseDataSourceLdaps") != null)
@@ -183,33 +183,33 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
                     bool.TryParse(GetConfigValue(xmlDocument, "UseDataSourceLdaps"), out bLDAPS);
 
                     //pruefe ob UseDataSourceLdaps umkonfiguriert werden muss
-                    if (CurrectConfig.bUseDataSourceLdaps != bLDAPS) bHasChanged = true;
+                    if (CurrentConfig.bUseDataSourceLdaps != bLDAPS) bHasChanged = true;
                 }
 
                 //pruefe ob PSCVersion konfiguriert ist
-                string sPSCVErsion = GetConfigValue(xmlDocument, "PSCVersion");
+                string sPSCVersion = GetConfigValue(xmlDocument, "PSCVersion");
                 // sOldPSCVersion stays null when PSCVersion is absent. When it is present, it
                 // holds the stored version if that differs, otherwise the current product version.
-                if (sPSCVErsion != null)
+                if (sPSCVersion != null)
                 {
-                    bool bHasPSCVErsion = false;
-                    bool.TryParse(GetConfigValue(xmlDocument, "PSCVersion"), out bHasPSCVErsion);
+                    bool bHasPSCVersion = false;
+                    bool.TryParse(GetConfigValue(xmlDocument, "PSCVersion"), out bHasPSCVersion);
 
-                    //pruefe ob PSCVErsion umkonfiguriert werden muss
-                    if (CurrectConfig.sProductVersion != sPSCVErsion)
+                    //pruefe ob PSCVersion umkonfiguriert werden muss
+                    if (CurrentConfig.sProductVersion != sPSCVersion)
                     {
                         bHasChanged = true;
-                        sOldPSCVersion = sPSCVErsion;
+                        sOldPSCVersion = sPSCVersion;
                     }
                     else
-                        sOldPSCVersion = CurrectConfig.sProductVersion;
+                        sOldPSCVersion = CurrentConfig.sProductVersion;
                 }
 
                 //pruefe Kennwort
                 string sPassword = GetConfigValue(xmlDocument, "DataSourcePass");
                 // The stored password is compared in its encrypted form against
                 // sDataSourcePassCrypt, not in clear text.
-                if (CurrectConfig.sDataSourcePassCrypt != sPassword) bHasChanged = true;
+                if (CurrentConfig.sDataSourcePassCrypt != sPassword) bHasChanged = true;
 
                 //pruefe ShareName
                 if (GetConfigValue(xmlDocument, "Share") != sShareName) bHasChanged = true;
@@ -238,25 +238,25 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
 
         /// <summary>
         /// Brings the appSettings keys, the behavior extension and the service behavior element in
-        /// line with CurrectConfig. The file is only written when something differs. Returns false
+        /// line with CurrentConfig. The file is only written when something differs. Returns false
         /// with sError set on a missing path, a failed backup, a failed load or a failed save. A
         /// failure while editing returns false with sError left empty.
         /// </summary>
-        public static bool ChangeORAddConfig(string sWebConfigFilePath, ConfigurationStore CurrectConfig, string sPublicKeyToken, string sShareName, string sWebserviceId, out string sError)
+        public static bool ChangeOrAddConfig(string sWebConfigDir, ConfigurationStore CurrentConfig, string sPublicKeyToken, string sShareName, string sWebserviceId, out string sError)
         {
             bool bSave = false;
             m_Log.Trace("sPublicKeyToken: " + sPublicKeyToken);
             sError = string.Empty;
 
-            // sWebConfigFilePath is the folder holding Web.config, not the file itself.
-            if (sWebConfigFilePath == null)
+            // sWebConfigDir is the folder holding Web.config, not the file itself.
+            if (sWebConfigDir == null)
             {
                 string sFormat = ResourceServices.GetResourceText(System.Windows.Application.Current.Resources, "error_OpenConfigFile");
                 sError = string.Format(sFormat, "");
                 return false;
             }
 
-            string sFilePath = Path.Combine(sWebConfigFilePath, "Web.config");
+            string sFilePath = Path.Combine(sWebConfigDir, "Web.config");
       
             try
             {
@@ -303,20 +303,20 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
                     string sOldValue;
 
                     //Wert MetaHost pruefen und ggfls aktualisieren
-                    if (ChangeConfigValue(xmlDocument, xmlAppSettings, "MetaHost", CurrectConfig.sDataSourceHostName, out sOldValue)) bSave = true;
+                    if (ChangeConfigValue(xmlDocument, xmlAppSettings, "MetaHost", CurrentConfig.sDataSourceHostName, out sOldValue)) bSave = true;
 
 
                     //Wert MetaHostPort pruefen und ggfls aktualisieren
-                    if (ChangeConfigValue(xmlDocument, xmlAppSettings, "MetaHostPort", CurrectConfig.sDataSourcePort, out sOldValue))  bSave = true;
+                    if (ChangeConfigValue(xmlDocument, xmlAppSettings, "MetaHostPort", CurrentConfig.sDataSourcePort, out sOldValue))  bSave = true;
 
                     //Wert PSCVersion pruefen und ggfls aktualisieren
-                    if (ChangeConfigValue(xmlDocument, xmlAppSettings, "PSCVersion", CurrectConfig.sProductVersion, out sOldValue)) bSave = true;
+                    if (ChangeConfigValue(xmlDocument, xmlAppSettings, "PSCVersion", CurrentConfig.sProductVersion, out sOldValue)) bSave = true;
 
                     //Wert UseDataSourceLdaps pruefen und ggfls aktualisieren
-                    if (ChangeConfigValue(xmlDocument, xmlAppSettings, "UseDataSourceLdaps", CurrectConfig.bUseDataSourceLdaps.ToString(), out sOldValue)) bSave = true;
+                    if (ChangeConfigValue(xmlDocument, xmlAppSettings, "UseDataSourceLdaps", CurrentConfig.bUseDataSourceLdaps.ToString(), out sOldValue)) bSave = true;
 
                     //Wert Password pruefen und ggfls aktualisieren
-                    if (ChangeConfigValue(xmlDocument, xmlAppSettings, "DataSourcePass", CurrectConfig.sDataSourcePassCrypt, out sOldValue)) bSave = true;
+                    if (ChangeConfigValue(xmlDocument, xmlAppSettings, "DataSourcePass", CurrentConfig.sDataSourcePassCrypt, out sOldValue)) bSave = true;
 
                     //Wert Share pruefen und ggfls aktualisieren
                     if (ChangeConfigValue(xmlDocument, xmlAppSettings, "Share", sShareName, out sOldValue)) bSave = true;
@@ -418,22 +418,22 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
         }
 
         /// <summary>
-        /// Takes out every key and element that ChangeORAddConfig adds, always saves Web.config,
+        /// Takes out every key and element that ChangeOrAddConfig adds, always saves Web.config,
         /// and then deletes the backup. Failing to delete the backup is only logged and still
         /// returns true.
         /// </summary>
-        public static bool RemoveConfig(String sWebConfigFilePath, out string sError)
+        public static bool RemoveConfig(String sWebConfigDir, out string sError)
         {
             sError = string.Empty;
 
-            if (sWebConfigFilePath == null)
+            if (sWebConfigDir == null)
             {
                 string sFormat = ResourceServices.GetResourceText(System.Windows.Application.Current.Resources, "error_OpenConfigFile");
                 sError = string.Format(sFormat, "");
                 return false;
             }
 
-            string sFilePath = Path.Combine(sWebConfigFilePath, "Web.config");
+            string sFilePath = Path.Combine(sWebConfigDir, "Web.config");
 
             try
             {
@@ -661,7 +661,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
                 // stay in place.
                 foreach (var fi in diSourceDirectory.GetFiles())
                 {
-                    //only file names in List to keept the others
+                    //only file names in List to keep the others
                     if (sFileNames.Contains(fi.Name))
                     {
                         sFile = fi.Name;
@@ -794,31 +794,31 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
 
 
             ServerManager serverManager = new ServerManager();
-            var sAppPool = serverManager.ApplicationPools.SingleOrDefault(apool => apool.Name.Equals(sApplicationPoolName, StringComparison.InvariantCultureIgnoreCase));
+            var oAppPool = serverManager.ApplicationPools.SingleOrDefault(apool => apool.Name.Equals(sApplicationPoolName, StringComparison.InvariantCultureIgnoreCase));
 
-            if (sAppPool == null)
+            if (oAppPool == null)
             {
                 serverManager.Dispose();
                 return false;
             }
 
-            ObjectState sAppPoolStatus = ObjectState.Unknown;
+            ObjectState eAppPoolStatus = ObjectState.Unknown;
 
             // Reading State can throw right after a configuration change. It is read once more
             // after 5 seconds, and a second failure propagates to the caller.
             try
             {
-                sAppPoolStatus = sAppPool.State;
+                eAppPoolStatus = oAppPool.State;
             }
             catch (Exception ex)
             {
                 m_Log.Debug<Exception>("Error Starting AppPool" , ex);
                 m_Log.Trace("Waiting 5 secs for AppPoolStatus");
                 Thread.Sleep(5000);
-                sAppPoolStatus = sAppPool.State;
+                eAppPoolStatus = oAppPool.State;
             }
 
-            if (sAppPoolStatus == ObjectState.Started)
+            if (eAppPoolStatus == ObjectState.Started)
             {
                 serverManager.Dispose();
                 return true;
@@ -826,33 +826,33 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
 
             int iRetryStop = 0;
             //Wait until to stopping
-            while (sAppPoolStatus != ObjectState.Stopped && iRetryStop < 4)
+            while (eAppPoolStatus != ObjectState.Stopped && iRetryStop < 4)
             {
                 iRetryStop++;
                 Thread.Sleep(1000);
-                sAppPoolStatus = sAppPool.State;
+                eAppPoolStatus = oAppPool.State;
             }
 
             //AppPool is still not stopped, cannot start
-            if (sAppPool.State != ObjectState.Stopped)
+            if (oAppPool.State != ObjectState.Stopped)
             {
                 serverManager.Dispose();
                 return false;
             }
 
-            sAppPoolStatus = sAppPool.Start();
+            eAppPoolStatus = oAppPool.Start();
 
             int iWaitForRunning = 0;
 
             //Wait until service running or error
-            while (sAppPoolStatus == ObjectState.Starting && iWaitForRunning < m_iIISApplicationPoolTimeOutSec)
+            while (eAppPoolStatus == ObjectState.Starting && iWaitForRunning < m_iIISApplicationPoolTimeOutSec)
             {
                 iWaitForRunning += 3;
                 Thread.Sleep(3000);
-                sAppPoolStatus = sAppPool.State;
+                eAppPoolStatus = oAppPool.State;
             }
 
-            m_Log.Debug("StartAppPool has state {0}", sAppPool.State);
+            m_Log.Debug("StartAppPool has state {0}", oAppPool.State);
 
             serverManager.Dispose();
             return true;
@@ -880,49 +880,49 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Common
            
 
             ServerManager serverManager = new ServerManager();
-            var sAppPool = serverManager.ApplicationPools.SingleOrDefault(apool => apool.Name.Equals(sApplicationPoolName, StringComparison.InvariantCultureIgnoreCase));
+            var oAppPool = serverManager.ApplicationPools.SingleOrDefault(apool => apool.Name.Equals(sApplicationPoolName, StringComparison.InvariantCultureIgnoreCase));
 
-            if (sAppPool == null || sAppPool.State != ObjectState.Started)
+            if (oAppPool == null || oAppPool.State != ObjectState.Started)
             {
                 serverManager.Dispose();
                 return false;
             }
 
-            ObjectState sAppPoolStatus = ObjectState.Unknown;
+            ObjectState eAppPoolStatus = ObjectState.Unknown;
 
             try
             {
-                sAppPoolStatus = sAppPool.State;
+                eAppPoolStatus = oAppPool.State;
             }
             catch (Exception ex)
             {
                 m_Log.Debug<Exception>("Error Stopping AppPool" , ex);
                 m_Log.Trace("Waiting 5 secs for AppPoolStatus");
                 Thread.Sleep(5000);
-                sAppPoolStatus = sAppPool.State;
+                eAppPoolStatus = oAppPool.State;
             }
 
-            if (sAppPoolStatus == ObjectState.Stopped)
+            if (eAppPoolStatus == ObjectState.Stopped)
             {
                 serverManager.Dispose();
                 return true;
             }
 
-            sAppPoolStatus = sAppPool.Stop();
+            eAppPoolStatus = oAppPool.Stop();
 
-            int iWaiForStopped = 0;
+            int iWaitForStopped = 0;
 
             //Wait until service stopped or error
-            while (sAppPoolStatus == ObjectState.Stopping && iWaiForStopped < m_iIISApplicationPoolTimeOutSec)
+            while (eAppPoolStatus == ObjectState.Stopping && iWaitForStopped < m_iIISApplicationPoolTimeOutSec)
             {
-                iWaiForStopped += 3;
+                iWaitForStopped += 3;
                 Thread.Sleep(3000);
-                sAppPoolStatus = sAppPool.State;
+                eAppPoolStatus = oAppPool.State;
             }
 
-            m_Log.Debug("StoppAppPool has state {0}", sAppPool.State);
+            m_Log.Debug("StoppAppPool has state {0}", oAppPool.State);
 
-            if (sAppPool.State != ObjectState.Stopped)
+            if (oAppPool.State != ObjectState.Stopped)
             {
                 serverManager.Dispose();
                 return false;

@@ -21,7 +21,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
   public sealed class ConfigManager : ModelBase
   {
     private static NLog.Logger m_Log = LogManager.GetCurrentClassLogger();
-    public delegate void ConfigBusyHandler(object sender, E_CONFIGSATUS eStatus, Type TargetView, string sReason);
+    public delegate void ConfigBusyHandler(object sender, E_CONFIGSTATUS eStatus, Type TargetView, string sReason);
     private E_STARTTYPE m_eStartType = E_STARTTYPE.Normal;
     public delegate void GetDataMethod();
     public delegate void GetUsersMethod(bool bRaiseBusy);
@@ -47,7 +47,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
     private bool m_EndAfterSave = false;
     public bool bStartAdminAfterWizard = false;
     private string m_sSearchConnectorPublicKeyToken = String.Empty;
-    private E_CONFIGSATUS m_eConfigStatus = E_CONFIGSATUS.FREE;
+    private E_CONFIGSTATUS m_eConfigStatus = E_CONFIGSTATUS.FREE;
     public bool bExitInProgress = false;
     private Stack<MessageDialog> _Dialogs = new Stack<MessageDialog>();
     private bool m_IsMainEnabled = true;
@@ -200,7 +200,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
     }
 
 
-    public E_CONFIGSATUS eConfigStatus
+    public E_CONFIGSTATUS eConfigStatus
     {
       get
       {
@@ -230,7 +230,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
     {
       get
       {
-        var c = (!ConfigStore.IsEqual(m_ToolConfigOriginal));
+        var bConfigChanged = (!ConfigStore.IsEqual(m_ToolConfigOriginal));
         bool bUsersChanged = false;
         if (m_Users != null)
         {
@@ -241,7 +241,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
         {
           bPoliciesChanged = m_Policies.HasChanged();
         }
-        return (c || bUsersChanged || bPoliciesChanged);
+        return (bConfigChanged || bUsersChanged || bPoliciesChanged);
       }
     }
 
@@ -372,7 +372,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
       }
     }
 
-    private void OnConfigBusyChange(E_CONFIGSATUS eStatus, Type TargetView, string sReason)
+    private void OnConfigBusyChange(E_CONFIGSTATUS eStatus, Type TargetView, string sReason)
     {
       if (ConfigBusyChange != null)
       {
@@ -428,10 +428,10 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
       m_CurrentMainPage = new StatusViewModel();
       RaisePropertyChanged(() => this.CurrentMainPage);
 
-      eConfigStatus = E_CONFIGSATUS.BUSY;
+      eConfigStatus = E_CONFIGSTATUS.BUSY;
       m_Log.Trace("SaveAsync " + eConfigStatus.ToString());
       string sReason = Common.ResourceServices.GetResourceText(Application.Current.Resources, "SaveInfo");
-      OnConfigBusyChange(E_CONFIGSATUS.BUSY, null, sReason);
+      OnConfigBusyChange(E_CONFIGSTATUS.BUSY, null, sReason);
       m_Log.Trace("SaveAsync after BusyChange: " + eConfigStatus.ToString());
       SaveStateInfo.Clear();
       // BeginInvoke runs Save on a thread-pool thread. Anything in Save that touches the UI or
@@ -502,8 +502,8 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
     }
     private bool CF_GetWebServiceStatus(object obj, out string sError)
     {
-      bool bExternalService = (bool)obj;
-      return m_LyncServer.GetWebServiceStatus(ConfigStore, m_sSearchConnectorPublicKeyToken, bExternalService, out sError);
+      bool bInternWebService = (bool)obj;
+      return m_LyncServer.GetWebServiceStatus(ConfigStore, m_sSearchConnectorPublicKeyToken, bInternWebService, out sError);
     }
     private bool CF_LyncServerGetLyncWebServiceInfos(object obj, out string sError)
     {
@@ -515,7 +515,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
     }
     private bool CF_LyncServerGetUsers(object obj, out string sError)
     {
-      bool bGetUsersSucccessfully = m_LyncServer.GetUsers(Policies, Users.LyncUserOriginal, out sError);
+      bool bGetUsersSuccessfully = m_LyncServer.GetUsers(Policies, Users.LyncUserOriginal, out sError);
       // Copying the loaded users into the bound collection is done on the UI thread because the
       // view observes that collection.
       Application.Current.Dispatcher.Invoke(new Action(() =>
@@ -525,7 +525,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
       // The users are marked as filled even when GetUsers fails, so Save does not load them a
       // second time in the same run.
       m_Users.bIsFilled = true;
-      return bGetUsersSucccessfully;
+      return bGetUsersSuccessfully;
     }
     private bool CF_LyncServerGetClientPolicy(object obj, out string sError)
     {
@@ -538,11 +538,11 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
       Application.Current.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
       {
         m_Policies.bLoadInProgress = true;
-        OnConfigBusyChange(E_CONFIGSATUS.BUSY, typeof(LyncPolicyViewModel), "");
+        OnConfigBusyChange(E_CONFIGSTATUS.BUSY, typeof(LyncPolicyViewModel), "");
         bSuccess = m_LyncServer.GetClientPolicy(m_Policies, out sErrorIntern);
         m_Policies.bLoadInProgress = false;
         m_Policies.CloneFromOriginal();
-        OnConfigBusyChange(E_CONFIGSATUS.FREE, typeof(LyncPolicyViewModel), "");
+        OnConfigBusyChange(E_CONFIGSTATUS.FREE, typeof(LyncPolicyViewModel), "");
       }));
       sError = sErrorIntern;
       return bSuccess;
@@ -577,22 +577,22 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
     }
     private bool CF_AddWebService(object obj, out string sError)
     {
-      bool bIswInternWebService = (bool)obj;
+      bool bInternWebService = (bool)obj;
       sError = string.Empty;
-      if (bIswInternWebService)
+      if (bInternWebService)
       {
-        return Common.WebServerTools.ChangeORAddConfig(m_LyncServer.sGroupExpansionDirIntern, ConfigStore, m_sSearchConnectorPublicKeyToken, m_LyncServer.sShareName, m_LyncServer.sServiceID, out sError);
+        return Common.WebServerTools.ChangeOrAddConfig(m_LyncServer.sGroupExpansionDirIntern, ConfigStore, m_sSearchConnectorPublicKeyToken, m_LyncServer.sShareName, m_LyncServer.sServiceID, out sError);
       }
       else
       {
-        return Common.WebServerTools.ChangeORAddConfig(m_LyncServer.sGroupExpansionDirExtern, ConfigStore, m_sSearchConnectorPublicKeyToken, m_LyncServer.sShareName, m_LyncServer.sServiceID, out sError);
+        return Common.WebServerTools.ChangeOrAddConfig(m_LyncServer.sGroupExpansionDirExtern, ConfigStore, m_sSearchConnectorPublicKeyToken, m_LyncServer.sShareName, m_LyncServer.sServiceID, out sError);
       }
     }
     private bool CF_RemoveConfig(object obj, out string sError)
     {
-      bool bIswInternWebService = (bool)obj;
+      bool bInternWebService = (bool)obj;
       sError = string.Empty;
-      if (bIswInternWebService)
+      if (bInternWebService)
       {
 
         return Common.WebServerTools.RemoveConfig(m_LyncServer.sGroupExpansionDirIntern, out sError);
@@ -629,35 +629,35 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
       sError = string.Empty;
       sError = string.Empty;
       NLogConfigurator nLogConfigurator = new NLogConfigurator();
-      bool? bSucess = true;
+      bool? bSuccess = true;
       string sFilePfad = m_LyncServer.sGroupExpansionDirIntern;
       if (!bInternWebService)
       {
         sFilePfad = m_LyncServer.sGroupExpansionDirExtern;
       }
-      bSucess = nLogConfigurator.ReadConfigFile(sFilePfad);
+      bSuccess = nLogConfigurator.ReadConfigFile(sFilePfad);
       // ReadConfigFile returns null when the NLog file is missing and false when reading fails.
       // Only the null case triggers copying a default file and reading it again.
-      if (bSucess == null)   //if there is no NLog config, try to copy the missing file
+      if (bSuccess == null)   //if there is no NLog config, try to copy the missing file
       {
-        bSucess = Common.WebServerTools.CopyLogConfigFile(sFilePfad, out sError, bInternWebService);
-        if (bSucess == true)
+        bSuccess = Common.WebServerTools.CopyLogConfigFile(sFilePfad, out sError, bInternWebService);
+        if (bSuccess == true)
         {
-          bSucess = nLogConfigurator.ReadConfigFile(sFilePfad);
+          bSuccess = nLogConfigurator.ReadConfigFile(sFilePfad);
         }
       }
-      if (bSucess == true)
+      if (bSuccess == true)
       {
         if (nLogConfigurator.HasChanges(ConfigStore, bInternWebService))
         {
           if (bInternWebService)
           {
-            n_bInternalLogConfigHasChanges = true;
+            m_bInternalLogConfigHasChanges = true;
 
           }
           else
           {
-            n_bExternalLogConfigHasChanges = true;
+            m_bExternalLogConfigHasChanges = true;
 
           }
         }
@@ -665,11 +665,11 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
         {
           if (bInternWebService)
           {
-            n_bInternalLogConfigHasChanges = false;
+            m_bInternalLogConfigHasChanges = false;
           }
           else
           {
-            n_bExternalLogConfigHasChanges = false;
+            m_bExternalLogConfigHasChanges = false;
           }
         }
       }
@@ -685,7 +685,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
         bLogDirMissing = false;
       }
 
-      if (bSucess != true)
+      if (bSuccess != true)
       {
         return false;
       }
@@ -698,8 +698,8 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
     /// These flags are set by CF_CheckLogConfig and read by Save immediately afterwards to decide
     /// whether ChangeLogConfig must run for that service.
     /// </summary>
-    private bool n_bInternalLogConfigHasChanges = false;
-    private bool n_bExternalLogConfigHasChanges = false;
+    private bool m_bInternalLogConfigHasChanges = false;
+    private bool m_bExternalLogConfigHasChanges = false;
     private bool bLogDirMissing = false;
 
     private bool CF_ChangeLogConfig(object obj, out string sError)
@@ -707,7 +707,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
       bool bInternWebService = (bool)obj;
       sError = string.Empty;
       NLogConfigurator nLogConfigurator = new NLogConfigurator();
-      bool? bSucess = true;
+      bool? bSuccess = true;
       bool bLogDirMoved = false;
 
       if (!Directory.Exists(ConfigStore.sLogDirectory))
@@ -737,10 +737,10 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
                 foreach (var sSourceFileMask in LogFileNames)
                 {
                   string sFileName = Path.GetFileName(sSourceFileMask);
-                  string sOriginalLofFileName = Path.Combine(m_ToolConfigOriginal.sLogDirectory, sFileName);
+                  string sOriginalLogFileName = Path.Combine(m_ToolConfigOriginal.sLogDirectory, sFileName);
                   string sLogFileName = Path.Combine(ConfigStore.sLogDirectory, sFileName);
-                  File.Copy(sOriginalLofFileName, sLogFileName, true);
-                  m_Log.Debug("copy Logfile from  " + sOriginalLofFileName + " to " + sLogFileName);
+                  File.Copy(sOriginalLogFileName, sLogFileName, true);
+                  m_Log.Debug("copy Logfile from  " + sOriginalLogFileName + " to " + sLogFileName);
                 }
               }
             }
@@ -762,20 +762,20 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
       {
         sFilePfad = m_LyncServer.sGroupExpansionDirExtern;
       }
-      bSucess = nLogConfigurator.ReadConfigFile(sFilePfad);
-      if (bSucess == null)
+      bSuccess = nLogConfigurator.ReadConfigFile(sFilePfad);
+      if (bSuccess == null)
       {
-        bSucess = Common.WebServerTools.CopyLogConfigFile(sFilePfad, out sError, bInternWebService);
-        if (bSucess == true)
+        bSuccess = Common.WebServerTools.CopyLogConfigFile(sFilePfad, out sError, bInternWebService);
+        if (bSuccess == true)
         {
-          bSucess = nLogConfigurator.ReadConfigFile(sFilePfad);
+          bSuccess = nLogConfigurator.ReadConfigFile(sFilePfad);
         }
       }
-      if (bSucess == true)
+      if (bSuccess == true)
       {
         if (nLogConfigurator.HasChanges(ConfigStore, bInternWebService))
         {
-          bSucess = nLogConfigurator.ModifyAndWrite(sFilePfad, ConfigStore, bInternWebService);
+          bSuccess = nLogConfigurator.ModifyAndWrite(sFilePfad, ConfigStore, bInternWebService);
         }
       }
       else
@@ -791,7 +791,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
         Common.Tools.RemoveLogDir(m_ToolConfigOriginal.sLogDirectory, m_ToolConfigOriginal.iCountLogSubDirectorysCreated);
       }
 
-      if (bSucess != true)
+      if (bSuccess != true)
       {
         return false;
       }
@@ -806,16 +806,16 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
     private bool CF_DeleteWebServiceFiles(object obj, out string sError)
     {
       bool bInternWebService = (bool)obj;
-      string sServiceName = string.Empty;
+      string sServiceDir = string.Empty;
       if (bInternWebService)
       {
-        sServiceName = m_LyncServer.sGroupExpansionDirIntern;
+        sServiceDir = m_LyncServer.sGroupExpansionDirIntern;
       }
       else
       {
-        sServiceName = m_LyncServer.sGroupExpansionDirExtern;
+        sServiceDir = m_LyncServer.sGroupExpansionDirExtern;
       }
-      return Common.WebServerTools.RemoveFiles(sServiceName, out sError, false);
+      return Common.WebServerTools.RemoveFiles(sServiceDir, out sError, false);
     }
     private bool DoConfigFunction(string sFunctionName, object obj = null, string sMsgParameter = null, bool? bIntern = null)
     {
@@ -1076,7 +1076,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
           {
             return;
           }
-          bool bLogConfigNeedsChanges = bIsIntern ? n_bInternalLogConfigHasChanges : n_bExternalLogConfigHasChanges;
+          bool bLogConfigNeedsChanges = bIsIntern ? m_bInternalLogConfigHasChanges : m_bExternalLogConfigHasChanges;
           if (bLogConfigNeedsChanges || bLogDirMissing)
           {
             if (!DoConfigFunction("ChangeLogConfig", bIsIntern, null, bIsIntern))
@@ -1176,12 +1176,12 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
       // here: a message was shown, a save was started, or the user cancelled.
       if (bFromX)
       {
-        if (this.eConfigStatus == E_CONFIGSATUS.ERROR)
+        if (this.eConfigStatus == E_CONFIGSTATUS.ERROR)
         {
           return false;
         }
         string sDialogTitle = Common.ResourceServices.GetResourceText(Application.Current.Resources, "msgHeaderLeaveProgram");
-        if (this.eConfigStatus == E_CONFIGSATUS.BUSY)
+        if (this.eConfigStatus == E_CONFIGSTATUS.BUSY)
         {
           MessageBox.Show(Common.ResourceServices.GetResourceText(Application.Current.Resources, "msgSaveInProgress"),
                                             sDialogTitle, MessageBoxButton.OK, MessageBoxImage.Exclamation);
@@ -1202,7 +1202,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
             // and has finished.
             if (this.m_CurrentMainPage.GetType() == typeof(StatusViewModel))
             {
-              if (bApplyConfigSuccessfully && eConfigStatus == E_CONFIGSATUS.FREE)
+              if (bApplyConfigSuccessfully && eConfigStatus == E_CONFIGSTATUS.FREE)
               {
                 return false;
               }
@@ -1213,7 +1213,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
           {
             if (this.m_CurrentMainPage.GetType() == typeof(StatusViewModel))
             {
-              if (bApplyConfigSuccessfully && eConfigStatus == E_CONFIGSATUS.FREE)
+              if (bApplyConfigSuccessfully && eConfigStatus == E_CONFIGSTATUS.FREE)
               {
                 return false;
               }
@@ -1283,8 +1283,8 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
           m_Users.CloneFromOriginal();
           m_Log.Trace("Raise PorpertyChange");
           RaisePropertyChanged(() => this.bHasChanged);
-          this.eConfigStatus = E_CONFIGSATUS.FREE;
-          OnConfigBusyChange(E_CONFIGSATUS.FREE, null, "");
+          this.eConfigStatus = E_CONFIGSTATUS.FREE;
+          OnConfigBusyChange(E_CONFIGSTATUS.FREE, null, "");
 
           bSaveComplete = true;
         }));
@@ -1313,9 +1313,9 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
     private void UpdateAsync()
     {
       bSaveComplete = false;
-      eConfigStatus = E_CONFIGSATUS.BUSY;
+      eConfigStatus = E_CONFIGSTATUS.BUSY;
       string sReason = Common.ResourceServices.GetResourceText(Application.Current.Resources, "SaveInfo");
-      OnConfigBusyChange(E_CONFIGSATUS.BUSY, null, sReason);
+      OnConfigBusyChange(E_CONFIGSTATUS.BUSY, null, sReason);
       SaveStateInfo.Clear();
       this.m_AsyncInvoker = new AsyncMethod(this.Update);
       IAsyncResult result = m_AsyncInvoker.BeginInvoke(new AsyncCallback(UpdateCallback), null);
@@ -1343,8 +1343,8 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
       Application.Current.Dispatcher.Invoke(new Action(() =>
       {
         m_Log.Trace("Raise PorpertyChange");
-        this.eConfigStatus = E_CONFIGSATUS.FREE;
-        OnConfigBusyChange(E_CONFIGSATUS.FREE, null, "");
+        this.eConfigStatus = E_CONFIGSTATUS.FREE;
+        OnConfigBusyChange(E_CONFIGSTATUS.FREE, null, "");
         bSaveComplete = true;
         RaisePropertyChanged(() => this.bHasChanged);
 
@@ -1446,13 +1446,13 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
     private void GetData()
     {
       string sMessage = Common.ResourceServices.GetResourceText(Application.Current.Resources, "LoadInfo");
-      OnConfigBusyChange(E_CONFIGSATUS.BUSY, typeof(LyncPolicyViewModel), sMessage);
+      OnConfigBusyChange(E_CONFIGSTATUS.BUSY, typeof(LyncPolicyViewModel), sMessage);
       //GetClientPolicy
       m_Policies.bLoadInProgress = true;
       // The busy state is raised for the users view here because the user load starts only after
       // the policy load.
       sMessage = Common.ResourceServices.GetResourceText(Application.Current.Resources, "LoadInfoUsers");
-      OnConfigBusyChange(E_CONFIGSATUS.BUSY, typeof(UsersConfigViewModel), sMessage);
+      OnConfigBusyChange(E_CONFIGSTATUS.BUSY, typeof(UsersConfigViewModel), sMessage);
       string sError = string.Empty;
       if (!m_LyncServer.GetClientPolicy(m_Policies, out sError))
       {
@@ -1460,8 +1460,8 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
         {
           this.ShowErrorDialog();
           AddOrChangeSaveState("error_ReadLyncConfig", sError, E_SAVESTATEMSGTYP.Error);
-          this.eConfigStatus = E_CONFIGSATUS.ERROR;
-          OnConfigBusyChange(E_CONFIGSATUS.ERROR, null, "");
+          this.eConfigStatus = E_CONFIGSTATUS.ERROR;
+          OnConfigBusyChange(E_CONFIGSTATUS.ERROR, null, "");
 
         }));
       }
@@ -1473,7 +1473,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
     }
 
     /// <summary>
-    /// Is executed, when the Rsults of Policies are loaded.
+    /// Is executed, when the results of Policies are loaded.
     /// </summary>
     public void GetDataCallback(IAsyncResult Result)
     {
@@ -1485,7 +1485,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
         {
           m_Policies.bLoadInProgress = false;
           m_Policies.CloneFromOriginal();
-          OnConfigBusyChange(E_CONFIGSATUS.FREE, typeof(LyncPolicyViewModel), "");
+          OnConfigBusyChange(E_CONFIGSTATUS.FREE, typeof(LyncPolicyViewModel), "");
         }));
 
         GetUsersAsync();
@@ -1514,11 +1514,11 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
         {
           m_Users.bLoadInProgress = true;
           string sMsg = Common.ResourceServices.GetResourceText(Application.Current.Resources, "LoadInfoUsers");
-          OnConfigBusyChange(E_CONFIGSATUS.BUSY, typeof(UsersConfigViewModel), sMsg);
+          OnConfigBusyChange(E_CONFIGSTATUS.BUSY, typeof(UsersConfigViewModel), sMsg);
           m_Users.RefreshClientPolicies(Policies);
           m_Users.bLoadInProgress = false;
           m_Users.bIsFilled = true;
-          OnConfigBusyChange(E_CONFIGSATUS.FREE, typeof(UsersConfigViewModel), "");
+          OnConfigBusyChange(E_CONFIGSTATUS.FREE, typeof(UsersConfigViewModel), "");
 
         }
       }
@@ -1529,7 +1529,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
         if (bRaiseBusy)
         {
           string sMsg = Common.ResourceServices.GetResourceText(Application.Current.Resources, "LoadInfoUsers");
-          OnConfigBusyChange(E_CONFIGSATUS.BUSY, typeof(UsersConfigViewModel), sMsg);
+          OnConfigBusyChange(E_CONFIGSTATUS.BUSY, typeof(UsersConfigViewModel), sMsg);
         }
         if (!m_LyncServer.GetUsers(m_Policies, m_Users.LyncUserOriginal, out sError))
         {
@@ -1537,8 +1537,8 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
           {
             this.ShowErrorDialog();
             AddOrChangeSaveState("error_ReadLyncConfig", sError, E_SAVESTATEMSGTYP.Error);
-            this.eConfigStatus = E_CONFIGSATUS.ERROR;
-            OnConfigBusyChange(E_CONFIGSATUS.ERROR, null, "");
+            this.eConfigStatus = E_CONFIGSTATUS.ERROR;
+            OnConfigBusyChange(E_CONFIGSTATUS.ERROR, null, "");
           }));
         }
       }
@@ -1551,7 +1551,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
       if (m_Users.bLoadInProgress)
       {
         string sMsg = Common.ResourceServices.GetResourceText(Application.Current.Resources, "LoadInfoUsers");
-        OnConfigBusyChange(E_CONFIGSATUS.BUSY, typeof(UsersConfigViewModel), sMsg);
+        OnConfigBusyChange(E_CONFIGSTATUS.BUSY, typeof(UsersConfigViewModel), sMsg);
         return;
       }
       this.GetUsersMethodInvoke = new GetUsersMethod(GetUsers);
@@ -1568,7 +1568,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
           m_Users.bLoadInProgress = false;
           m_Users.CloneFromOriginal();
           Users.bIsFilled = true;
-          OnConfigBusyChange(E_CONFIGSATUS.FREE, typeof(UsersConfigViewModel), "");
+          OnConfigBusyChange(E_CONFIGSTATUS.FREE, typeof(UsersConfigViewModel), "");
         }));
       }
       catch (Exception ex)
@@ -1605,7 +1605,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
     {
 
       if (this.eStartType == E_STARTTYPE.UnInstall || this.eStartType == E_STARTTYPE.Update ||
-        this.eStartType == E_STARTTYPE.Repair || this.eConfigStatus == E_CONFIGSATUS.ERROR || m_EndAfterSave)
+        this.eStartType == E_STARTTYPE.Repair || this.eConfigStatus == E_CONFIGSTATUS.ERROR || m_EndAfterSave)
       {
         System.Windows.Application.Current.Shutdown();
         return;
@@ -1782,23 +1782,23 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
       return sMsg;
     }
 
-    public void AddOrChangeSaveState(String sActiomName, string sMessage, E_SAVESTATEMSGTYP eMessageType, bool? bIntern = null)
+    public void AddOrChangeSaveState(String sActionName, string sMessage, E_SAVESTATEMSGTYP eMessageType, bool? bIntern = null)
     {
-      m_Log.Trace("ActionName=" + sActiomName + " Message=" + sMessage + " MessageType=" + eMessageType.ToString() + " Intern=" + bIntern);
+      m_Log.Trace("ActionName=" + sActionName + " Message=" + sMessage + " MessageType=" + eMessageType.ToString() + " Intern=" + bIntern);
       // "Intern" or "Extern" is appended before the resource lookup. For example,
       // "status_StopService" becomes "status_StopServiceIntern", so each service gets its own
       // status row.
       if (bIntern == true)
       {
-        sActiomName += "Intern";
+        sActionName += "Intern";
       }
       else
         if (bIntern == false)
         {
-          sActiomName += "Extern";
+          sActionName += "Extern";
         }
 
-      string sTransActiomName = Common.ResourceServices.GetResourceText(Application.Current.Resources, sActiomName);
+      string sTransActionName = Common.ResourceServices.GetResourceText(Application.Current.Resources, sActionName);
 
       // SaveStateInfo is bound to the UI and is changed from the background save thread. Every
       // change is therefore marshalled to the dispatcher.
@@ -1806,9 +1806,9 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
       {
 
         // When there is no resource text for the key, the raw key is shown as the row name.
-        if (sTransActiomName != null)
+        if (sTransActionName != null)
         {
-          sActiomName = sTransActiomName;
+          sActionName = sTransActionName;
         }
         if (eMessageType == E_SAVESTATEMSGTYP.Success && sMessage == string.Empty)
         {
@@ -1828,7 +1828,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
         // one step therefore update one row instead of adding three.
         for (int i = 0; i < this.SaveStateInfo.Count; i++)
         {
-          if (this.SaveStateInfo[i].sActiomName == sActiomName)
+          if (this.SaveStateInfo[i].sActionName == sActionName)
           {
             bFound = true;
             SaveStateInfo[i].sMessage = sMessage;
@@ -1838,7 +1838,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
         }
         if (!bFound)
         {
-          this.SaveStateInfo.Add(new SaveState(sActiomName, sMessage, eMessageType));
+          this.SaveStateInfo.Add(new SaveState(sActionName, sMessage, eMessageType));
         }
 
       }));

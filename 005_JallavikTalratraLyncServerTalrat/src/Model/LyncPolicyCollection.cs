@@ -86,7 +86,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
         /// <summary>
         /// The default policy's own name always counts as free, even though it is not in this list.
         /// </summary>
-        public bool NameAllreadyExists(string sName)
+        public bool NameAlreadyExists(string sName)
         {
             Boolean result = false;
 
@@ -271,7 +271,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
         /// </summary>
         public List<LyncPolicy> GetNewPolicies()
         {
-            List<LyncPolicy> lciRetVal = new List<LyncPolicy>();
+            List<LyncPolicy> lNewPolicies = new List<LyncPolicy>();
             try
             {
                 foreach (LyncPolicy pol4Lync in this)
@@ -281,7 +281,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
                     if (orgPol == null)
                     {
                         m_Log.Trace("New Policy: " + polName + " " + pol4Lync.sAddressBookAvailability + " Selected:" + pol4Lync.bIsEnabled.ToString());
-                            lciRetVal.Add(pol4Lync);
+                            lNewPolicies.Add(pol4Lync);
                     }
                 }
 
@@ -290,9 +290,9 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
             {
                 m_Log.Error("Error", e);
             }
-            m_Log.Trace("New Policys Found Count:" + lciRetVal.Count.ToString());
+            m_Log.Trace("New Policys Found Count:" + lNewPolicies.Count.ToString());
             
-            return lciRetVal;
+            return lNewPolicies;
         }
 
         /// <summary>
@@ -346,23 +346,23 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
             }
             else
             {
-                LyncPolicy newLycPolicy;
+                LyncPolicy newLyncPolicy;
                 if (bABWQActiv == true)
                 {
-                    newLycPolicy = new LyncPolicy(sPolicyName, true, "WebSearchOnly");
+                    newLyncPolicy = new LyncPolicy(sPolicyName, true, "WebSearchOnly");
                 }
                 else
                 {
-                    newLycPolicy = new LyncPolicy(sPolicyName, true, "WebSearchAndFileDownload");                    
+                    newLyncPolicy = new LyncPolicy(sPolicyName, true, "WebSearchAndFileDownload");                    
                 }
                 // The new policy gets no PropertyChanged hook here, so its later edits raise no
                 // PoliciesChange until the next clone.
-                this.Add(newLycPolicy);
+                this.Add(newLyncPolicy);
 
                 // Add already raises the event through CollectionChanged, so listeners are
                 // notified twice.
                 OnPoliciesChange();
-                return newLycPolicy;
+                return newLyncPolicy;
             }            
         }
 
@@ -382,7 +382,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Model
 
         }
         #endregion
-        #region sienk
+        #region event handlers
         private void policy4Add_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             OnPoliciesChange();

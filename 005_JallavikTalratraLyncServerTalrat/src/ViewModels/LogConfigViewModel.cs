@@ -183,8 +183,8 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
           
             FileBrowserViewModel fileVM = new FileBrowserViewModel(ResourceServices.GetResourceText(Application.Current.Resources, "titleFileSelect"));
             fileVM.LoadTreeForFile();
-            string sProgDir = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Desktop);
-            fileVM.DoExpandDir(sProgDir);
+            string sDesktopDir = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Desktop);
+            fileVM.DoExpandDir(sDesktopDir);
             FolderBrowserDialog dialog = new FolderBrowserDialog()
             {
                 DataContext = fileVM
@@ -240,7 +240,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
             m_Log.Trace("Enter DeleteLogfile");
             string sLogDir = Config.GetActualLogfileDir();
             string sFileName = string.Empty;
-            bool bInvalideFileOperation = false;
+            bool bInvalidFileOperation = false;
             bool bFoundLogfiles = false;
             m_Log.Trace("DeleteLogfile in Dir: " + sLogDir);
             if (System.IO.Directory.Exists(sLogDir))
@@ -289,7 +289,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
                 catch (Exception e)
                 {
                     m_Log.Warn("File to delete:" + sFileName, e);
-                    bInvalideFileOperation = true;
+                    bInvalidFileOperation = true;
                 }
             }
             else
@@ -298,7 +298,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
             }
             string sHeader = ResourceServices.GetResourceText(Application.Current.Resources, "msgHeaderLogsDeleted");
             // A failure shows the error message even if some files were already deleted.
-            if (bInvalideFileOperation)
+            if (bInvalidFileOperation)
             {
                 System.Windows.MessageBox.Show(
                     ResourceServices.GetResourceText(Application.Current.Resources, "msgLogsDeletedError"),
@@ -400,7 +400,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
             get { return null; }
         }
 
-        //overwrite indexer; we could use propertyname, but it is harcoded here
+        //overwrite indexer; we could use propertyname, but it is hardcoded here
         public string this[string columnName]
         {
             get

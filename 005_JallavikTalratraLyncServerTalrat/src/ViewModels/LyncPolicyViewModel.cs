@@ -59,7 +59,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
             this.Config.PropertyChanged += new PropertyChangedEventHandler(config_PropertyChanged);
             m_bIsCallFromUninstall = bIsCallFromUninstall;
             // Starts as an empty list rather than null, so AreEditPropertiesEnabled and
-            // SelectOrDiselect can read Count and call Add without a null check.
+            // SelectOrDeselect can read Count and call Add without a null check.
             SelectedPolicy = new List<LyncPolicy>();
         }
         #endregion
@@ -129,7 +129,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
         {
             this.RaisePropertyChanged(() => this.Policies);
             this.RaisePropertyChanged(() => this.DefaultLyncPolicy);
-            this.RaisePropertyChanged(() => this.bIsSerachDefaultActiv);
+            this.RaisePropertyChanged(() => this.bIsSearchDefaultActive);
             this.RaisePropertyChanged(() => this.EmptyRecordMessageVisibility);
         }
 
@@ -144,7 +144,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
                 // The collection is only enumerated here, so entries are counted by hand. Any
                 // count above zero hides the message.
                 int i = 0;
-                foreach (LyncPolicy Policie in this.Config.Policies)
+                foreach (LyncPolicy Policy in this.Config.Policies)
                     i++;
 
                 if (i > 0)
@@ -169,7 +169,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
             }
         }
 
-        public bool bIsSerachDefaultActiv
+        public bool bIsSearchDefaultActive
         {
             get
             {
@@ -188,7 +188,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
                 // RefreshDefaultClientPolicies throws, the cursor is not reset.
                 Mouse.OverrideCursor = Cursors.Wait;
                 this.Config.Users.RefreshDefaultClientPolicies(this.Config.Policies.DefaultLyncPolicy);
-                this.RaisePropertyChanged(() => this.bIsSerachDefaultActiv);
+                this.RaisePropertyChanged(() => this.bIsSearchDefaultActive);
                 Mouse.OverrideCursor = null;
             }
         }
@@ -234,9 +234,9 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
         /// removed items are taken out. A null Selection clears the whole list, and DeSelection is
         /// then ignored. Nothing stops the same policy from being added twice.
         /// </summary>
-        public void SelectOrDiselect(System.Collections.IList Selection, System.Collections.IList DeSelection)
+        public void SelectOrDeselect(System.Collections.IList Selection, System.Collections.IList DeSelection)
         {
-            // menage multiple selections of client list
+            // manage multiple selections of client list
             if (Selection == null)
             {
                 SelectedPolicy.Clear();
@@ -302,16 +302,16 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
 
             PolicyDialog Dialog = new PolicyDialog();
 
-            Boolean? sActive = null;
+            Boolean? bActiveDefault = null;
             String sName = null;
-            PolicyPropertiesViewModel PolicieContent;
+            PolicyPropertiesViewModel PolicyContent;
             bool bIsActive;
             
 
             // set values
             if (SelectedPolicy.Count == 1)
             {
-                sActive = this.SelectedPolicy[0].bIsEnabled;
+                bActiveDefault = this.SelectedPolicy[0].bIsEnabled;
                 sName = this.SelectedPolicy[0].sName;
             }
             else
@@ -320,26 +320,26 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
                 // becomes null (indeterminate) as soon as one policy differs. Example: states
                 // true, true, false give null. States true, true give true.
                 bIsActive = this.SelectedPolicy[0].bIsEnabled;
-                sActive = bIsActive;
+                bActiveDefault = bIsActive;
                 for (int i = 1; i < this.SelectedPolicy.Count; i++)
                 {
                     if (bIsActive != this.SelectedPolicy[i].bIsEnabled)
                     {
-                        // Value is indetermindate
-                        sActive = null;
+                        // Value is indeterminate
+                        bActiveDefault = null;
                         break;
                     }
                 }
             }
 
-            PolicieContent = new PolicyPropertiesViewModel(  sTitle,
+            PolicyContent = new PolicyPropertiesViewModel(  sTitle,
                                                                 sPolicyName,
                                                                 "",                                           
-                                                                sActive,
+                                                                bActiveDefault,
                                                                 sName,
                                                                 false);
 
-            Dialog.DataContext = PolicieContent;
+            Dialog.DataContext = PolicyContent;
             Boolean? DialogResult = Dialog.ShowDialog();
 
             if (DialogResult == true)
@@ -347,7 +347,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
                 Mouse.OverrideCursor = Cursors.Wait;
                 
                 // property dialog confirmed
-                bool? bActive = PolicieContent.bActive;
+                bool? bActive = PolicyContent.bActive;
 
                 // The cast throws if the dialog returns with bActive still null, that is, the
                 // indeterminate state was left untouched.

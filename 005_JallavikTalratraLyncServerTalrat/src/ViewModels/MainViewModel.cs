@@ -96,7 +96,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
        
         #endregion
 
-        #region private memebers
+        #region private methods
 
         void Config_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
@@ -231,7 +231,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
 
         private void UndoCanExecute(object sender, CanExecuteRoutedEventArgs e)
         {
-            e.CanExecute = (m_Config.eConfigStatus == E_CONFIGSATUS.FREE);
+            e.CanExecute = (m_Config.eConfigStatus == E_CONFIGSTATUS.FREE);
         }
 
         /// <summary>
@@ -245,15 +245,15 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
         }
 
         /// <summary>
-        /// The save command can only be exceuted if someting has changed.
+        /// The save command can only be executed if something has changed.
         /// </summary>
         void SaveCanExecute(object sender, CanExecuteRoutedEventArgs e)
         {
-            e.CanExecute = m_Config.bHasChanged && (m_Config.eConfigStatus == E_CONFIGSATUS.FREE);
+            e.CanExecute = m_Config.bHasChanged && (m_Config.eConfigStatus == E_CONFIGSTATUS.FREE);
         }
 
         /// <summary>
-        /// Investigate weather all pages have valid config values.
+        /// Investigate whether all pages have valid config values.
         /// </summary>
         public bool ArePagesValid()
         {
@@ -288,7 +288,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
         /// </summary>
         void CloseCanExecute(object sender, CanExecuteRoutedEventArgs e)
         {
-            e.CanExecute = (m_Config.eConfigStatus == E_CONFIGSATUS.FREE);
+            e.CanExecute = (m_Config.eConfigStatus == E_CONFIGSTATUS.FREE);
         }
         #endregion      
         #endregion

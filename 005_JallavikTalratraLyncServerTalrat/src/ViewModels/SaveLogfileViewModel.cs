@@ -376,14 +376,14 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
                     // Whole megabytes by integer division; below 1 MB this is 0 and the size is
                     // shown in kB instead, e.g. 3,670,016 bytes gives 3 MB, 524,288 bytes gives 0
                     // MB and then 512 kB.
-                    long lKbyteSizeOfLogArchive            = fLogfileinfo.Length / 1024 / 1024;
-                    string sKB                             = "MB";
-                    if (lKbyteSizeOfLogArchive <= 0)
+                    long lSizeOfLogArchive            = fLogfileinfo.Length / 1024 / 1024;
+                    string sSizeUnit                             = "MB";
+                    if (lSizeOfLogArchive <= 0)
                     {
-                        lKbyteSizeOfLogArchive = fLogfileinfo.Length / 1024;
-                        sKB = "kB";
+                        lSizeOfLogArchive = fLogfileinfo.Length / 1024;
+                        sSizeUnit = "kB";
                     }
-                    this.sActualArchivFileInfoSize         = string.Format(sArchivFileSizeinfo, lKbyteSizeOfLogArchive, sKB);
+                    this.sActualArchivFileInfoSize         = string.Format(sArchivFileSizeinfo, lSizeOfLogArchive, sSizeUnit);
                 }
                 else
                 {
@@ -399,7 +399,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
         }
 
         private double lFileSizeSum ;
-        private double lCurrectBytes2 ;
+        private double lCurrentBytes ;
         private long   lBytesTransf;
         
         /// <summary>
@@ -421,11 +421,11 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
                 }
 
                 lFileSizeSum     = 0.0;
-                lCurrectBytes2   = 0.0;
+                lCurrentBytes   = 0.0;
 
                 #region Files
                 
-                List<FileInfo> flength = new List<FileInfo>();
+                List<FileInfo> lLogFiles = new List<FileInfo>();
                 bool bServiceLogfileFound = false;
 
                 string sActualDir = Config.GetActualLogfileDir();
@@ -445,7 +445,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
                             foreach (string s1 in filesInDir)
                             {
                                 FileInfo fi = new FileInfo(Path.Combine(sActualDir ,s1));
-                                flength.Add(fi);
+                                lLogFiles.Add(fi);
                                 m_Log.Debug("Add Logfile: " + s1);
                             }
                         }
@@ -477,7 +477,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
                     foreach (string s1 in filesInDirAdmin)
                     {
                         FileInfo fi = new FileInfo(Path.Combine(sActual, s1));
-                        flength.Add(fi);
+                        lLogFiles.Add(fi);
                         m_Log.Debug("Add Logfile: " + s1);
                     }
                 }
@@ -513,16 +513,16 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
                 // indeterminate to a real percentage.
                 bIsProgressIndeterminate = false;
 
-                foreach (FileInfo f1 in flength)
+                foreach (FileInfo f1 in lLogFiles)
                 {
-                    lFileSizeSum += (double)f1.Length;
+                    lFileSizeSum += f1.Length;
                 }
                 m_Log.Debug("lFileSizeSum:" + lFileSizeSum.ToString());
-                _iEntriesToZip = flength.Count;
+                _iEntriesToZip = lLogFiles.Count;
 
                 _ArchiveZip = new ZipFile();
                 _ArchiveZip.TempFileFolder = System.IO.Path.GetTempPath(); 
-                foreach (FileInfo f1 in flength)
+                foreach (FileInfo f1 in lLogFiles)
                 {
                     string sFile = System.IO.Path.Combine(f1.DirectoryName,f1.Name);
                     m_Log.Debug("add File to archive:" + sFile);
@@ -537,7 +537,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
                     }
                 }
                 
-                _ArchiveZip.SaveProgress += new EventHandler<SaveProgressEventArgs>(zip1_SaveProgress);
+                _ArchiveZip.SaveProgress += new EventHandler<SaveProgressEventArgs>(ArchiveZip_SaveProgress);
                 _ArchiveZip.CompressionLevel = Ionic.Zlib.CompressionLevel.BestCompression;
                 _ArchiveZip.Save(_sFileNameAndPath);
                 _ArchiveZip.ZipError += new EventHandler<ZipErrorEventArgs>(ArchiveZip_ZipError);
@@ -559,7 +559,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
             m_Log.Warn("ZipError:" , e.Exception);
         }
 
-        void zip1_SaveProgress(object sender, SaveProgressEventArgs e)
+        void ArchiveZip_SaveProgress(object sender, SaveProgressEventArgs e)
         {
             switch (e.EventType)
             {
@@ -596,32 +596,32 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
                 // BytesTransferred is the running count for the current entry only, so just the
                 // increase since the last event is added to the archive-wide total; lBytesTransf
                 // is reset to 0 after each entry is written.
-                lCurrectBytes2 += e.BytesTransferred - lBytesTransf;
+                lCurrentBytes += e.BytesTransferred - lBytesTransf;
                 lBytesTransf = e.BytesTransferred;
                 // The unit is chosen from the total size, and the current count uses the same
                 // divisor so both numbers in the text share one unit; the current count therefore
                 // reads 0 kB until 1024 bytes are read.
-                long lFileSizeSumKB   = (long)lFileSizeSum / 1024 / 1024;
-                long lCurrectBytes2KB = 0;
+                long lFileSizeSumInUnit   = (long)lFileSizeSum / 1024 / 1024;
+                long lCurrentBytesInUnit = 0;
                 string sSizeUnit = "MB";
-                if (lFileSizeSumKB <= 0)
+                if (lFileSizeSumInUnit <= 0)
                 {
-                    lFileSizeSumKB    = (long)lFileSizeSum / 1024;
-                    lCurrectBytes2KB = (long)lCurrectBytes2/ 1024;
+                    lFileSizeSumInUnit    = (long)lFileSizeSum / 1024;
+                    lCurrentBytesInUnit = (long)lCurrentBytes/ 1024;
                     sSizeUnit         = "kB";
                 }
                 else
                 {
-                    lCurrectBytes2KB = (long)lCurrectBytes2 / 1024/ 1024;
+                    lCurrentBytesInUnit = (long)lCurrentBytes / 1024/ 1024;
                 }
                 sArchivFileStatusInfoName  = String.Format(_sArchivFileStatusInfoNameText, e.CurrentEntry.FileName);
                 // _iFilesCompleted counts entries already written, so one is added to show the
                 // entry being compressed, as "3 of 7".
                 sActualArchivFileInfo      = String.Format(_sArchivFileStatusInfoText, _iFilesCompleted + 1, _iEntriesToZip);
-                sActualArchivFileInfoSize  = String.Format(_sArchivFileStatusInfoSizeText, lCurrectBytes2KB, lFileSizeSumKB, sSizeUnit);
+                sActualArchivFileInfoSize  = String.Format(_sArchivFileStatusInfoSizeText, lCurrentBytesInUnit, lFileSizeSumInUnit, sSizeUnit);
                 // Scaled by 1000 rather than 100, so the bound progress bar has to use a maximum
                 // of 1000; e.g. 2.5 MB read of 10 MB gives 250.
-                double dCurrent            = (lCurrectBytes2 / lFileSizeSum) * 1000.0;
+                double dCurrent            = (lCurrentBytes / lFileSizeSum) * 1000.0;
                 this.CurrentProgress       = (int) dCurrent;
             }
         }

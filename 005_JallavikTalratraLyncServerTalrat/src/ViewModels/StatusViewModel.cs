@@ -79,9 +79,9 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
             // Every change on ConfigManager refreshes all derived status properties, because any
             // of them may depend on bSaveComplete or the status flags.
             RaisePropertyChanged(() => SaveStateInfo);
-            RaisePropertyChanged(() => ProgressBarVisiblity);
+            RaisePropertyChanged(() => ProgressBarVisibility);
             RaisePropertyChanged(() => this.sSaveInfoText);
-            RaisePropertyChanged(() => this.ProgressBarVisiblity);
+            RaisePropertyChanged(() => this.ProgressBarVisibility);
 
             RaisePropertyChanged(() => this.bShowProgressBarRow);
         }
@@ -94,7 +94,6 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
             // The header bitmap goes through a BMP memory stream because WPF cannot bind a
             // System.Drawing.Bitmap directly; the stream must be rewound before EndInit reads it.
             System.Drawing.Bitmap img = Jallavik.Shared.Pcoem.OEMGetWizardTopBitmap();
-            Image HeaderImageTemp = new Image();
             BitmapImage bmpi = new BitmapImage();
             bmpi.BeginInit();
             System.IO.MemoryStream m = new System.IO.MemoryStream();
@@ -112,7 +111,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
         #region WPF Propertys
 
         /// <summary>
-        /// Get and set if ohe ok button has the focus
+        /// Get and set if the OK button has the focus
         /// </summary>
         public bool IsOKFocused
         {
@@ -132,9 +131,9 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
         }
 
         /// <summary>
-        /// Help button visability only shown in normal mode and in wizard mode
+        /// Help button visibility only shown in normal mode and in wizard mode
         /// </summary>
-        public Visibility HelpBtnVisiblility
+        public Visibility HelpBtnVisibility
         {
             get 
             {
@@ -153,7 +152,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
             get
             {
                 // A config read error takes priority over every other state, uninstall included.
-                if (m_Config.eConfigStatus == E_CONFIGSATUS.ERROR)
+                if (m_Config.eConfigStatus == E_CONFIGSTATUS.ERROR)
                     return ResourceServices.GetResourceText(Application.Current.Resources, "GetConfigError");
 
 
@@ -195,8 +194,8 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.ViewModels
             get { return m_SortedSaveStateInfo; }
         }
 
-        /// Visability of the progress bar
-        public Visibility ProgressBarVisiblity
+        /// Visibility of the progress bar
+        public Visibility ProgressBarVisibility
         {
             get
             {

@@ -42,7 +42,6 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Views
                 return;
             }
 
-            var selectedItem = UserGrid.SelectedItem;
             var viewmodel = (UsersConfigViewModel)this.DataContext;
             if (viewmodel != null)
             {
@@ -91,7 +90,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Views
             var viewmodel = (UsersConfigViewModel)this.DataContext;
             if (viewmodel != null)
             {
-                viewmodel.SelectOrDiselect(null, null);
+                viewmodel.SelectOrDeselect(null, null);
             }
 
         }
@@ -101,7 +100,7 @@ namespace Jallavik.Talratra.LyncServer.TalratraServerAdmin.Views
             var viewmodel = (UsersConfigViewModel)this.DataContext;
             if (viewmodel != null)
             {
-                viewmodel.SelectOrDiselect(e.AddedItems, e.RemovedItems);
+                viewmodel.SelectOrDeselect(e.AddedItems, e.RemovedItems);
             }
         }
 
